@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+
+namespace Briletec.MorBook.Api.Helpers
+{
+    public static class CertificateHelper
+    {
+        public static X509Certificate2 Choose()
+        {
+            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.OpenExistingOnly);
+
+            var list = new X509Certificate2Collection();
+            foreach (X509Certificate2 cert in store.Certificates)
+            {
+                if (cert.Subject.Contains("SN="))
+                {
+                    list.Add(cert);
+                }
+                    
+            }
+            var validateList = list.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            var scollection = X509Certificate2UI.SelectFromCollection(validateList, 
+                "Выбор секретного ключа по сертификату", 
+                "Выберите сертификат соответствующий Вашему секретному ключу.", 
+                X509SelectionFlag.SingleSelection);
+            if (scollection.Count == 0) return null;
+            return scollection[0];
+        }
+
+        public static string GetOrganizationFromCertificate(X509Certificate2 certificate)
+        {
+            var dict = GetDictionaryFromCortificatField(certificate.Subject);
+            return dict.TryGetValue("CN", out string surname) ? surname : string.Empty;
+        }
+
+        public static string GetFullNameFromCertificate(X509Certificate2 certificate)
+        {
+            var dict = GetDictionaryFromCortificatField(certificate.Subject);
+            string surname = dict.TryGetValue("SN", out string snValue) ? " " + snValue : string.Empty;
+            string name = dict.TryGetValue("G", out string gValue) ? gValue : string.Empty;
+            return !string.IsNullOrWhiteSpace(name) ? name + surname + "   " : string.Empty;
+        }
+
+        public static Dictionary<string, string> GetDictionaryFromCortificatField(string field)
+        {
+            Dictionary<string, string> dict = new Dictionary<string, string>();
+            var splits = field.Split(',');
+            foreach (var item in splits)
+            {
+                string[] values = item.Split('=');
+                dict.Add(values[0].Trim(), values.Length < 2 ? "" : values[1].Trim());
+            }
+
+            return dict;
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System.IO;
+
+namespace Briletec.MorBook.Core.Extentions
+{
+
+	public static class DirectoryExtension
+	{
+		/// <summary>
+		/// Get directory path. Create directory (if not exist).
+		/// </summary>
+		/// <param name="path">The path to directory.</param>
+		/// <returns>Path to directory.</returns>
+		public static string GetOrCreateDirectory(this string path)
+		{
+			if (!Directory.Exists(path))
+			{
+				Directory.CreateDirectory(path);
+			}
+			return path;
+		}
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Briletec.MorBook.Domain.DTOS
+{
+    public class BaseDto
+    {
+        public Guid Id { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Briletec.MorBook.Domain.Entities
+{
+    public class ExcelData
+    {
+        public int? SheetNumber { get; set; }
+
+        public string ColumnName { get; set; }
+    }
+}

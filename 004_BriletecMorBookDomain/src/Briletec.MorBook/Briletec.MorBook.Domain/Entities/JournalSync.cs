@@ -1,0 +1,11 @@
+using System;
+
+namespace Briletec.MorBook.Domain.Entities
+{
+    public class JournalSync
+    {
+        public Guid JournalId { get; set; }
+
+        public DateTime? LastSyncedDateTime { get; set; }
+    }
+}

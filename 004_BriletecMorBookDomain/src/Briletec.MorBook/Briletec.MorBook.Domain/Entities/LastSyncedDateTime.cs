@@ -1,0 +1,9 @@
+using System;
+
+namespace Briletec.MorBook.Domain.Entities
+{
+    public class LastSyncedDateTime : BaseEntity
+    {
+        public DateTime? DateTime { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Briletec.MorBook.Domain.Entities
+{
+    public class ModifiedEntity : BaseEntity
+    {
+        public DateTime? LastModifiedDate { get; set; }
+    }
+}

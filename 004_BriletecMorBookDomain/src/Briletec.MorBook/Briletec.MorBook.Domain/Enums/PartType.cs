@@ -1,0 +1,8 @@
+namespace Briletec.MorBook.Domain.Enums
+{
+    public enum PartType
+    {
+        Header,
+        Table,
+    }
+}

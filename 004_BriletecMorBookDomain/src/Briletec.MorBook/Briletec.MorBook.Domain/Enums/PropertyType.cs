@@ -1,0 +1,17 @@
+namespace Briletec.MorBook.Domain.Enums
+{
+    public enum PropertyType
+    {
+        Bool,
+
+        String,
+
+        DateTime,
+
+        Int,
+
+        Double,
+
+        Float,
+    }
+}

@@ -1,0 +1,11 @@
+namespace Briletec.MorBook.Domain.Enums
+{
+    public enum ReferenceType
+    {
+        Excel = 1,
+
+        Odbc = 2,
+
+        Journal = 3,
+    }
+}

@@ -1,0 +1,13 @@
+namespace Briletec.MorBook.Domain.Enums
+{
+    public enum SettingType
+    {
+        Int,
+        String,
+        Range,
+        Bit,
+        Decimal,
+        Long,
+        Period
+    }
+}

@@ -1,0 +1,9 @@
+namespace Briletec.MorBook.Domain.Enums
+{
+    public enum SynchronizationStatus
+    {
+        Success = 1,
+        Error = 2,
+        NewJournal = 3
+    }
+}

@@ -1,0 +1,15 @@
+using Briletec.MorBook.Core.Contracts;
+using Briletec.MorBook.Domain.Entities;
+using Briletec.MorBook.Services.Contracts;
+using Briletec.MorBook.Services.Validators;
+
+namespace Briletec.MorBook.Services
+{
+    public class TemplateSectionService : BaseService<TemplateSection>, ITemplateSectionService
+    {
+        public TemplateSectionService(IUnitOfWork unitOfWork) : base(unitOfWork)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Briletec.MorBook.Core.Contracts;
+using Briletec.MorBook.Core.Extentions;
+using Briletec.MorBook.Domain.Entities;
+using Briletec.MorBook.Services.Contracts;
+using Briletec.MorBook.Services.Validators;
+
+namespace Briletec.MorBook.Services
+{
+    public class TemplateService : BaseService<Template>, ITemplateService
+    {
+        public TemplateService(IUnitOfWork unitOfWork) : base(unitOfWork)
+        {
+
+        }
+
+        public List<Template> All(Guid userId) => UnitOfWork
+            .GetRepository<Domain.Entities.Journal>()
+            .All()
+            .Where(t => t.UserJournals.Any(z => z.UserId == userId && !z.Journal.IsArchive))
+            .Select(t => t.Template)
+            .Distinct()
+            .ToList();
+
+        public bool IsNameUnique(Guid? id, string name) =>
+            !BaseRepository.All().Any(u => (!id.HasValue || u.Id != id.Value) &&
+                                   !string.IsNullOrWhiteSpace(u.Name) &&
+                                   u.Name == name.Trim());
+    }
+}

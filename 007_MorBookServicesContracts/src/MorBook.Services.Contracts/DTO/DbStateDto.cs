@@ -1,0 +1,8 @@
+namespace Briletec.MorBook.Services.Contracts.DTO
+{
+    public class DbStateDto
+    {
+        public bool IsReachable { get; set; }
+        public string ErrorMessage { get; set; }
+    }
+}
