@@ -1,11 +1,6 @@
-using FluentMigrator;
 using FluentMigrator.Runner;
-using FluentMigrator.Runner.Announcers;
-using FluentMigrator.Runner.Generators.SQLite;
 using FluentMigrator.Runner.Initialization;
-using FluentMigrator.Runner.Processors;
-using FluentMigrator.Runner.Processors.SQLite;
-using FluentMigrator.Runner.Processors.SqlServer;
+using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Data.Common;
 using System.Data.SQLite;
@@ -63,60 +58,27 @@ namespace Briletec.MorBook.Migrations
                 }
             }
 
-            using (var processor = GetMigrationProcessor(database))
-            {
-                ConsoleAnnouncer consoleAnnouncer = new ConsoleAnnouncer()
+            IServiceProvider serviceProvider = new ServiceCollection()
+                .AddFluentMigratorCore()
+                .ConfigureRunner(builder =>
                 {
-                    ShowSql = true
-                };
-                RunnerContext context = new RunnerContext(consoleAnnouncer)
-                {
-                    AllowBreakingChange = true,
-                    Namespace = $"Briletec.MorBook.Migrations.{database.Context}"
-                };
+                    if (database.Type == DatabaseType.Sqlite)
+                        builder.AddSQLite();
+                    else
+                        builder.AddSqlServer();
+                    builder.WithGlobalConnectionString(database.ConnectionString)
+                        .ScanIn(typeof(Common.Init).Assembly).For.Migrations();
+                })
+                .AddLogging(logging => logging.AddFluentMigratorConsole())
+                .Configure<RunnerOptions>(options => options.AllowBreakingChange = true)
+                .Configure<TypeFilterOptions>(options => options.Namespace = $"Briletec.MorBook.Migrations.{database.Context}")
+                .BuildServiceProvider(false);
 
-                FluentMigrator.Runner.MigrationRunner migrationRunner = new FluentMigrator.Runner.MigrationRunner(typeof(Common.Init).Assembly, context, processor);
+            using (IServiceScope scope = serviceProvider.CreateScope())
+            {
+                IMigrationRunner migrationRunner = scope.ServiceProvider.GetRequiredService<IMigrationRunner>();
                 migrationRunner.MigrateUp();
             }
         }
-
-        [System.Obsolete]
-        static IMigrationProcessor GetMigrationProcessor(DatabaseConfiguration configuration)
-        {
-            ProcessorOptions options = new ProcessorOptions();
-
-            ConsoleAnnouncer consoleAnnouncer = new ConsoleAnnouncer()
-            {
-                ShowSql = true
-            };
-
-            if (configuration.Type == DatabaseType.Sqlite)
-            {
-                SQLiteProcessorFactoryParseViaFramework sqliteProcessorFactory = new SQLiteProcessorFactoryParseViaFramework();
-                return sqliteProcessorFactory.Create(configuration.ConnectionString, consoleAnnouncer, options);
-            }
-            else
-            {
-                SqlServerProcessorFactory sqlServerProcessorFactory = new SqlServerProcessorFactory();
-                return sqlServerProcessorFactory.Create(configuration.ConnectionString, consoleAnnouncer, options);
-            }
-        }
     }
-
-    /// <summary>
-    /// Factory to allow for correct connection handling - because FluentMigrator can't parse SQLite connection strings
-    /// </summary>
-    [System.Obsolete]
-    public class SQLiteProcessorFactoryParseViaFramework : SQLiteProcessorFactory
-    {
-        [System.Obsolete]
-        public override IMigrationProcessor Create(string connectionString, IAnnouncer announcer, IMigrationProcessorOptions options)
-        {
-            var factory = new SQLiteDbFactory();
-            var connection = new SQLiteConnection(connectionString, true); // parseViaFramework: the connection string is parsed by the framework
-
-            return new SQLiteProcessor(connection, new SQLiteGenerator(), announcer, options, factory, new SQLiteQuoter());
-        }
-    }
-
 }

@@ -122,7 +122,7 @@ namespace Briletec.MorBook.ConnectionManager.Managers
                 {
                     ConnectionString = builder.ConnectionString,
                     Type = DatabaseType.SqlServer,
-                    Context = DatabaseContext.Core
+                    Context = DatabaseContext.Common
                 };
                 MigrationRunner.MigrateUp(config);
             });

@@ -4,5 +4,9 @@ namespace Briletec.MorBook.Domain.Enums
     {
         Header,
         Table,
+        TablePart = Table,
+        MainPart = Table,
+        InTablePart = Header,
+        PartName = Header,
     }
 }

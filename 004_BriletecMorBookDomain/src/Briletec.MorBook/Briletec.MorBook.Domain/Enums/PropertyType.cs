@@ -13,5 +13,7 @@ namespace Briletec.MorBook.Domain.Enums
         Double,
 
         Float,
+
+        Date = DateTime,
     }
 }

@@ -7,5 +7,11 @@ namespace Briletec.MorBook.Domain.Enums
         Odbc = 2,
 
         Journal = 3,
+
+        ODBC = Odbc,
+        Dsn = Odbc,
+        ExternalSource = Odbc,
+        Registry = Journal,
+        CDToFM = 4,
     }
 }

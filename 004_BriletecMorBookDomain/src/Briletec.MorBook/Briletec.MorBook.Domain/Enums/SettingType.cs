@@ -8,6 +8,9 @@ namespace Briletec.MorBook.Domain.Enums
         Bit,
         Decimal,
         Long,
-        Period
+        Period,
+        Int32 = Int,
+        Int64 = Long,
+        Logic = Bit
     }
 }

@@ -4,6 +4,8 @@ namespace Briletec.MorBook.Domain.Enums
     {
         Success = 1,
         Error = 2,
-        NewJournal = 3
+        NewJournal = 3,
+        Warning = NewJournal,
+        CloseJournal = NewJournal
     }
 }
