@@ -14,7 +14,6 @@ using Briletec.MorBook.Core.UnitOfWorks;
 using Briletec.MorBook.Domain;
 using Briletec.MorBook.Domain.Entities;
 using Briletec.MorBook.Domain.Entities.JournalEntities;
-using Briletec.MorBook.Domain.Entities.Logging;
 using Briletec.MorBook.Domain.Enums;
 using Briletec.MorBook.Services.Contracts;
 using Briletec.MorBook.Services.Contracts.DTO;

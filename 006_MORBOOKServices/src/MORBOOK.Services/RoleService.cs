@@ -68,7 +68,7 @@ namespace Briletec.MorBook.Services
             if (entity == null)
                 throw new Exception($"Не найдена запись role с идентификатором = {id}");
 
-            if (!CheckRoleFunctions(entity, entity))
+            if (!CheckRoleFunctions(entity, null))
             {
                 throw new Exception("В системе должна быть хотя бы одна роль с функциями управления ролями.");
             }

@@ -824,7 +824,7 @@ namespace Briletec.MorBook.Api.Helpers
                 }
             }
 
-            image.Scale((int)newWidth, (int)newHeight);
+            image.Scale((uint)newWidth, (uint)newHeight);
 
             return image;
         }

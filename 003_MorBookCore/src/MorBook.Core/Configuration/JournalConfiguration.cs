@@ -5,9 +5,9 @@ using Briletec.MorBook.Domain.Entities;
 
 namespace Briletec.MorBook.Core.Configuration
 {
-    public class JournalConfiguration : IEntityTypeConfiguration<Journal>
+    public class JournalConfiguration : IEntityTypeConfiguration<Domain.Entities.Journal>
     {
-        public void Configure(EntityTypeBuilder<Journal> builder)
+        public void Configure(EntityTypeBuilder<Domain.Entities.Journal> builder)
         {
             builder.Property(p => p.PartNumber);
             builder.Property(p => p.StartDate);

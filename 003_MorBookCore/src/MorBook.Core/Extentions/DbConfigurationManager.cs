@@ -1,5 +1,4 @@
 using Briletec.MorBook.Migrations;
-using Briletec.MorBook.Migrations.Contexts;
 using Faithlife.Utility.Dapper;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -21,7 +20,7 @@ namespace Briletec.MorBook.Core.Extentions
 		public static DatabaseConfiguration GetLocalCommonDbConfiguration()
 		{
 			// Get environment variable for local app data on Windows and home on Mac
-			var targetDirectoryEnvVar = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "LocalAppData" : "Home";
+			var targetDirectoryEnvVar = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "LocalAppData" : "HOME";
 			var targetDirectory = Path.Combine(Environment.GetEnvironmentVariable(targetDirectoryEnvVar), "MORBOOK");
 			// It is created every time to bypass MacOS folder hidden attribute problem
 			// https://stackoverflow.com/questions/9442167/how-do-i-remove-hidden-attribute-from-a-file-in-mac-os-x

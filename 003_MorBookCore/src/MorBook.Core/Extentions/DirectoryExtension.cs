@@ -18,5 +18,15 @@ namespace Briletec.MorBook.Core.Extentions
 			}
 			return path;
 		}
+
+		/// <summary>
+		/// Is the path a network (UNC) path.
+		/// </summary>
+		/// <param name="path">The path.</param>
+		/// <returns>True for \\server\share paths.</returns>
+		public static bool IsUncPath(string path)
+		{
+			return System.Uri.TryCreate(path, System.UriKind.Absolute, out var uri) && uri.IsUnc;
+		}
 	}
 }

@@ -1,7 +1,6 @@
 using Briletec.MorBook.Core.Contracts;
 using Briletec.MorBook.Domain.Entities;
 using Briletec.MorBook.Services.Contracts;
-using Briletec.MorBook.Services.Validators;
 
 namespace Briletec.MorBook.Services
 {

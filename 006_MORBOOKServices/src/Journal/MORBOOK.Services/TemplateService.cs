@@ -5,7 +5,6 @@ using Briletec.MorBook.Core.Contracts;
 using Briletec.MorBook.Core.Extentions;
 using Briletec.MorBook.Domain.Entities;
 using Briletec.MorBook.Services.Contracts;
-using Briletec.MorBook.Services.Validators;
 
 namespace Briletec.MorBook.Services
 {

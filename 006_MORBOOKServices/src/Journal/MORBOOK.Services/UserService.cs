@@ -2,7 +2,6 @@ using Briletec.MorBook.Core.Contracts;
 using Briletec.MorBook.Core.UnitOfWorks;
 using Briletec.MorBook.Domain.Entities;
 using Briletec.MorBook.Services.Contracts;
-using Briletec.MorBook.Services.Validators;
 using System;
 using System.Linq;
 

@@ -1,7 +1,6 @@
 using Briletec.MorBook.Core.UnitOfWorks;
 using Briletec.MorBook.Domain.Entities.JournalEntities;
 using Briletec.MorBook.Services.Contracts.Journal;
-using Briletec.MorBook.Services.Validators;
 
 namespace Briletec.MorBook.Services.Journal
 {

@@ -3,7 +3,6 @@ using Briletec.MorBook.Domain.Entities.JournalEntities;
 using Briletec.MorBook.Services.Contracts.Journal;
 using System;
 using System.Collections.Generic;
-using Briletec.MorBook.Services.Validators;
 
 namespace Briletec.MorBook.Services.Journal
 {

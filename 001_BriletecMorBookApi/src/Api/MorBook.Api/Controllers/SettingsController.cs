@@ -73,7 +73,7 @@ namespace Briletec.MorBook.Api.Controllers
 
             var databaseConfiguration = DbConfigurationManager.GetCentralCommonDbConfiguration(settingEditViewModel.Value);
 
-            if (databaseConfiguration.Type == DatabaseType.SQLite)
+            if (databaseConfiguration.Type == DatabaseType.Sqlite)
             {
                 var dbPath = Path.Combine(settingEditViewModel.Value, "common.db");
                 if (!System.IO.File.Exists(dbPath))

@@ -48,7 +48,6 @@ using Newtonsoft.Json;
 using NLog;
 using Formatting = Newtonsoft.Json.Formatting;
 using TableRow = DocumentFormat.OpenXml.Wordprocessing.TableRow;
-using WordFormatting = DocumentFormat.OpenXml.Wordprocessing.Formatting;
 
 #endregion
 

@@ -3,6 +3,7 @@ using Briletec.MorBook.Api.Models;
 using Briletec.MorBook.Api.Options;
 using Briletec.MorBook.Domain.Entities;
 using Briletec.MorBook.Domain.Entities.JournalEntities;
+using Briletec.MorBook.Domain.Enums;
 using AutoMapper;
 using System;
 
@@ -47,7 +48,7 @@ namespace Briletec.MorBook.Api.Mapper {
 
 
             CreateMap<SettingEditViewModel, Setting>()
-                .ForMember(t => t.Value, model => model.MapFrom(m => m.SettingType == ValueTypeEnum.@bool ? (m.ValueChecked ? "true" : "false") : m.Value))
+                .ForMember(t => t.Value, model => model.MapFrom(m => m.SettingType == SettingType.Logic ? (m.ValueChecked ? "true" : "false") : m.Value))
                 .ForMember(domain => domain.Id, model => model.MapFrom(z => z.Id ?? Guid.Empty));
 
             CreateMap<ConnectionViewModel, OdbcData>()
@@ -62,7 +63,7 @@ namespace Briletec.MorBook.Api.Mapper {
             CreateMap<SectionViewModel, Section>();
 
             CreateMap<CustomDocumentPropertyViewModel,Field>()
-                .ForMember(f=>f.Length,c=>c.MapFrom(z=>z.Type == ValueTypeEnum.@int ? int.Parse(z.Value.ToString()): z.Value.ToString().Length))
+                .ForMember(f=>f.Length,c=>c.MapFrom(z=>z.Type == PropertyType.Int ? int.Parse(z.Value.ToString()): z.Value.ToString().Length))
                 .ForMember(f=>f.Value,c=>c.MapFrom(z=>z.Value.ToString()));
 
             CreateMap<ReferenceViewModel, Reference>();

@@ -4,7 +4,7 @@ using Briletec.MorBook.Domain.Entities;
 
 namespace Briletec.MorBook.Core.Repositories
 {
-    public class JournalRepository : BaseRepository<Journal>, IJournalRepository
+    public class JournalRepository : BaseRepository<Domain.Entities.Journal>, IJournalRepository
     {
         public JournalRepository(CommonContext context) : base(context)
         {

@@ -130,7 +130,7 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
                                                      LicenseId = t.LicenseId.ToString().ToUpper(),
                                                      TemplateId = t.TemplateId.ToString().ToUpper()
                                                  }));
-                var journals1 = dbConnection.Query<Journal>("SELECT * FROM Journals;");
+                var journals1 = dbConnection.Query<Domain.Entities.Journal>("SELECT * FROM Journals;");
                 localDbConnection.BulkInsert(@"INSERT INTO Journals (Id, LastModifiedDate, PartNumber, StartDate, EndDate, IsArchive, DbFileNameHash, ScanFileName, Subtype, TemplateId)
                                         VALUES (@Id, @LastModifiedDate, @PartNumber, @StartDate, @EndDate, @IsArchive, @DbFileNameHash, @ScanFileName, @Subtype, @TemplateId) ...",
                 journals1.Select(j => new
