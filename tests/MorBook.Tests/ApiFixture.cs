@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Threading.Tasks;
+using Briletec.MorBook.Api;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MorBook.Tests
+{
+    /// <summary>One server through the real Startup, its HOME and central folder shared by the api tests.</summary>
+    public class ApiFixture : IDisposable
+    {
+        public const string UncPathId = "64BFB1C7-60AE-46B2-9441-9A365345A531";
+        public string Home { get; } = Directory.CreateTempSubdirectory("morbook-api-").FullName;
+        public string Central => Path.Combine(Home, "central");
+        public WebApplicationFactory<Startup> Factory { get; }
+
+        public ApiFixture()
+        {
+            UseHome();
+            Directory.CreateDirectory(Central);
+            Factory = new WebApplicationFactory<Startup>();
+        }
+
+        /// <summary>Other tests move HOME; the server reads it on every request.</summary>
+        public void UseHome()
+        {
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("ODBCINI", Path.Combine(Home, ".odbc.ini"));
+        }
+
+        public async Task<HttpClient> LoginAsync()
+        {
+            UseHome();
+            var client = Factory.CreateClient();
+            var response = await client.PostAsJsonAsync("api/Account/Login", new { login = "admin", password = "admin" });
+            response.EnsureSuccessStatusCode();
+            return client;
+        }
+
+        public static async Task<JToken> ReadAsync(HttpResponseMessage response)
+        {
+            var text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
+            return JToken.Parse(text);
+        }
+
+        /// <summary>Points UNC_PATH at the central folder (creates the central DB there) unless it already is.</summary>
+        public async Task<HttpClient> CentralAsync()
+        {
+            var client = await LoginAsync();
+            var setting = await ReadAsync(await client.GetAsync($"api/Settings/{UncPathId}"));
+            if ((string)setting["value"] != Central)
+            {
+                setting["value"] = Central;
+                await ReadAsync(await client.PostAsJsonAsync("api/Settings", setting));
+            }
+            return client;
+        }
+
+        /// <summary>Imports and saves a new template made by TemplateDocument; answers its id.</summary>
+        public async Task<Guid> ImportTemplateAsync(HttpClient client, bool spread = false, int rowsPerPage = 3)
+        {
+            var id = Guid.NewGuid();
+            using var form = new MultipartFormDataContent { { new ByteArrayContent(TemplateDocument.Create(id, spread, rowsPerPage)), "file", "template.docm" } };
+            await ReadAsync(await client.PostAsync("api/Templates/ImportTemplate", form));
+            await ReadAsync(await client.PostAsJsonAsync("api/Templates/SaveTemplate", new { name = "Шаблон " + id }));
+            return id;
+        }
+
+        public void Dispose() => Factory.Dispose();
+    }
+
+    [CollectionDefinition("api")]
+    public class ApiCollection : ICollectionFixture<ApiFixture>
+    {
+    }
+}
