@@ -2,9 +2,11 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Text;
 using System.Threading.Tasks;
 using Briletec.MorBook.Api;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -45,8 +47,10 @@ namespace MorBook.Tests
         {
             var text = await response.Content.ReadAsStringAsync();
             Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
-            return JToken.Parse(text);
+            return response.Content.Headers.ContentType?.MediaType == "application/json" ? JToken.Parse(text) : new JValue(text);
         }
+
+        public static StringContent Json(object value) => new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
 
         /// <summary>Points UNC_PATH at the central folder (creates the central DB there) unless it already is.</summary>
         public async Task<HttpClient> CentralAsync()
@@ -56,7 +60,7 @@ namespace MorBook.Tests
             if ((string)setting["value"] != Central)
             {
                 setting["value"] = Central;
-                await ReadAsync(await client.PostAsJsonAsync("api/Settings", setting));
+                await ReadAsync(await client.PostAsync("api/Settings", Json(setting)));
             }
             return client;
         }

@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Net.Http.Json;
+using System.Threading.Tasks;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace MorBook.Tests
+{
+    [Collection("api")]
+    public class SynchronizationTests
+    {
+        private readonly ApiFixture _api;
+
+        public SynchronizationTests(ApiFixture api) => _api = api;
+
+        private static object Scalar(string database, string sql)
+        {
+            using var connection = new SqliteConnection($"Data Source={database};Pooling=False");
+            connection.Open();
+            return new SqliteCommand(sql, connection).ExecuteScalar();
+        }
+
+        [Fact]
+        public async Task Synchronize_CopiesCentralDataIntoLocal_AndWorksOfflineWhenCentralIsGone()
+        {
+            var client = await _api.CentralAsync();
+            var roleId = Guid.NewGuid().ToString().ToUpper();
+            Scalar(Path.Combine(_api.Central, "common.db"), $"INSERT INTO Roles (Id, Name, Description) VALUES ('{roleId}', 'Центральная роль', '')");
+            var local = Path.Combine(_api.Home, "MORBOOK", "common.db");
+
+            var answer = await ApiFixture.ReadAsync(await client.GetAsync("api/Synchronization/synchronize"));
+            Assert.True((bool)answer["dbState"]["isReachable"]);
+            Assert.NotNull((DateTime?)answer["lastSyncedDateTime"]);
+            Assert.Equal("Центральная роль", Scalar(local, $"SELECT Name FROM Roles WHERE Id = '{roleId}'"));
+            var information = await ApiFixture.ReadAsync(await client.GetAsync("api/Synchronization/ShowCentralDbInformation"));
+            Assert.True((bool)information["isCentralDb"]);
+            Assert.Equal(_api.Central, (string)information["filePath"]);
+
+            var gone = Directory.CreateDirectory(Path.Combine(_api.Home, "gone-" + Guid.NewGuid())).FullName;
+            object Setting(string value) => new { id = ApiFixture.UncPathId, code = "UNC_PATH", description = "Путь", value, settingType = 1 };
+            try
+            {
+                await ApiFixture.ReadAsync(await client.PostAsJsonAsync("api/Settings", Setting(gone)));
+                Directory.Delete(gone, true);
+                answer = await ApiFixture.ReadAsync(await client.GetAsync("api/Synchronization/synchronize"));
+                Assert.False((bool)answer["dbState"]["isReachable"]);
+                Assert.False(string.IsNullOrEmpty((string)answer["dbState"]["errorMessage"]));
+                Assert.False((bool)(await ApiFixture.ReadAsync(await client.GetAsync("api/Synchronization/ShowCentralDbInformation")))["isCentralDb"]);
+                Assert.Contains(await ApiFixture.ReadAsync(await client.GetAsync("api/Roles/All")), r => (string)r["name"] == "Центральная роль");
+            }
+            finally
+            {
+                await ApiFixture.ReadAsync(await client.PostAsJsonAsync("api/Settings", Setting(_api.Central)));
+            }
+        }
+    }
+}
