@@ -32,7 +32,11 @@ namespace MorBook.Tests
         {
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("ODBCINI", Path.Combine(Home, ".odbc.ini"));
+            setenv("ODBCINI", Path.Combine(Home, ".odbc.ini"), 1); // unixODBC reads the native environment, which .NET does not change
         }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int setenv(string name, string value, int overwrite);
 
         public async Task<HttpClient> LoginAsync()
         {
