@@ -91,7 +91,7 @@ namespace Briletec.MorBook.Services
         /// <param name="id">Id роли (null для новых ролей на создание)</param>
         public bool IsNameUnique(Guid? id, string name)
         {
-            return !BaseRepository.All().Any(u =>
+            return !BaseRepository.All().ToList().Any(u =>
                 (!id.HasValue || u.Id != id.Value)
                 && u.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
         }
