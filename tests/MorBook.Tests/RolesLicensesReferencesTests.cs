@@ -56,8 +56,9 @@ namespace MorBook.Tests
             Assert.False((bool)(await ApiFixture.ReadAsync(await client.GetAsync("api/Roles/All"))).Single(r => (string)r["id"] == id)["isAdmin"]);
 
             await ApiFixture.ReadAsync(await client.DeleteAsync($"api/Roles/{id}"));
-            var refused = await Assert.ThrowsAsync<Exception>(() => client.DeleteAsync($"api/Roles/{admin["id"]}")); // 500 on a real server
-            Assert.Equal("В системе должна быть хотя бы одна роль с функциями управления ролями.", refused.Message);
+            var refused = await client.DeleteAsync($"api/Roles/{admin["id"]}");
+            Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
+            Assert.Equal("В системе должна быть хотя бы одна роль с функциями управления ролями.", await refused.Content.ReadAsStringAsync());
             var ids = (await ApiFixture.ReadAsync(await client.GetAsync("api/Roles/All"))).Select(r => (string)r["id"]).ToList();
             Assert.Contains((string)admin["id"], ids);
             Assert.DoesNotContain(id, ids);

@@ -68,7 +68,7 @@ namespace Briletec.MorBook.Api
                 globalOptions.ExcelOdbcPath, new LocalOptions().RootPath));
 
             services.AddAutoMapper(typeof(Startup));
-            services.AddControllers(options => options.Filters.Add<BusinessLogicExceptionFilter>()).AddNewtonsoftJson();
+            services.AddControllers(options => options.Filters.Add<ErrorMessageFilter>()).AddNewtonsoftJson();
             services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
                 .AddCookie(options =>
                 {
@@ -94,17 +94,18 @@ namespace Briletec.MorBook.Api
         }
 
         /// <summary>
-        /// Ошибка бизнес-логики уходит клиенту ответом 400 с её сообщением
+        /// Ошибка уходит клиенту с её сообщением: ошибка бизнес-логики ответом 400, прочие ответом 500
         /// </summary>
-        private class BusinessLogicExceptionFilter : IExceptionFilter
+        private class ErrorMessageFilter : IExceptionFilter
         {
             public void OnException(ExceptionContext context)
             {
-                if (context.Exception is BusinessLogicException)
+                NLog.LogManager.GetCurrentClassLogger().Error(context.Exception);
+                context.Result = new ObjectResult(context.Exception.Message)
                 {
-                    context.Result = new BadRequestObjectResult(context.Exception.Message);
-                    context.ExceptionHandled = true;
-                }
+                    StatusCode = context.Exception is BusinessLogicException ? 400 : 500
+                };
+                context.ExceptionHandled = true;
             }
         }
     }

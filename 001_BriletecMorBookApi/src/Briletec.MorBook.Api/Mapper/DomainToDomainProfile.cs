@@ -10,6 +10,8 @@ namespace Briletec.MorBook.Api.Mapper
         {
             this.CreateMap<Journal, Journal>()
                 .ForMember(t => t.UserJournals, opt => opt.MapFrom(z => z.UserJournals));
+            this.CreateMap<UserJournal, UserJournal>()
+                .ForMember(t => t.JournalId, opt => opt.Ignore()).ForMember(t => t.Journal, opt => opt.Ignore());
 
             this.CreateMap<Field, TemplateField>()
                .ForMember(t => t.TemplateSectionId, opt => opt.MapFrom(z => z.SectionId));

@@ -42,6 +42,8 @@ namespace Briletec.MorBook.Api.Mapper {
                 .ForMember(entity => entity.RoleId, model => model.MapFrom(m => m));
             CreateMap<Guid, UserJournal>()
                 .ForMember(entity => entity.JournalId, model => model.MapFrom(m => m));
+            CreateMap<JournalViewModel, Journal>()
+                .ForMember(domain => domain.Template, model => model.Ignore());
 
 
 

@@ -1,0 +1,167 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Microsoft.Data.Sqlite;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MorBook.Tests
+{
+    /// <summary>Journal fields, close, create, synchronise and PDF over HTTP.</summary>
+    [Collection("api")]
+    public class JournalLifecycleTests
+    {
+        private readonly ApiFixture _api;
+
+        public JournalLifecycleTests(ApiFixture api) => _api = api;
+
+        private static object Sql(string database, string sql, object value)
+        {
+            using var connection = new SqliteConnection($"Data Source={database};Pooling=False");
+            connection.Open();
+            var command = new SqliteCommand(sql, connection);
+            command.Parameters.AddWithValue("@v", value);
+            return command.ExecuteScalar();
+        }
+
+        private static async Task<JToken> JournalAsync(HttpClient client, object id) => await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/{id}"));
+
+        /// <summary>The open journals of the template (part number order).</summary>
+        private static async Task<JToken[]> OpenJournalsAsync(HttpClient client, Guid templateId) =>
+            (await ApiFixture.ReadAsync(await client.GetAsync("api/Journals/All"))).Where(j => (Guid)j["template"]["id"] == templateId).OrderBy(j => (int)j["partNumber"]).ToArray();
+
+        private static async Task AddRecordAsync(HttpClient client, JToken journal, string content)
+        {
+            var section = journal["sections"][0];
+            var field = (JObject)section["fields"].First(f => (string)f["name"] == TemplateDocument.Content).DeepClone();
+            field["value"] = content;
+            await ApiFixture.ReadAsync(await client.PostAsync($"api/Journals/{journal["id"]}/{section["id"]}", ApiFixture.Json(new[] { field })));
+        }
+
+        [Fact]
+        public async Task SaveJournalFields_ArchivedJournalIsRefused()
+        {
+            var client = await _api.CentralAsync();
+            var templateId = await _api.ImportTemplateAsync(client);
+            var journal = (JObject)await JournalAsync(client, (await OpenJournalsAsync(client, templateId))[0]["id"]);
+            journal["endDate"] = new DateTime(2030, 5, 1);
+            Assert.Equal("Сохранение прошло успешно", (string)await ApiFixture.ReadAsync(await client.PostAsync("api/Journals", ApiFixture.Json(journal))));
+            Assert.Equal(new DateTime(2030, 5, 1), (DateTime)(await JournalAsync(client, journal["id"]))["endDate"]);
+
+            await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/Close/{journal["id"]}/x"));
+            var refused = await client.PostAsync("api/Journals", ApiFixture.Json(journal));
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.StartsWith("Журнал уже закрыт другим пользователем.", await refused.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task Close_ArchivesAndOpensNextPart_RefusesArchivedOfflineAndOpensNoPartWithoutLicence()
+        {
+            var client = await _api.CentralAsync();
+            var templateId = await _api.ImportTemplateAsync(client);
+            var first = (await OpenJournalsAsync(client, templateId))[0]["id"];
+            var closed = await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/Close/{first}/Готово."));
+            Assert.Equal("Готово. Журнал успешно закрыт!", (string)closed["message"]);
+            Assert.True((bool)(await JournalAsync(client, first))["isArchive"]);
+            Assert.False(File.Exists(Path.Combine(_api.Central, "MorbookJournalCloseLock.lock")));
+            var second = (await OpenJournalsAsync(client, templateId)).Single();
+            Assert.Equal(2, (int)second["partNumber"]);
+            Assert.Equal(TemplateDocument.Section, (string)(await JournalAsync(client, second["id"]))["sections"].Single()["name"]);
+
+            var again = await client.GetAsync($"api/Journals/Close/{first}/x");
+            Assert.Equal("Журнал уже закрыт другим пользователем.", await again.Content.ReadAsStringAsync());
+
+            var local = Path.Combine(_api.Home, "MORBOOK", "common.db");
+            Sql(local, "UPDATE Settings SET Value = @v WHERE Code = 'UNC_PATH'", Path.Combine(_api.Home, "offline"));
+            try
+            {
+                var offline = await client.GetAsync($"api/Journals/Close/{second["id"]}/x");
+                Assert.Equal(HttpStatusCode.BadRequest, offline.StatusCode);
+                Assert.Equal("Запрещено закрывать журнал в режиме оффлайн.", await offline.Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                Sql(local, "UPDATE Settings SET Value = @v WHERE Code = 'UNC_PATH'", _api.Central);
+            }
+
+            Sql(Path.Combine(_api.Central, "common.db"),
+                "UPDATE Licenses SET Expiration = '2000-01-01 00:00:00' WHERE Id IN (SELECT LicenseId FROM LicenseTemplate WHERE TemplateId = @v)",
+                templateId.ToString().ToUpper());
+            await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/Close/{second["id"]}/x"));
+            Assert.True((bool)(await JournalAsync(client, second["id"]))["isArchive"]);
+            Assert.Empty(await OpenJournalsAsync(client, templateId));
+        }
+
+        [Fact]
+        public async Task CreateJournal_SubtypeCopiesLastJournal_ExistingIsAnswered_NoLicenceIsRefused()
+        {
+            var client = await _api.CentralAsync();
+            var templateId = await _api.ImportTemplateAsync(client);
+            var first = (await OpenJournalsAsync(client, templateId))[0]["id"];
+            Task<HttpResponseMessage> Create(object templateId, string subtype, bool isSubtype) =>
+                client.PostAsync("api/Journals/CreateJournal", ApiFixture.Json(new { templateId, subtype, isSubtype }));
+
+            var existing = await ApiFixture.ReadAsync(await Create(templateId, "", false));
+            Assert.True((bool)existing["existingJournal"]);
+            Assert.Equal((Guid)first, (Guid)existing["journalId"]);
+
+            Assert.Equal("Журнал создан", (string)(await ApiFixture.ReadAsync(await Create(templateId, " Цех 1 ", true)))["message"]);
+            var subtype = (await OpenJournalsAsync(client, templateId)).Single(j => (string)j["subtype"] == "Цех 1");
+            Assert.Equal(1, (int)subtype["partNumber"]);
+            Assert.Equal(TemplateDocument.Section, (string)(await JournalAsync(client, subtype["id"]))["sections"].Single()["name"]);
+            Assert.Equal((Guid)subtype["id"], (Guid)(await ApiFixture.ReadAsync(await Create(templateId, "Цех 1", true)))["journalId"]);
+
+            var refused = await Create(Guid.NewGuid(), "", false);
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Equal("У шаблона отсутствуют лицензии. Создания журнала невозможно.", await refused.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task Synchronize_SendsRowsToCentral_OverflowClosesJournalAndOpensNextPart()
+        {
+            var client = await _api.CentralAsync();
+            var templateId = await _api.ImportTemplateAsync(client, rowsPerPage: 3);
+            var journal = await JournalAsync(client, (await OpenJournalsAsync(client, templateId))[0]["id"]);
+            await AddRecordAsync(client, journal, "Запись 1");
+            var synced = await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/Synchronize/{journal["id"]}"));
+            Assert.Equal(1, (int)synced["synchronizationStatus"]);
+            var centralDb = Path.Combine(_api.Central, templateId.ToString(), (string)journal["dbFileNameHash"]);
+            Assert.Equal(1L, Sql(centralDb, "SELECT COUNT(*) FROM FieldValues WHERE Value = @v AND IsSynced = 1", "Запись 1"));
+
+            foreach (var content in new[] { "Запись 2", "Запись 3", "Запись 4" })
+            {
+                await AddRecordAsync(client, journal, content);
+            }
+
+            var overflow = await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/Synchronize/{journal["id"]}"));
+            Assert.Equal(3, (int)overflow["synchronizationStatus"]);
+            Assert.Equal((Guid)journal["id"], (Guid)overflow["closedJournalGuid"]);
+            Assert.True((bool)(await JournalAsync(client, journal["id"]))["isArchive"]);
+            var next = (await OpenJournalsAsync(client, templateId)).Single();
+            Assert.Equal(2, (int)next["partNumber"]);
+            var rows = await ApiFixture.ReadAsync(await client.GetAsync(
+                $"api/Journals/GetSectionTableFields?journalId={next["id"]}&sectionId={journal["sections"][0]["id"]}"));
+            Assert.Contains("Запись 4", rows.ToString());
+        }
+
+        [Fact]
+        public async Task Pdf_AnswersWordIsNotInstalled()
+        {
+            var client = await _api.CentralAsync();
+            var templateId = await _api.ImportTemplateAsync(client);
+            var listed = (await OpenJournalsAsync(client, templateId))[0];
+            Assert.False((bool)listed["canPrintPdf"]);
+            var journal = await JournalAsync(client, listed["id"]);
+            foreach (var url in new[] { $"api/Journals/GetPdfFile?journalId={journal["id"]}",
+                         $"api/Journals/GetSectionPartPdfFile?journalId={journal["id"]}&sectionId={journal["sections"][0]["id"]}&isTablePart=true" })
+            {
+                var answer = await client.GetAsync(url);
+                Assert.Equal(HttpStatusCode.InternalServerError, answer.StatusCode);
+                Assert.Equal("Не установлен Word!", await answer.Content.ReadAsStringAsync());
+            }
+        }
+    }
+}
