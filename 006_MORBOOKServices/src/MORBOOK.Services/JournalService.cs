@@ -546,10 +546,10 @@ namespace Briletec.MorBook.Services
         {
             int nextNumber;
             if (fieldValueRepository.CentralDbcontext.FieldValues
-                .Any(f => f.Field.SectionId == sectionId))
+                .Any(f => f.Field.SectionId == sectionId && f.Field.PartType == PartType.TablePart))
             {
                 nextNumber = fieldValueRepository.CentralDbcontext.FieldValues
-                    .Where(f => f.Field.SectionId == sectionId).Max(f => f.Row) + 1;
+                    .Where(f => f.Field.SectionId == sectionId && f.Field.PartType == PartType.TablePart).Max(f => f.Row) + 1;
             }
             else
             {

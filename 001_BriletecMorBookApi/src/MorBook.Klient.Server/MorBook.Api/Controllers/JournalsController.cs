@@ -334,7 +334,7 @@ namespace Briletec.MorBook.Api.Controllers
 
                     if (tableFields.Any())
                     {
-                        var lastValue = fieldValueService.All().Where(t => t.Field.SectionId == sectionId)
+                        var lastValue = fieldValueService.All().Where(t => t.Field.SectionId == sectionId && t.Field.PartType == PartType.TablePart)
                             .OrderByDescending(x => x.Row).FirstOrDefault();
                         int rowIndex = 0;
                         if (lastValue != null)
@@ -959,9 +959,9 @@ namespace Briletec.MorBook.Api.Controllers
                             }
 
                             _journalService.CreateCopy(newEntity);
+                            CopySections(entity, newEntity);
                         }
 
-                        CopySections(entity, newEntity);
                         _journalService.Synchronize(newEntity.Id, _globalOptions.GetTemplatesFolderPath());
                     }
                     else

@@ -34,6 +34,7 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
         {
             using DbConnection localDbConnection = new SQLiteConnection(LocalConnectionString, true);
             localDbConnection.Open();
+            localDbConnection.Execute("PRAGMA foreign_keys = OFF;"); // как System.Data.SQLite в Windows: таблицы ниже копируются не в порядке внешних ключей
             string uncPath = localDbConnection.ExecuteScalar("SELECT Value FROM Settings WHERE Code = 'UNC_PATH'").ToString();
             using (DbConnection dbConnection = DbConfigurationManager.GetDbConnection(uncPath))
             {
