@@ -3,24 +3,20 @@
 using System;
 using System.Data;
 using System.Threading;
-using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 
 namespace Medallion.Threading.SqlServer
 {
-    public sealed class SqlDistributedLock : IDistributedLock
+    public sealed class SqlDistributedLock : DistributedLockBase
     {
         private readonly string _connectionString;
 
-        public SqlDistributedLock(string name, string connectionString)
+        public SqlDistributedLock(string name, string connectionString) : base(name)
         {
-            Name = name;
             _connectionString = connectionString;
         }
 
-        public string Name { get; }
-
-        public IDistributedSynchronizationHandle TryAcquire(TimeSpan timeout = default, CancellationToken cancellationToken = default)
+        public override IDistributedSynchronizationHandle TryAcquire(TimeSpan timeout = default, CancellationToken cancellationToken = default)
         {
             var connection = new SqlConnection(_connectionString);
             try
@@ -38,7 +34,12 @@ namespace Medallion.Threading.SqlServer
                 var result = (int)command.Parameters["@Result"].Value;
                 if (result >= 0)
                 {
-                    return new Handle(this, connection);
+                    return new Handle(() =>
+                    {
+                        using (connection)
+                        using (var release = CreateCommand(connection, "sp_releaseapplock"))
+                            release.ExecuteNonQuery();
+                    });
                 }
 
                 if (result != -1)
@@ -56,22 +57,6 @@ namespace Medallion.Threading.SqlServer
             return null;
         }
 
-        public IDistributedSynchronizationHandle Acquire(TimeSpan? timeout = null, CancellationToken cancellationToken = default)
-        {
-            return TryAcquire(timeout ?? Timeout.InfiniteTimeSpan, cancellationToken)
-                   ?? throw new TimeoutException($"Не удалось получить блокировку '{Name}'.");
-        }
-
-        public ValueTask<IDistributedSynchronizationHandle> TryAcquireAsync(TimeSpan timeout = default, CancellationToken cancellationToken = default)
-        {
-            return new ValueTask<IDistributedSynchronizationHandle>(Task.Run(() => TryAcquire(timeout, cancellationToken), cancellationToken));
-        }
-
-        public ValueTask<IDistributedSynchronizationHandle> AcquireAsync(TimeSpan? timeout = null, CancellationToken cancellationToken = default)
-        {
-            return new ValueTask<IDistributedSynchronizationHandle>(Task.Run(() => Acquire(timeout, cancellationToken), cancellationToken));
-        }
-
         public override string ToString() => Name;
 
         private SqlCommand CreateCommand(SqlConnection connection, string procedure)
@@ -81,45 +66,6 @@ namespace Medallion.Threading.SqlServer
             command.Parameters.AddWithValue("@LockOwner", "Session");
             command.Parameters.Add(new SqlParameter("@Result", SqlDbType.Int) { Direction = ParameterDirection.ReturnValue });
             return command;
-        }
-
-        private sealed class Handle : IDistributedSynchronizationHandle
-        {
-            private readonly SqlDistributedLock _lock;
-            private SqlConnection _connection;
-
-            public Handle(SqlDistributedLock @lock, SqlConnection connection)
-            {
-                _lock = @lock;
-                _connection = connection;
-            }
-
-            public CancellationToken HandleLostToken => CancellationToken.None;
-
-            public void Dispose()
-            {
-                var connection = Interlocked.Exchange(ref _connection, null);
-                if (connection == null)
-                {
-                    return;
-                }
-
-                try
-                {
-                    using var command = _lock.CreateCommand(connection, "sp_releaseapplock");
-                    command.ExecuteNonQuery();
-                }
-                finally
-                {
-                    connection.Dispose();
-                }
-            }
-
-            public ValueTask DisposeAsync()
-            {
-                Dispose();
-                return default;
-            }
         }
     }
 }
