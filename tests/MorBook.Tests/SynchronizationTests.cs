@@ -31,7 +31,8 @@ namespace MorBook.Tests
 
             var answer = await ApiFixture.ReadAsync(await client.GetAsync("api/Synchronization/synchronize"));
             Assert.True((bool)answer["dbState"]["isReachable"]);
-            Assert.NotNull((DateTime?)answer["lastSyncedDateTime"]);
+            var synced = (DateTime?)answer["lastSyncedDateTime"];
+            Assert.NotNull(synced);
             Assert.Equal("Центральная роль", Scalar(local, $"SELECT Name FROM Roles WHERE Id = '{roleId}'"));
             var information = await ApiFixture.ReadAsync(await client.GetAsync("api/Synchronization/ShowCentralDbInformation"));
             Assert.True((bool)information["isCentralDb"]);
@@ -45,6 +46,7 @@ namespace MorBook.Tests
                 Directory.Delete(gone, true);
                 answer = await ApiFixture.ReadAsync(await client.GetAsync("api/Synchronization/synchronize"));
                 Assert.False((bool)answer["dbState"]["isReachable"]);
+                Assert.Equal(synced, (DateTime?)answer["lastSyncedDateTime"]);
                 Assert.False(string.IsNullOrEmpty((string)answer["dbState"]["errorMessage"]));
                 Assert.False((bool)(await ApiFixture.ReadAsync(await client.GetAsync("api/Synchronization/ShowCentralDbInformation")))["isCentralDb"]);
                 Assert.Contains(await ApiFixture.ReadAsync(await client.GetAsync("api/Roles/All")), r => (string)r["name"] == "Центральная роль");

@@ -59,7 +59,7 @@ namespace MorBook.Tests
                 doc.AddMainDocumentPart().Document = new Document(new Body(
                     NewTable(Section, pages.ToString(), columnWidth, columns, new TableRow(Height(HeaderHeight), headerCell), tableRow),
                     new SectionProperties(
-                        new PageSize { Width = (UInt32Value)(uint)PageWidth, Height = (UInt32Value)(uint)PageHeight, Orient = PageOrientationValues.Portrait },
+                        new PageSize { Width = (UInt32Value)(uint)PageWidth, Height = (UInt32Value)(uint)PageHeight },
                         new PageMargin { Top = Margin, Bottom = Margin, Left = (uint)Margin, Right = (uint)Margin, Header = 709U, Footer = 709U, Gutter = 0U })));
             }
 

@@ -1089,12 +1089,12 @@ namespace Briletec.MorBook.Api.Helpers
             var pageSizes = sectionProps.SelectMany(t => t.Descendants<PageSize>())
                 .ToList();
 
-            if (pageSizes.All(t => t.Orient == PageOrientationValues.Landscape))
+            if (pageSizes.All(t => t.Orient?.Value == PageOrientationValues.Landscape))
             {
                 return true;
             }
 
-            if (pageSizes.All(t => t.Orient == PageOrientationValues.Portrait))
+            if (pageSizes.All(t => (t.Orient?.Value ?? PageOrientationValues.Portrait) == PageOrientationValues.Portrait))
             {
                 return false;
             }

@@ -11,21 +11,21 @@ namespace Briletec.MorBook.Core.UnitOfWorks
     public class CommonUnitOfWork : BaseCommonUnitOfWork
     {
         private readonly bool _isCentral;
+        private readonly CommonContext _localContext;
         private LastSyncedDateTimeRepository _lastSyncedDateTimeRepository;
 
         public CommonUnitOfWork()
         {
-            var localContext = CreateLocalContext(out var localConnectionString);
-            Context = CreateCentralContext(GetUncPath(localContext), out var connectionString, out _);
+            _localContext = CreateLocalContext(out var localConnectionString);
+            Context = CreateCentralContext(GetUncPath(_localContext), out var connectionString, out _);
             _isCentral = Context != null;
             if (_isCentral)
             {
-                localContext.Dispose();
                 ConnectionString = connectionString;
             }
             else
             {
-                Context = localContext;
+                Context = _localContext;
                 ConnectionString = localConnectionString;
             }
         }
@@ -34,9 +34,19 @@ namespace Briletec.MorBook.Core.UnitOfWorks
 
         public RoleRepository RoleRepository => (RoleRepository)GetRepository<Role>();
 
+        /// <summary>
+        /// Время последней синхронизации этой машины: всегда в локальной общей БД
+        /// </summary>
         public LastSyncedDateTimeRepository LastSyncedDateTimeRepository =>
-            _lastSyncedDateTimeRepository ??= new LastSyncedDateTimeRepository((CommonContext)Context);
+            _lastSyncedDateTimeRepository ??= new LastSyncedDateTimeRepository(_localContext);
 
         public override bool IsCentralDatabaseAccessible() => _isCentral;
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            if (_isCentral)
+                _localContext.Dispose();
+        }
     }
 }

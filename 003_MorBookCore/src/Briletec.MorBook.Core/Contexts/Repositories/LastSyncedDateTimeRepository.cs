@@ -22,10 +22,13 @@ namespace Briletec.MorBook.Core.Repositories
             var savedLastSyncedDateTime = DbSet.FirstOrDefault();
 
             if (savedLastSyncedDateTime == null)
-                return DbSet.Add(lastSyncedDateTime).Entity;
-
-            savedLastSyncedDateTime.DateTime = lastSyncedDateTime.DateTime;
-            DbSet.Update(savedLastSyncedDateTime);
+                savedLastSyncedDateTime = DbSet.Add(lastSyncedDateTime).Entity;
+            else
+            {
+                savedLastSyncedDateTime.DateTime = lastSyncedDateTime.DateTime;
+                DbSet.Update(savedLastSyncedDateTime);
+            }
+            DbContext.SaveChanges();
 
             return savedLastSyncedDateTime;
         }
