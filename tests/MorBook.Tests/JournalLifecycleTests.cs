@@ -4,6 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -145,6 +147,44 @@ namespace MorBook.Tests
             var rows = await ApiFixture.ReadAsync(await client.GetAsync(
                 $"api/Journals/GetSectionTableFields?journalId={next["id"]}&sectionId={journal["sections"][0]["id"]}"));
             Assert.Contains("Запись 4", rows.ToString());
+        }
+
+        /// <summary>A .docx scan whose pages are split by explicit page breaks.</summary>
+        private static ByteArrayContent Scan(int pages)
+        {
+            using var stream = new MemoryStream();
+            using (var document = WordprocessingDocument.Create(stream, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            {
+                var body = new Body(new Paragraph(new Run(new Text("Страница 1"))));
+                for (int page = 2; page <= pages; page++)
+                    body.Append(new Paragraph(new Run(new Break { Type = BreakValues.Page }, new Text($"Страница {page}"))));
+                document.AddMainDocumentPart().Document = new Document(body);
+            }
+            return new ByteArrayContent(stream.ToArray());
+        }
+
+        [Fact]
+        public async Task ImportScan_OnePageIsAttachedAndSynced_TwoPagesRefused_NextPartHasNoScan()
+        {
+            var client = await _api.CentralAsync();
+            var templateId = await _api.ImportTemplateAsync(client);
+            var journal = (await OpenJournalsAsync(client, templateId))[0]["id"];
+            Task<HttpResponseMessage> Import(int pages) =>
+                client.PostAsync($"api/Journals/ImportScan/{journal}", new MultipartFormDataContent { { Scan(pages), "file", "scan.docx" } });
+
+            Assert.Equal("Скан журнала служебной страницы прикреплен!", (string)(await ApiFixture.ReadAsync(await Import(1)))["message"]);
+            Assert.Equal("scan.docx", (string)(await JournalAsync(client, journal))["scanFileName"]);
+            Assert.True(File.Exists(Path.Combine(_api.Home, "MORBOOK", "Templates", templateId.ToString(), journal.ToString(), "scan.docx")));
+            Assert.True(File.Exists(Path.Combine(_api.Central, templateId.ToString(), journal.ToString(), "scan.docx")));
+
+            var refused = await Import(2);
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Equal("Скан журнала служебной страницы должен состоять из одной страницы! Количество страниц в скане: 2.", await refused.Content.ReadAsStringAsync());
+
+            await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/Close/{journal}/x"));
+            var next = await JournalAsync(client, (await OpenJournalsAsync(client, templateId)).Single()["id"]);
+            Assert.Equal(2, (int)next["partNumber"]);
+            Assert.Null((string)next["scanFileName"]);
         }
 
         [Fact]

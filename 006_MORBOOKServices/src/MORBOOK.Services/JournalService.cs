@@ -158,6 +158,7 @@ namespace Briletec.MorBook.Services
             newDto.Id = Guid.NewGuid();
             newDto.PartNumber++;
             newDto.DbFileNameHash = $"{Guid.NewGuid()}.db";
+            newDto.ScanFileName = null;
             return Add(newDto);
         }
 
@@ -175,6 +176,7 @@ namespace Briletec.MorBook.Services
             newDto.StartDate = DateTime.Now;
             newDto.DbFileNameHash = $"{Guid.NewGuid()}.db";
             newDto.Subtype = subtype;
+            newDto.ScanFileName = null;
             var journal = Add(newDto);
             Logger.Log(NLog.LogLevel.Info,
                 $"Был создан журнал '{journal?.Template?.Name} {(string.IsNullOrEmpty(journal.Subtype) ? "" : "подтип " + journal.Subtype)} №{journal.PartNumber}'.");
