@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Briletec.MorBook.Api;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -52,6 +53,19 @@ namespace MorBook.Tests
             var text = await response.Content.ReadAsStringAsync();
             Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
             return response.Content.Headers.ContentType?.MediaType == "application/json" ? JToken.Parse(text) : new JValue(text);
+        }
+
+        public static async Task<JToken> GetAsync(HttpClient client, string url) => await ReadAsync(await client.GetAsync(url));
+
+        /// <summary>Runs one statement on a SQLite file (@v bound to value); answers the first column of the first row.</summary>
+        public static object Sql(string database, string sql, object value = null)
+        {
+            using var connection = new SqliteConnection($"Data Source={database};Pooling=False");
+            connection.Open();
+            var command = new SqliteCommand(sql, connection);
+            if (value != null)
+                command.Parameters.AddWithValue("@v", value);
+            return command.ExecuteScalar();
         }
 
         public static StringContent Json(object value) => new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");

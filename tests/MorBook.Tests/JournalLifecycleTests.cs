@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -20,16 +19,7 @@ namespace MorBook.Tests
 
         public JournalLifecycleTests(ApiFixture api) => _api = api;
 
-        private static object Sql(string database, string sql, object value)
-        {
-            using var connection = new SqliteConnection($"Data Source={database};Pooling=False");
-            connection.Open();
-            var command = new SqliteCommand(sql, connection);
-            command.Parameters.AddWithValue("@v", value);
-            return command.ExecuteScalar();
-        }
-
-        private static async Task<JToken> JournalAsync(HttpClient client, object id) => await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/{id}"));
+        private static Task<JToken> JournalAsync(HttpClient client, object id) => ApiFixture.GetAsync(client, $"api/Journals/{id}");
 
         /// <summary>The open journals of the template (part number order).</summary>
         private static async Task<JToken[]> OpenJournalsAsync(HttpClient client, Guid templateId) =>
@@ -77,7 +67,7 @@ namespace MorBook.Tests
             Assert.Equal("Журнал уже закрыт другим пользователем.", await again.Content.ReadAsStringAsync());
 
             var local = Path.Combine(_api.Home, "MORBOOK", "common.db");
-            Sql(local, "UPDATE Settings SET Value = @v WHERE Code = 'UNC_PATH'", Path.Combine(_api.Home, "offline"));
+            ApiFixture.Sql(local, "UPDATE Settings SET Value = @v WHERE Code = 'UNC_PATH'", Path.Combine(_api.Home, "offline"));
             try
             {
                 var offline = await client.GetAsync($"api/Journals/Close/{second["id"]}/x");
@@ -86,10 +76,10 @@ namespace MorBook.Tests
             }
             finally
             {
-                Sql(local, "UPDATE Settings SET Value = @v WHERE Code = 'UNC_PATH'", _api.Central);
+                ApiFixture.Sql(local, "UPDATE Settings SET Value = @v WHERE Code = 'UNC_PATH'", _api.Central);
             }
 
-            Sql(Path.Combine(_api.Central, "common.db"),
+            ApiFixture.Sql(Path.Combine(_api.Central, "common.db"),
                 "UPDATE Licenses SET Expiration = '2000-01-01 00:00:00' WHERE Id IN (SELECT LicenseId FROM LicenseTemplate WHERE TemplateId = @v)",
                 templateId.ToString().ToUpper());
             await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/Close/{second["id"]}/x"));
@@ -131,7 +121,7 @@ namespace MorBook.Tests
             var synced = await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/Synchronize/{journal["id"]}"));
             Assert.Equal(1, (int)synced["synchronizationStatus"]);
             var centralDb = Path.Combine(_api.Central, templateId.ToString(), (string)journal["dbFileNameHash"]);
-            Assert.Equal(1L, Sql(centralDb, "SELECT COUNT(*) FROM FieldValues WHERE Value = @v AND IsSynced = 1", "Запись 1"));
+            Assert.Equal(1L, ApiFixture.Sql(centralDb, "SELECT COUNT(*) FROM FieldValues WHERE Value = @v AND IsSynced = 1", "Запись 1"));
 
             foreach (var content in new[] { "Запись 2", "Запись 3", "Запись 4" })
             {

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using DocumentFormat.OpenXml.CustomProperties;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static MorBook.Tests.TemplateDocument;
@@ -23,8 +22,6 @@ namespace MorBook.Tests
 
         public JournalsTests(ApiFixture api) => _api = api;
 
-        private static async Task<JToken> GetAsync(HttpClient client, string url) => await ApiFixture.ReadAsync(await client.GetAsync(url));
-
         private static JToken Field(JToken journal, string name) => journal["sections"][0]["fields"].Single(f => (string)f["name"] == name);
 
         /// <summary>Imports a new template; answers a logged-in client and its first journal as Get/{id} answers it.</summary>
@@ -32,8 +29,8 @@ namespace MorBook.Tests
         {
             var client = await _api.CentralAsync();
             var templateId = await _api.ImportTemplateAsync(client, rowsPerPage: rowsPerPage);
-            var id = (await GetAsync(client, "api/Journals/All")).Single(j => (Guid)j["template"]["id"] == templateId)["id"];
-            return (client, await GetAsync(client, $"api/Journals/{id}"));
+            var id = (await ApiFixture.GetAsync(client, "api/Journals/All")).Single(j => (Guid)j["template"]["id"] == templateId)["id"];
+            return (client, await ApiFixture.GetAsync(client, $"api/Journals/{id}"));
         }
 
         /// <summary>Posts a record as the client does: the section's fields with their new values.</summary>
@@ -46,26 +43,19 @@ namespace MorBook.Tests
                 return field;
             })));
 
-        private static object Scalar(string database, string sql)
-        {
-            using var connection = new SqliteConnection($"Data Source={database};Pooling=False");
-            connection.Open();
-            return new SqliteCommand(sql, connection).ExecuteScalar();
-        }
-
         [Fact]
         public async Task All_ByArchiveFilter_JournalSectionsAndTableFieldsAsReferenceSource()
         {
             var (client, journal) = await NewJournalAsync();
-            async Task<bool> ListedAsync(string query) => (await GetAsync(client, "api/Journals/All" + query)).Any(j => (string)j["id"] == (string)journal["id"]);
+            async Task<bool> ListedAsync(string query) => (await ApiFixture.GetAsync(client, "api/Journals/All" + query)).Any(j => (string)j["id"] == (string)journal["id"]);
             Assert.True(await ListedAsync(""));
             Assert.True(await ListedAsync("?isAll=true"));
             Assert.False(await ListedAsync("?isArchive=true"));
 
-            var table = Assert.Single(await GetAsync(client, $"api/Journals/tables?connectionString={journal["id"]}"));
+            var table = Assert.Single(await ApiFixture.GetAsync(client, $"api/Journals/tables?connectionString={journal["id"]}"));
             Assert.Equal((Section, (string)journal["sections"][0]["id"]), ((string)table["name"], (string)table["id"]));
             Assert.Equal(new[] { Content, Quantity, Signature }.OrderBy(n => n),
-                (await GetAsync(client, $"api/Journals/columns?tableName={table["id"]}")).Select(c => (string)c["name"]).OrderBy(n => n));
+                (await ApiFixture.GetAsync(client, $"api/Journals/columns?tableName={table["id"]}")).Select(c => (string)c["name"]).OrderBy(n => n));
             var refused = await client.GetAsync("api/Journals/tables?connectionString=nojournal");
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
             Assert.Equal("При получении листов документа произошла ошибка.", await refused.Content.ReadAsStringAsync());
@@ -86,7 +76,7 @@ namespace MorBook.Tests
                 })));
             }
 
-            var references = (await GetAsync(client, $"api/References/All/{templateId}")).ToDictionary(r => (string)r["name"], r => (string)r["id"]);
+            var references = (await ApiFixture.GetAsync(client, $"api/References/All/{templateId}")).ToDictionary(r => (string)r["name"], r => (string)r["id"]);
             await ApiFixture.ReadAsync(await client.PostAsync("api/Templates", ApiFixture.Json(new
             {
                 templateId,
@@ -100,9 +90,9 @@ namespace MorBook.Tests
             var section = journal["sections"][0];
             Assert.Equal(3, (int)section["viewedPageSize"]);
             Assert.Equal("Кол-во строк в таблице обновлено.",
-                (string)(await GetAsync(client, $"api/Journals/UpdateSectionPageSize/{journal["id"]}/{section["id"]}/7"))["message"]);
+                (string)(await ApiFixture.GetAsync(client, $"api/Journals/UpdateSectionPageSize/{journal["id"]}/{section["id"]}/7"))["message"]);
 
-            journal = await GetAsync(client, $"api/Journals/{journal["id"]}");
+            journal = await ApiFixture.GetAsync(client, $"api/Journals/{journal["id"]}");
             section = journal["sections"][0];
             Assert.Equal((3, 7), ((int)section["pageSize"], (int)section["viewedPageSize"]));
             Assert.Equal(new[] { Organization, StartDate }, section["fields"].Where(f => (int)f["partType"] == 0).Select(f => (string)f["name"]));
@@ -121,33 +111,33 @@ namespace MorBook.Tests
             await ApiFixture.ReadAsync(await AddAsync(client, journal, (Organization, "ООО Ромашка"), (StartDate, "2024-03-05"),
                 (Content, "Очень длинное содержание"), (Quantity, "42"), (Signature, Png)));
             Assert.Equal("Запись сохранена.", (string)(await ApiFixture.ReadAsync(await AddAsync(client, journal, (Content, "Второй"), (Quantity, "7"), (Signature, Png))))["message"]);
-            Assert.Equal(1, (int)(await GetAsync(client, $"api/Journals/Synchronize/{journal["id"]}"))["synchronizationStatus"]);
+            Assert.Equal(1, (int)(await ApiFixture.GetAsync(client, $"api/Journals/Synchronize/{journal["id"]}"))["synchronizationStatus"]);
 
             var database = Path.Combine(_api.Home, "MORBOOK", "Templates", (string)journal["templateId"], (string)journal["dbFileNameHash"]);
-            Assert.Equal(1L, Scalar(database, $"SELECT COUNT(*) FROM FieldValues WHERE FieldId = '{((string)Field(journal, Organization)["fieldId"]).ToUpper()}' AND Row = 0"));
-            Assert.Equal("ООО Ромашка", (string)Field(await GetAsync(client, $"api/Journals/{journal["id"]}"), Organization)["value"]);
+            Assert.Equal(1L, ApiFixture.Sql(database, $"SELECT COUNT(*) FROM FieldValues WHERE FieldId = '{((string)Field(journal, Organization)["fieldId"]).ToUpper()}' AND Row = 0"));
+            Assert.Equal("ООО Ромашка", (string)Field(await ApiFixture.GetAsync(client, $"api/Journals/{journal["id"]}"), Organization)["value"]);
 
             var query = $"journalId={journal["id"]}&sectionId={journal["sections"][0]["id"]}";
-            var rows = await GetAsync(client, "api/Journals/GetSectionTableFields?" + query);
+            var rows = await ApiFixture.GetAsync(client, "api/Journals/GetSectionTableFields?" + query);
             Assert.Equal(new[] { "Очень длин", "ное содерж", "ание", "Второй" }, rows.Select(r => (string)r[Content]));
             Assert.Equal(new[] { 0, 1, 2, 3 }, rows.Select(r => (int)r["row"]));
             var signature = JObject.Parse((string)rows[0][Signature]);
             Assert.Equal((Png, "Иванов И.И."), ((string)signature["Value"], (string)signature["fio"]));
 
-            var row = await GetAsync(client, $"api/Journals/GetTableRowFields?{query}&row=0");
+            var row = await ApiFixture.GetAsync(client, $"api/Journals/GetTableRowFields?{query}&row=0");
             Assert.Equal(new[] { "Очень длин", "42", "" }, row.Select(f => (string)f["value"]));
-            var view = await GetAsync(client, $"api/Journals/GetTableRowFieldsForView?{query}&row=2");
+            var view = await ApiFixture.GetAsync(client, $"api/Journals/GetTableRowFieldsForView?{query}&row=2");
             Assert.Equal(new[] { "Очень длинное содержание", "42", Png }, view.Select(f => (string)f["value"]));
             Assert.True((bool)view.Single(f => (string)f["name"] == Signature)["isSignAccess"]);
-            Scalar(database, "UPDATE FieldValues SET Value = '8' WHERE Row = 3 AND Value = '7'");
-            view = await GetAsync(client, $"api/Journals/GetTableRowFieldsForView?{query}&row=3");
+            ApiFixture.Sql(database, "UPDATE FieldValues SET Value = '8' WHERE Row = 3 AND Value = '7'");
+            view = await ApiFixture.GetAsync(client, $"api/Journals/GetTableRowFieldsForView?{query}&row=3");
             Assert.False((bool)view.Single(f => (string)f["name"] == Signature)["isSignAccess"]);
 
             await ApiFixture.ReadAsync(await client.PostAsync("api/Journals/MarkAsError", ApiFixture.Json(new
             {
                 journalId = journal["id"], sectionId = journal["sections"][0]["id"], row = 1, errorReasonRow = "Опечатка"
             })));
-            rows = await GetAsync(client, "api/Journals/GetSectionTableFields?" + query);
+            rows = await ApiFixture.GetAsync(client, "api/Journals/GetSectionTableFields?" + query);
             Assert.Equal(new[] { true, true, true, false }, rows.Select(r => (bool)r["IsMarkAsError"]));
             Assert.Equal("Опечатка", (string)rows[2]["ErrorReasonRow"]);
             Assert.Null((string)JObject.Parse((string)rows[0][Signature])["Value"]);
@@ -159,7 +149,7 @@ namespace MorBook.Tests
             var (client, journal) = await NewJournalAsync(rowsPerPage: 1);
             Assert.Equal(1, (int)journal["sections"][0]["tablePartMaxRows"]);
             Assert.False((bool)(await ApiFixture.ReadAsync(await AddAsync(client, journal, (Content, "Два ряда текста"), (Quantity, "1"), (Signature, Png))))["overflow"]);
-            await GetAsync(client, "api/Synchronization/synchronize");
+            await ApiFixture.GetAsync(client, "api/Synchronization/synchronize");
 
             object Setting(string value) => new { id = ApiFixture.UncPathId, code = "UNC_PATH", description = "Путь", value, settingType = 1 };
             var gone = Directory.CreateDirectory(Path.Combine(_api.Home, "gone-" + Guid.NewGuid())).FullName;
@@ -177,7 +167,7 @@ namespace MorBook.Tests
                 await ApiFixture.ReadAsync(await client.PostAsync("api/Settings", ApiFixture.Json(Setting(_api.Central))));
             }
 
-            Assert.Equal(2, (await GetAsync(client, $"api/Journals/GetSectionTableFields?journalId={journal["id"]}&sectionId={journal["sections"][0]["id"]}")).Count());
+            Assert.Equal(2, (await ApiFixture.GetAsync(client, $"api/Journals/GetSectionTableFields?journalId={journal["id"]}&sectionId={journal["sections"][0]["id"]}")).Count());
         }
 
         [Fact]

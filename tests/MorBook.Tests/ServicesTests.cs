@@ -1,3 +1,4 @@
+using Briletec.MorBook.Core.Extentions;
 using Briletec.MorBook.Core.UnitOfWorks;
 using Briletec.MorBook.Domain.Entities;
 using Briletec.MorBook.Services;
@@ -12,7 +13,6 @@ namespace Briletec.MorBook.Tests
 {
     public class ServicesTests
     {
-        private static readonly Guid AdminRoleId = Guid.Parse("7F259E1E-15C2-4F3D-A848-C6F6FF89F738");
         private const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE";
 
         private static string NewHome()
@@ -61,15 +61,15 @@ namespace Briletec.MorBook.Tests
             Assert.True(uow.IsCentralDatabaseAccessible());
             var service = new RoleService(uow, new FunctionService(uow));
 
-            var delete = Assert.Throws<Exception>(() => service.Delete(AdminRoleId));
+            var delete = Assert.Throws<Exception>(() => service.Delete(ModelBuilderExtension.AdminRoleId));
             Assert.Equal("В системе должна быть хотя бы одна роль с функциями управления ролями.", delete.Message);
 
             var journals = Guid.Parse("DF8C590A-F913-4476-974D-464A555BBB24");
-            var stripped = new Role { Id = AdminRoleId, Name = "Администратор" };
-            stripped.RoleFunctions.Add(new RoleFunction { RoleId = AdminRoleId, FunctionId = journals });
+            var stripped = new Role { Id = ModelBuilderExtension.AdminRoleId, Name = "Администратор" };
+            stripped.RoleFunctions.Add(new RoleFunction { RoleId = ModelBuilderExtension.AdminRoleId, FunctionId = journals });
             var update = Assert.Throws<Exception>(() => service.Update(stripped));
             Assert.Equal("Невозможно изменить единственную роль с функциями управления ролями.", update.Message);
-            Assert.NotNull(service.Find(AdminRoleId));
+            Assert.NotNull(service.Find(ModelBuilderExtension.AdminRoleId));
         }
     }
 }

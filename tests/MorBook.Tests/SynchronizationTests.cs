@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace MorBook.Tests
@@ -14,26 +13,19 @@ namespace MorBook.Tests
 
         public SynchronizationTests(ApiFixture api) => _api = api;
 
-        private static object Scalar(string database, string sql)
-        {
-            using var connection = new SqliteConnection($"Data Source={database};Pooling=False");
-            connection.Open();
-            return new SqliteCommand(sql, connection).ExecuteScalar();
-        }
-
         [Fact]
         public async Task Synchronize_CopiesCentralDataIntoLocal_AndWorksOfflineWhenCentralIsGone()
         {
             var client = await _api.CentralAsync();
             var roleId = Guid.NewGuid().ToString().ToUpper();
-            Scalar(Path.Combine(_api.Central, "common.db"), $"INSERT INTO Roles (Id, Name, Description) VALUES ('{roleId}', 'Центральная роль', '')");
+            ApiFixture.Sql(Path.Combine(_api.Central, "common.db"), $"INSERT INTO Roles (Id, Name, Description) VALUES ('{roleId}', 'Центральная роль', '')");
             var local = Path.Combine(_api.Home, "MORBOOK", "common.db");
 
             var answer = await ApiFixture.ReadAsync(await client.GetAsync("api/Synchronization/synchronize"));
             Assert.True((bool)answer["dbState"]["isReachable"]);
             var synced = (DateTime?)answer["lastSyncedDateTime"];
             Assert.NotNull(synced);
-            Assert.Equal("Центральная роль", Scalar(local, $"SELECT Name FROM Roles WHERE Id = '{roleId}'"));
+            Assert.Equal("Центральная роль", ApiFixture.Sql(local, $"SELECT Name FROM Roles WHERE Id = '{roleId}'"));
             var information = await ApiFixture.ReadAsync(await client.GetAsync("api/Synchronization/ShowCentralDbInformation"));
             Assert.True((bool)information["isCentralDb"]);
             Assert.Equal(_api.Central, (string)information["filePath"]);

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using DocumentFormat.OpenXml.CustomProperties;
 using DocumentFormat.OpenXml.Packaging;
-using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -19,14 +18,7 @@ namespace MorBook.Tests
 
         public TemplatesTests(ApiFixture api) => _api = api;
 
-        private static long Count(string database, string from)
-        {
-            using var connection = new SqliteConnection($"Data Source={database};Pooling=False");
-            connection.Open();
-            return (long)new SqliteCommand("SELECT COUNT(*) FROM " + from, connection).ExecuteScalar();
-        }
-
-        private static async Task<JToken> GetAsync(HttpClient client, string url) => await ApiFixture.ReadAsync(await client.GetAsync(url));
+        private static long Count(string database, string from) => (long)ApiFixture.Sql(database, "SELECT COUNT(*) FROM " + from);
 
         [Fact]
         public async Task Import_StoresFileTrialLicenceAndJournalDbs_RefusesDocumentWithoutIdAndSecondImport()
@@ -43,7 +35,7 @@ namespace MorBook.Tests
                 Assert.Equal(5, Count(database, "Fields"));
             }
 
-            var journal = (await GetAsync(client, "api/Journals/All")).Single(j => (Guid)j["template"]["id"] == id);
+            var journal = (await ApiFixture.GetAsync(client, "api/Journals/All")).Single(j => (Guid)j["template"]["id"] == id);
             var licence = Assert.Single(journal["licenses"]);
             Assert.Equal("TRIAL_LICENSE", (string)licence["publicKey"]);
             Assert.InRange(((DateTime)licence["expiration"] - DateTime.Now).TotalDays, 29.9, 30);
@@ -66,7 +58,7 @@ namespace MorBook.Tests
             }
 
             Assert.Equal("Импортируемый шаблон не из приложения 'Лицензирование'", await RefusedAsync(withoutId.ToArray()));
-            Assert.Equal("Шаблон " + id, (string)(await GetAsync(client, $"api/Templates/{id}"))["name"]);
+            Assert.Equal("Шаблон " + id, (string)(await ApiFixture.GetAsync(client, $"api/Templates/{id}"))["name"]);
         }
 
         [Fact]
@@ -75,20 +67,20 @@ namespace MorBook.Tests
             var client = await _api.CentralAsync();
             var id = await _api.ImportTemplateAsync(client);
             var userId = (string)(await ApiFixture.ReadAsync(await client.PostAsync("api/Account/Login", ApiFixture.Json(new { login = "admin", password = "admin" }))))["id"];
-            Assert.Contains(await GetAsync(client, "api/Templates/All"), t => (Guid)t["id"] == id);
-            Assert.Contains(await GetAsync(client, $"api/Templates/All/{userId}"), t => (Guid)t["id"] == id);
-            Assert.Empty(await GetAsync(client, $"api/Templates/All/{Guid.NewGuid()}"));
+            Assert.Contains(await ApiFixture.GetAsync(client, "api/Templates/All"), t => (Guid)t["id"] == id);
+            Assert.Contains(await ApiFixture.GetAsync(client, $"api/Templates/All/{userId}"), t => (Guid)t["id"] == id);
+            Assert.Empty(await ApiFixture.GetAsync(client, $"api/Templates/All/{Guid.NewGuid()}"));
 
-            Assert.Equal("Шаблон " + id, (string)(await GetAsync(client, $"api/Templates/{id}"))["name"]);
+            Assert.Equal("Шаблон " + id, (string)(await ApiFixture.GetAsync(client, $"api/Templates/{id}"))["name"]);
             var localCommon = Path.Combine(_api.Home, "MORBOOK", "common.db");
             Assert.Equal(1, Count(localCommon, $"Templates WHERE Id = '{id.ToString().ToUpper()}'"));
 
-            var section = Assert.Single(await GetAsync(client, $"api/Templates/GetSections/{id}"));
+            var section = Assert.Single(await ApiFixture.GetAsync(client, $"api/Templates/GetSections/{id}"));
             Assert.Equal(TemplateDocument.Section, (string)section["name"]);
             Assert.Equal(new[] { TemplateDocument.Organization, TemplateDocument.StartDate, TemplateDocument.Content, TemplateDocument.Quantity, TemplateDocument.Signature }.OrderBy(n => n),
-                (await GetAsync(client, $"api/Templates/GetFields/{section["id"]}")).Select(f => (string)f["name"]).OrderBy(n => n));
+                (await ApiFixture.GetAsync(client, $"api/Templates/GetFields/{section["id"]}")).Select(f => (string)f["name"]).OrderBy(n => n));
 
-            async Task<bool> UniqueAsync(string query) => (bool)await GetAsync(client, "api/Templates/IsNameUnique?" + query);
+            async Task<bool> UniqueAsync(string query) => (bool)await ApiFixture.GetAsync(client, "api/Templates/IsNameUnique?" + query);
             Assert.False(await UniqueAsync("name=" + Uri.EscapeDataString($" Шаблон {id} ")));
             Assert.True(await UniqueAsync($"name={Uri.EscapeDataString("Шаблон " + id)}&id={id}"));
             Assert.True(await UniqueAsync("name=" + Guid.NewGuid()));
@@ -99,8 +91,8 @@ namespace MorBook.Tests
         {
             var client = await _api.CentralAsync();
             var id = await _api.ImportTemplateAsync(client);
-            var section = (await GetAsync(client, $"api/Templates/GetSections/{id}"))[0];
-            var fields = (await GetAsync(client, $"api/Templates/GetFields/{section["id"]}")).ToDictionary(f => (string)f["name"], f => (string)f["id"]);
+            var section = (await ApiFixture.GetAsync(client, $"api/Templates/GetSections/{id}"))[0];
+            var fields = (await ApiFixture.GetAsync(client, $"api/Templates/GetFields/{section["id"]}")).ToDictionary(f => (string)f["name"], f => (string)f["id"]);
 
             var dsn = "dsn" + Guid.NewGuid().ToString("N")[..16];
             var database = Path.Combine(_api.Home, dsn + ".db");
@@ -108,12 +100,12 @@ namespace MorBook.Tests
             File.AppendAllText(Path.Combine(_api.Home, ".odbc.ini"), $"[ODBC Data Sources]\n{dsn}=SQLite3\n[{dsn}]\nDriver=SQLite3\nDatabase={database}\nDBQ={database}\n");
             await ApiFixture.ReadAsync(await client.PostAsync("api/References", ApiFixture.Json(new { name = dsn, templateId = id, sourceId = dsn, tableName = "people", type = 2, expression = "[code]" })));
             await ApiFixture.ReadAsync(await client.PostAsync("api/References", ApiFixture.Json(new { name = "Журнал", templateId = id, sourceId = Guid.NewGuid(), tableName = section["id"], type = 3, expression = "[x]" })));
-            var references = (await GetAsync(client, $"api/References/All/{id}")).ToDictionary(r => (string)r["name"], r => (string)r["id"]);
+            var references = (await ApiFixture.GetAsync(client, $"api/References/All/{id}")).ToDictionary(r => (string)r["name"], r => (string)r["id"]);
 
             async Task<JToken> BindAsync(params object[] bindings)
             {
                 await ApiFixture.ReadAsync(await client.PostAsync("api/Templates", ApiFixture.Json(new { templateId = id, fields = bindings })));
-                return await GetAsync(client, $"api/Templates/TemplateFields/{id}");
+                return await ApiFixture.GetAsync(client, $"api/Templates/TemplateFields/{id}");
             }
 
             var bound = await BindAsync(new { fieldId = fields[TemplateDocument.Content], referenceId = references[dsn], expression = "[code]" },
@@ -123,7 +115,7 @@ namespace MorBook.Tests
             Assert.Equal(dsn, (string)bound.Single(b => (string)b["fieldId"] == fields[TemplateDocument.Content])["referenceSourceId"]);
 
             File.Delete(database);
-            bound = await GetAsync(client, $"api/Templates/TemplateFields/{id}");
+            bound = await ApiFixture.GetAsync(client, $"api/Templates/TemplateFields/{id}");
             Assert.False((bool)bound.Single(b => (int)b["type"] == 2)["isExistReference"]);
             Assert.True((bool)bound.Single(b => (int)b["type"] == 3)["isExistReference"]);
 
