@@ -2,11 +2,9 @@ using System.Threading.Tasks;
 using Briletec.MorBook.Api.Options;
 using Briletec.MorBook.Core.Contracts;
 using Briletec.MorBook.Core.Contracts.Dapper;
-using Briletec.MorBook.Core.Extentions;
 using Briletec.MorBook.Core.Repositories.Dapper;
 using Briletec.MorBook.Core.UnitOfWorks;
 using Briletec.MorBook.Domain.Entities;
-using Briletec.MorBook.Migrations;
 using Briletec.MorBook.Services;
 using Briletec.MorBook.Services.Contracts;
 using Briletec.MorBook.Services.Exceptions;
@@ -33,8 +31,7 @@ namespace Briletec.MorBook.Api
 
         public void ConfigureServices(IServiceCollection services)
         {
-            var localDb = DbConfigurationManager.GetLocalCommonDbConfiguration();
-            MigrationRunner.MigrateUp(localDb);
+            var localDb = BaseCommonUnitOfWork.MigrateLocalDatabase();
 
             var globalOptions = _configuration.GetSection(nameof(GlobalOptions)).Get<GlobalOptions>();
             services.AddSingleton(globalOptions);

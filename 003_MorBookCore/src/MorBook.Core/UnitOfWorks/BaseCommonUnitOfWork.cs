@@ -56,9 +56,9 @@ namespace Briletec.MorBook.Core.UnitOfWorks
         public bool IsMigrationsDifferent() => Context.IsMigrationsDifferent().Result;
 
         /// <summary>
-        /// Контекст локальной общей БД (при первом обращении БД создаётся и мигрируется)
+        /// Конфигурация локальной общей БД; при первом обращении к ней БД создаётся и мигрируется
         /// </summary>
-        protected static CommonContext CreateLocalContext(out string connectionString)
+        public static DatabaseConfiguration MigrateLocalDatabase()
         {
             var configuration = DbConfigurationManager.GetLocalCommonDbConfiguration();
             lock (MigratedDatabases)
@@ -66,6 +66,15 @@ namespace Briletec.MorBook.Core.UnitOfWorks
                 if (MigratedDatabases.Add(configuration.ConnectionString))
                     MigrationRunner.MigrateUp(configuration);
             }
+            return configuration;
+        }
+
+        /// <summary>
+        /// Контекст локальной общей БД (при первом обращении БД создаётся и мигрируется)
+        /// </summary>
+        protected static CommonContext CreateLocalContext(out string connectionString)
+        {
+            var configuration = MigrateLocalDatabase();
             connectionString = configuration.ConnectionString;
             return new CommonContext(configuration);
         }
