@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Newtonsoft.Json.Linq;
+using PdfSharpCore.Pdf.IO;
 using Xunit;
 
 namespace MorBook.Tests
@@ -25,9 +26,9 @@ namespace MorBook.Tests
         private static async Task<JToken[]> OpenJournalsAsync(HttpClient client, Guid templateId) =>
             (await ApiFixture.ReadAsync(await client.GetAsync("api/Journals/All"))).Where(j => (Guid)j["template"]["id"] == templateId).OrderBy(j => (int)j["partNumber"]).ToArray();
 
-        private static async Task AddRecordAsync(HttpClient client, JToken journal, string content)
+        private static async Task AddRecordAsync(HttpClient client, JToken journal, string content, JToken section = null)
         {
-            var section = journal["sections"][0];
+            section ??= journal["sections"][0];
             var field = (JObject)section["fields"].First(f => (string)f["name"] == TemplateDocument.Content).DeepClone();
             field["value"] = content;
             await ApiFixture.ReadAsync(await client.PostAsync($"api/Journals/{journal["id"]}/{section["id"]}", ApiFixture.Json(new[] { field })));
@@ -175,6 +176,33 @@ namespace MorBook.Tests
             var next = await JournalAsync(client, (await OpenJournalsAsync(client, templateId)).Single()["id"]);
             Assert.Equal(2, (int)next["partNumber"]);
             Assert.Null((string)next["scanFileName"]);
+        }
+
+        [Fact]
+        public async Task SpreadJournal_ServiceSectionScanFirst_ExportsJoinedPdf()
+        {
+            var client = await _api.CentralAsync();
+            var templateId = await _api.ImportTemplateAsync(client, spread: true, tablePages: 2, serviceSection: true);
+            var id = (await OpenJournalsAsync(client, templateId))[0]["id"];
+            await ApiFixture.ReadAsync(await client.PostAsync($"api/Journals/ImportScan/{id}", new MultipartFormDataContent { { Scan(1), "file", "scan.docx" } }));
+            var journal = await JournalAsync(client, id);
+            var section = journal["sections"].Single(s => (string)s["name"] == TemplateDocument.Section);
+            foreach (var content in new[] { "Запись 1", "Запись 2", "Запись 3", "Запись 4" })
+            {
+                await AddRecordAsync(client, journal, content, section);
+            }
+
+            async Task<int> PagesAsync(string url)
+            {
+                var response = await client.GetAsync(url);
+                await ApiFixture.ReadAsync(response);
+                Assert.Equal("application/pdf", response.Content.Headers.ContentType.MediaType);
+                return PdfReader.Open(await response.Content.ReadAsStreamAsync(), PdfDocumentOpenMode.Import).PageCount;
+            }
+
+            // service section (scan), header part, blank page before the spread, then L1 R1 L2 R2
+            Assert.Equal(7, await PagesAsync($"api/Journals/GetDocxFile?journalId={id}"));
+            Assert.Equal(4, await PagesAsync($"api/Journals/GetSectionPartDocxFile?journalId={id}&sectionId={section["id"]}&isTablePart=true"));
         }
 
         [Fact]

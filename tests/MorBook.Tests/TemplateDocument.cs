@@ -10,7 +10,8 @@ using DocumentFormat.OpenXml.Wordprocessing;
 namespace MorBook.Tests
 {
     // Smallest .docm template WordHelper accepts: custom properties (Id, "В разворот", one per field) and one section table
-    // (header cell with DOCPROPERTY fields, a row with the inner "Табличная часть" table; two of them when spread).
+    // (header cell with DOCPROPERTY fields, a row with the inner "Табличная часть" table; two of them when spread),
+    // led when asked by the service section, whose header holds the three fields that appsettings' IsNumberedAndLaced names.
     public static class TemplateDocument
     {
         public const string Section = "Раздел 1";
@@ -24,7 +25,7 @@ namespace MorBook.Tests
         private const int PageHeight = 16838, PageWidth = 11906, Margin = 1134, RowHeight = 500, HeaderHeight = 1000;
 
         /// <summary>Section pages = 1 header page + tablePages (x2 when spread); TablePartMaxRows = rowsPerPage * tablePages.</summary>
-        public static byte[] Create(Guid templateId, bool spread = false, int rowsPerPage = 3, int tablePages = 1)
+        public static byte[] Create(Guid templateId, bool spread = false, int rowsPerPage = 3, int tablePages = 1, bool serviceSection = false)
         {
             using var stream = new MemoryStream();
             using (var doc = WordprocessingDocument.Create(stream, WordprocessingDocumentType.MacroEnabledDocument))
@@ -41,6 +42,9 @@ namespace MorBook.Tests
                 Add(Content, new VTLPWSTR(new string('_', ContentLength)));
                 Add(Quantity, new VTInt32(QuantityLength.ToString()));
                 Add(Signature, new VTLPWSTR(new string('_', SignatureLength)));
+                var serviceFields = serviceSection ? new[] { "Дата создания", "ФИО создателя", "Должность создателя" } : new string[0];
+                foreach (var name in serviceFields)
+                    Add(name, new VTLPWSTR("_"));
                 doc.AddCustomFilePropertiesPart().Properties = properties;
 
                 int columns = spread ? 2 : 1, columnWidth = (PageWidth - 2 * Margin) / columns;
@@ -56,11 +60,15 @@ namespace MorBook.Tests
                         new Paragraph()));
                 }
 
-                doc.AddMainDocumentPart().Document = new Document(new Body(
+                var body = new Body(
                     NewTable(Section, pages.ToString(), columnWidth, columns, new TableRow(Height(HeaderHeight), headerCell), tableRow),
                     new SectionProperties(
                         new PageSize { Width = (UInt32Value)(uint)PageWidth, Height = (UInt32Value)(uint)PageHeight },
-                        new PageMargin { Top = Margin, Bottom = Margin, Left = (uint)Margin, Right = (uint)Margin, Header = 709U, Footer = 709U, Gutter = 0U })));
+                        new PageMargin { Top = Margin, Bottom = Margin, Left = (uint)Margin, Right = (uint)Margin, Header = 709U, Footer = 709U, Gutter = 0U }));
+                if (serviceSection)
+                    body.PrependChild(NewTable("Служебная страница", null, columnWidth * columns, 1,
+                        new TableRow(Height(HeaderHeight), new TableCell(new Paragraph(serviceFields.Select(FieldRun))))));
+                doc.AddMainDocumentPart().Document = new Document(body);
             }
 
             return stream.ToArray();

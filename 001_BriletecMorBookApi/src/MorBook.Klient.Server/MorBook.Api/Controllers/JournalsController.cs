@@ -817,7 +817,8 @@ namespace Briletec.MorBook.Api.Controllers
                                     fileStream.Write(stream.ToArray(), 0, stream.ToArray().Length);
                                     fileStream.Close();
                                     var sectionPdf = DocumentProcessing.ConvertDocxToPdf(docxPath, true, ".docm");
-                                    PdfHelper.AppendPdf(pdf, sectionPdf, false, false);
+                                    PdfHelper.AppendPdf(pdf, sectionPdf, isFirst, false);
+                                    isFirst = false;
                                     continue;
                                 }
                             }
