@@ -154,21 +154,21 @@ namespace MorBook.Tests
             return new ByteArrayContent(stream.ToArray());
         }
 
+        private static Task<HttpResponseMessage> ImportScanAsync(HttpClient client, object journalId, int pages) =>
+            client.PostAsync($"api/Journals/ImportScan/{journalId}", new MultipartFormDataContent { { Scan(pages), "file", "scan.docx" } });
+
         [Fact]
         public async Task ImportScan_OnePageIsAttachedAndSynced_TwoPagesRefused_NextPartHasNoScan()
         {
             var client = await _api.CentralAsync();
             var templateId = await _api.ImportTemplateAsync(client);
             var journal = (await OpenJournalsAsync(client, templateId))[0]["id"];
-            Task<HttpResponseMessage> Import(int pages) =>
-                client.PostAsync($"api/Journals/ImportScan/{journal}", new MultipartFormDataContent { { Scan(pages), "file", "scan.docx" } });
-
-            Assert.Equal("Скан журнала служебной страницы прикреплен!", (string)(await ApiFixture.ReadAsync(await Import(1)))["message"]);
+            Assert.Equal("Скан журнала служебной страницы прикреплен!", (string)(await ApiFixture.ReadAsync(await ImportScanAsync(client, journal, 1)))["message"]);
             Assert.Equal("scan.docx", (string)(await JournalAsync(client, journal))["scanFileName"]);
             Assert.True(File.Exists(Path.Combine(_api.Home, "MORBOOK", "Templates", templateId.ToString(), journal.ToString(), "scan.docx")));
             Assert.True(File.Exists(Path.Combine(_api.Central, templateId.ToString(), journal.ToString(), "scan.docx")));
 
-            var refused = await Import(2);
+            var refused = await ImportScanAsync(client, journal, 2);
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
             Assert.Equal("Скан журнала служебной страницы должен состоять из одной страницы! Количество страниц в скане: 2.", await refused.Content.ReadAsStringAsync());
 
@@ -184,7 +184,7 @@ namespace MorBook.Tests
             var client = await _api.CentralAsync();
             var templateId = await _api.ImportTemplateAsync(client, spread: true, tablePages: 2, serviceSection: true);
             var id = (await OpenJournalsAsync(client, templateId))[0]["id"];
-            await ApiFixture.ReadAsync(await client.PostAsync($"api/Journals/ImportScan/{id}", new MultipartFormDataContent { { Scan(1), "file", "scan.docx" } }));
+            await ApiFixture.ReadAsync(await ImportScanAsync(client, id, 1));
             var journal = await JournalAsync(client, id);
             var section = journal["sections"].Single(s => (string)s["name"] == TemplateDocument.Section);
             foreach (var content in new[] { "Запись 1", "Запись 2", "Запись 3", "Запись 4" })
