@@ -14,7 +14,7 @@ namespace MorBook.Tests
         public SynchronizationTests(ApiFixture api) => _api = api;
 
         [Fact]
-        public async Task Synchronize_CopiesCentralDataIntoLocal_AndWorksOfflineWhenCentralIsGone()
+        public async Task Synchronize_CopiesCentralDataIntoLocal_WorksOfflineWhenCentralIsGone_FailureKeepsLocalRows()
         {
             var client = await _api.CentralAsync();
             var roleId = Guid.NewGuid().ToString().ToUpper();
@@ -46,6 +46,19 @@ namespace MorBook.Tests
             finally
             {
                 await ApiFixture.ReadAsync(await client.PostAsJsonAsync("api/Settings", Setting(_api.Central)));
+            }
+
+            // a sync that fails midway (central table gone) leaves the local rows as they were
+            var central = Path.Combine(_api.Central, "common.db");
+            ApiFixture.Sql(central, "ALTER TABLE Roles RENAME TO Roles_gone");
+            try
+            {
+                Assert.Equal("Ошибка синхронизации", await (await client.GetAsync("api/Synchronization/synchronize")).Content.ReadAsStringAsync());
+                Assert.NotEqual(0L, ApiFixture.Sql(local, "SELECT COUNT(*) FROM Users"));
+            }
+            finally
+            {
+                ApiFixture.Sql(central, "ALTER TABLE Roles_gone RENAME TO Roles");
             }
         }
     }

@@ -39,6 +39,7 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
             using (DbConnection dbConnection = DbConfigurationManager.GetDbConnection(uncPath))
             {
                 using TransactionScope tc = new TransactionScope();
+                localDbConnection.EnlistTransaction(Transaction.Current); // открыто до TransactionScope: без этого удаления ниже не откатываются
                 dbConnection.Open();
                 localDbConnection.Execute(@"DELETE FROM Roles;
                                       DELETE FROM RoleFunctions;
