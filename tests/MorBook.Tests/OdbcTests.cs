@@ -72,6 +72,17 @@ namespace MorBook.Tests
                 new { templateId, sourceId = dsn, tableName = "people", type = 2, expression }));
             Assert.True(await Check("[code] + ' ' + [name]"));
             Assert.False(await Check("[nosuch]"));
+            var ini = Path.Combine(_api.Home, ".odbc.ini");
+            var listed = File.ReadAllText(ini);
+            File.WriteAllText(ini, listed.Replace("[ODBC Data Sources]\n", "")); // DSNs with no list of user data sources
+            try
+            {
+                Assert.True(await Check("[code] + ' ' + [name]"));
+            }
+            finally
+            {
+                File.WriteAllText(ini, listed);
+            }
 
             File.Delete(Path.Combine(_api.Home, dsn + ".db"));
             Assert.Empty(await ApiFixture.ReadAsync(await client.GetAsync($"api/References/All/{templateId}")));

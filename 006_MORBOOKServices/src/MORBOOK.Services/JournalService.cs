@@ -314,7 +314,8 @@ namespace Briletec.MorBook.Services
                         uOw.FieldValueRepository.LocalDbContext.FieldValues.Add(fieldValue);
                     }
 
-                    foreach (var fieldValue in unsyncedFieldValues)
+                    // переносятся только в более новый журнал; без него остаются в этом
+                    foreach (var fieldValue in lastSubTypeJournal != null ? unsyncedFieldValues : new List<FieldValue>())
                     {
                         var fieldValueTemp =
                             uOw.FieldValueRepository.LocalDbContext.FieldValues.Find(fieldValue.Id);
@@ -348,6 +349,14 @@ namespace Briletec.MorBook.Services
                             Logger.Log(NLog.LogLevel.Info,
                                 $"[Synchronize] В ужрнале нет полей, значения которых вставляется: Inserted fieldIds- {string.Join(',', fieldIds)}; " +
                                 $"'{lastSubTypeJournal?.Template?.Name} {(string.IsNullOrEmpty(lastSubTypeJournal.Subtype) ? "" : "подтип " + lastSubTypeJournal.Subtype)} №{lastSubTypeJournal.PartNumber}'.");
+                            // значения уже удалены из прежнего журнала: возвращаются в него, чтобы не пропасть
+                            using (var journalUoW = new JournalUnitOfWork(journal.TemplateId, journal.DbFileNameHash,
+                                       templatesFolderPath, _settingService.GetUncPath()))
+                            {
+                                journalUoW.FieldValueRepository.LocalDbContext.KeepTimeStamps = true;
+                                journalUoW.FieldValueRepository.LocalDbContext.FieldValues.AddRange(unsyncedFieldValues);
+                                journalUoW.FieldValueRepository.LocalDbContext.SaveChanges();
+                            }
                         }
                         else
                         {

@@ -37,7 +37,7 @@ namespace Briletec.MorBook.Services.Journal
                 query += sqlPart;
             }
 
-            using var connection = new System.Data.SQLite.SQLiteConnection(_unitOfWork.ConnectionString);
+            using var connection = new System.Data.SQLite.SQLiteConnection(_unitOfWork.ConnectionString + ";Read Only=True"); // выражения пользователя: только чтение
 
             var cmd = new System.Data.SQLite.SQLiteCommand(query, connection);
             connection.Open();
@@ -77,7 +77,7 @@ namespace Briletec.MorBook.Services.Journal
                     query += sqlPart;
                 }
 
-                using var connection = new System.Data.SQLite.SQLiteConnection(_unitOfWork.ConnectionString);
+                using var connection = new System.Data.SQLite.SQLiteConnection(_unitOfWork.ConnectionString + ";Read Only=True"); // выражения пользователя: только чтение
 
                 var cmd = new System.Data.SQLite.SQLiteCommand(query, connection);
                 connection.Open();

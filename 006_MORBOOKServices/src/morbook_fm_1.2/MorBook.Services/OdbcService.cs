@@ -277,7 +277,7 @@ namespace Briletec.MorBook.Services
                 }
             }
 
-            return string.Empty;
+            return null;
         }
 
         /// <summary>
@@ -332,7 +332,7 @@ namespace Briletec.MorBook.Services
         private bool IsExcelOdbcConnection(RegistryKey rootKey, string name)
         {
             var dsnKey = rootKey.OpenSubKey(OdbcRootKey);
-            return dsnKey.GetValue(name, "").ToString().Equals(MicrosoftExcelDriverName, StringComparison.OrdinalIgnoreCase);
+            return dsnKey?.GetValue(name, "").ToString().Equals(MicrosoftExcelDriverName, StringComparison.OrdinalIgnoreCase) ?? false;
         }
 
         public bool DSNExists(string dsnName)
