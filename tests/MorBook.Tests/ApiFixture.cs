@@ -84,10 +84,10 @@ namespace MorBook.Tests
         }
 
         /// <summary>Imports and saves a new template made by TemplateDocument; answers its id.</summary>
-        public async Task<Guid> ImportTemplateAsync(HttpClient client, bool spread = false, int rowsPerPage = 3, int tablePages = 1, bool serviceSection = false)
+        public async Task<Guid> ImportTemplateAsync(HttpClient client, bool spread = false, int rowsPerPage = 3, int tablePages = 1, bool serviceSection = false, bool numberQuantity = false)
         {
             var id = Guid.NewGuid();
-            using var form = new MultipartFormDataContent { { new ByteArrayContent(TemplateDocument.Create(id, spread, rowsPerPage, tablePages, serviceSection)), "file", "template.docm" } };
+            using var form = new MultipartFormDataContent { { new ByteArrayContent(TemplateDocument.Create(id, spread, rowsPerPage, tablePages, serviceSection, numberQuantity)), "file", "template.docm" } };
             await ReadAsync(await client.PostAsync("api/Templates/ImportTemplate", form));
             await ReadAsync(await client.PostAsJsonAsync("api/Templates/SaveTemplate", new { name = "Шаблон " + id }));
             return id;

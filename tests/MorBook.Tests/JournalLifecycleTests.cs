@@ -51,7 +51,7 @@ namespace MorBook.Tests
         }
 
         [Fact]
-        public async Task Close_ArchivesAndOpensNextPart_RefusesArchivedOfflineAndOpensNoPartWithoutLicence()
+        public async Task Close_ArchivesAndOpensNextPart_RefusesArchivedOfflineAndOpensNoPartWithoutLicence_LaterRecordKept()
         {
             var client = await _api.CentralAsync();
             var templateId = await _api.ImportTemplateAsync(client);
@@ -84,8 +84,14 @@ namespace MorBook.Tests
                 "UPDATE Licenses SET Expiration = '2000-01-01 00:00:00' WHERE Id IN (SELECT LicenseId FROM LicenseTemplate WHERE TemplateId = @v)",
                 templateId.ToString().ToUpper());
             await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/Close/{second["id"]}/x"));
-            Assert.True((bool)(await JournalAsync(client, second["id"]))["isArchive"]);
+            var archived = await JournalAsync(client, second["id"]);
+            Assert.True((bool)archived["isArchive"]);
             Assert.Empty(await OpenJournalsAsync(client, templateId));
+
+            // a record added to it afterwards has no next part to go to: it stays in the journal
+            await AddRecordAsync(client, archived, "Позже");
+            Assert.Contains("Позже", (await ApiFixture.GetAsync(client,
+                $"api/Journals/GetSectionTableFields?journalId={second["id"]}&sectionId={archived["sections"][0]["id"]}")).ToString());
         }
 
         [Fact]
@@ -158,7 +164,7 @@ namespace MorBook.Tests
             client.PostAsync($"api/Journals/ImportScan/{journalId}", new MultipartFormDataContent { { Scan(pages), "file", "scan.docx" } });
 
         [Fact]
-        public async Task ImportScan_OnePageIsAttachedAndSynced_TwoPagesRefused_NextPartHasNoScan()
+        public async Task ImportScan_OnePageIsAttachedAndSynced_TwoPagesAndUnconvertedRefused_NextPartHasNoScan()
         {
             var client = await _api.CentralAsync();
             var templateId = await _api.ImportTemplateAsync(client);
@@ -171,6 +177,10 @@ namespace MorBook.Tests
             var refused = await ImportScanAsync(client, journal, 2);
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
             Assert.Equal("Скан журнала служебной страницы должен состоять из одной страницы! Количество страниц в скане: 2.", await refused.Content.ReadAsStringAsync());
+            var unconverted = await client.PostAsync($"api/Journals/ImportScan/{journal}",
+                new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1 }), "file", "scan.docx" } }); // no PDF comes of it
+            Assert.Equal(HttpStatusCode.BadRequest, unconverted.StatusCode);
+            Assert.Equal("Ошибка при конвертации из Docx в PDF.", await unconverted.Content.ReadAsStringAsync());
 
             await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/Close/{journal}/x"));
             var next = await JournalAsync(client, (await OpenJournalsAsync(client, templateId)).Single()["id"]);

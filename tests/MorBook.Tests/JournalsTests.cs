@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using DocumentFormat.OpenXml.CustomProperties;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using Briletec.MorBook.Api.Helpers;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static MorBook.Tests.TemplateDocument;
@@ -25,10 +26,10 @@ namespace MorBook.Tests
         private static JToken Field(JToken journal, string name) => journal["sections"][0]["fields"].Single(f => (string)f["name"] == name);
 
         /// <summary>Imports a new template; answers a logged-in client and its first journal as Get/{id} answers it.</summary>
-        private async Task<(HttpClient Client, JToken Journal)> NewJournalAsync(int rowsPerPage = 3)
+        private async Task<(HttpClient Client, JToken Journal)> NewJournalAsync(int rowsPerPage = 3, bool numberQuantity = false)
         {
             var client = await _api.CentralAsync();
-            var templateId = await _api.ImportTemplateAsync(client, rowsPerPage: rowsPerPage);
+            var templateId = await _api.ImportTemplateAsync(client, rowsPerPage: rowsPerPage, numberQuantity: numberQuantity);
             var id = (await ApiFixture.GetAsync(client, "api/Journals/All")).Single(j => (Guid)j["template"]["id"] == templateId)["id"];
             return (client, await ApiFixture.GetAsync(client, $"api/Journals/{id}"));
         }
@@ -171,12 +172,13 @@ namespace MorBook.Tests
         }
 
         [Fact]
-        public async Task Docx_JournalAndSectionParts_CarryStoredHeaderAndTableValues()
+        public async Task Docx_JournalAndSectionParts_CarryStoredHeaderTableAndSignatureValues()
         {
-            var (client, journal) = await NewJournalAsync();
+            var (client, journal) = await NewJournalAsync(numberQuantity: true);
+            Field(journal, Signature)["digitalSignature"] = "ЭП"; // signed with a certificate too
             await ApiFixture.ReadAsync(await AddAsync(client, journal, (Organization, "ООО Ромашка"), (Content, "Очень длинное содержание"), (Quantity, "42"), (Signature, Png)));
 
-            async Task<(string FileName, string Organization, string[] Contents)> DocxAsync(string url)
+            async Task<(string FileName, string Organization, string[] Contents)> DocxAsync(string url, string quantity = null)
             {
                 var response = await client.GetAsync(url);
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
@@ -184,19 +186,38 @@ namespace MorBook.Tests
                 var properties = document.CustomFilePropertiesPart.Properties.Elements<CustomDocumentProperty>().ToDictionary(p => p.Name.Value, p => p.InnerText.Trim());
                 var contents = document.MainDocumentPart.Document.Body.Descendants<FieldCode>().Select(c => Regex.Match(c.Text, $"DOCPROPERTY \"({Content}[^\"]*)\""))
                     .Where(m => m.Success).Select(m => properties[m.Groups[1].Value]).ToArray();
+                var body = document.MainDocumentPart.Document.Body;
+                Assert.DoesNotContain(body.Descendants(), e => e.LocalName == "r" && e.Ancestors().Any(a => a.LocalName == "r")); // no run inside a run
+                if (quantity != null)
+                {
+                    Assert.Contains("Иванов И.И.", body.InnerText);
+                    var number = document.CustomFilePropertiesPart.Properties.Elements<CustomDocumentProperty>()
+                        .Single(p => p.Name.Value.StartsWith(Quantity) && p.Name.Value != Quantity && p.InnerText != "");
+                    Assert.Equal(("r8", quantity), (number.FirstChild.LocalName, number.InnerText)); // a Word number stays a number
+                }
                 return (response.Content.Headers.ContentDisposition.FileNameStar, properties[Organization], contents);
             }
 
-            var whole = await DocxAsync($"api/Journals/GetDocxFile?journalId={journal["id"]}");
+            var whole = await DocxAsync($"api/Journals/GetDocxFile?journalId={journal["id"]}", "42");
             Assert.Equal(($"Журнал шаблона Шаблон {journal["templateId"]} №1.docm", "ООО Ромашка"), (whole.FileName, whole.Organization));
             Assert.Equal(new[] { "Очень длин", "ное содерж", "ание" }, whole.Contents);
 
             var part = $"api/Journals/GetSectionPartDocxFile?journalId={journal["id"]}&sectionId={journal["sections"][0]["id"]}&isTablePart=";
-            var table = await DocxAsync(part + "true");
+            var table = await DocxAsync(part + "true", "42");
             Assert.Equal($"{Section} табличная часть журнала №1.docm", table.FileName);
             Assert.Equal(whole.Contents, table.Contents);
             var header = await DocxAsync(part + "false");
             Assert.Equal(("ООО Ромашка", 0), (header.Organization, header.Contents.Length));
+
+            // the cloning helpers answer documents that are still open
+            var path = Path.Combine(_api.Home, Guid.NewGuid() + ".docm");
+            File.WriteAllBytes(path, Create(Guid.NewGuid()));
+            using (var clone = path.CloneDocumentToStream(new MemoryStream(), true))
+                Assert.IsType<SectionProperties>(clone.MainDocumentPart.Document.Body.Single());
+            using (var sectionPart = path.GetSectionPart(new MemoryStream(), Section, true))
+                Assert.Single(sectionPart.MainDocumentPart.Document.Body.Elements<Table>());
+            using (var onPath = new MemoryStream(File.ReadAllBytes(path)).CloneDocumentWithoutBodyToPath(path + ".clone.docm"))
+                Assert.IsType<SectionProperties>(onPath.MainDocumentPart.Document.Body.Single());
         }
     }
 }

@@ -18,14 +18,14 @@ namespace MorBook.Tests
         public const string Organization = "Организация"; // header, String, length 20
         public const string StartDate = "Дата начала";    // header, DateTime
         public const string Content = "Содержание";       // table part, String, length 10
-        public const string Quantity = "Количество";      // table part, Int, length 5
+        public const string Quantity = "Количество";      // table part, Int, length 5 (Word's Number when asked)
         public const string Signature = "Подпись";        // table part, String, signature field, length 5
         public const int OrganizationLength = 20, ContentLength = 10, QuantityLength = 5, SignatureLength = 5;
 
         private const int PageHeight = 16838, PageWidth = 11906, Margin = 1134, RowHeight = 500, HeaderHeight = 1000;
 
         /// <summary>Section pages = 1 header page + tablePages (x2 when spread); TablePartMaxRows = rowsPerPage * tablePages.</summary>
-        public static byte[] Create(Guid templateId, bool spread = false, int rowsPerPage = 3, int tablePages = 1, bool serviceSection = false)
+        public static byte[] Create(Guid templateId, bool spread = false, int rowsPerPage = 3, int tablePages = 1, bool serviceSection = false, bool numberQuantity = false)
         {
             using var stream = new MemoryStream();
             using (var doc = WordprocessingDocument.Create(stream, WordprocessingDocumentType.MacroEnabledDocument))
@@ -40,7 +40,7 @@ namespace MorBook.Tests
                 Add(Organization, new VTLPWSTR(new string('_', OrganizationLength)));
                 Add(StartDate, new VTFileTime("2024-01-01T00:00:00Z"));
                 Add(Content, new VTLPWSTR(new string('_', ContentLength)));
-                Add(Quantity, new VTInt32(QuantityLength.ToString()));
+                Add(Quantity, numberQuantity ? new VTDouble(QuantityLength.ToString()) : new VTInt32(QuantityLength.ToString()));
                 Add(Signature, new VTLPWSTR(new string('_', SignatureLength)));
                 var serviceFields = serviceSection ? new[] { "Дата создания", "ФИО создателя", "Должность создателя" } : new string[0];
                 foreach (var name in serviceFields)

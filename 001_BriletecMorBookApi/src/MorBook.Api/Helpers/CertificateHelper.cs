@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 
 namespace Briletec.MorBook.Api.Helpers
 {
@@ -47,11 +48,11 @@ namespace Briletec.MorBook.Api.Helpers
         public static Dictionary<string, string> GetDictionaryFromCortificatField(string field)
         {
             Dictionary<string, string> dict = new Dictionary<string, string>();
-            var splits = field.Split(',');
+            var splits = Regex.Split(field, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)"); // запятые внутри значения в кавычках не делят
             foreach (var item in splits)
             {
-                string[] values = item.Split('=');
-                dict.Add(values[0].Trim(), values.Length < 2 ? "" : values[1].Trim());
+                string[] values = item.Split('=', 2);
+                dict.TryAdd(values[0].Trim(), values.Length < 2 ? "" : values[1].Trim());
             }
 
             return dict;

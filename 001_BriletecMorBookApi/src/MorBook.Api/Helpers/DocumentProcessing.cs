@@ -69,7 +69,7 @@ namespace Briletec.MorBook.Api.Helpers
                 isConverted = File.Exists(pdfPath) && new FileInfo(pdfPath).Length > 0;
                 Thread.Sleep(1000);
                 waitCount++;
-                if (waitCount > 10) return;
+                if (waitCount > 10) throw new Exception($"PDF файл не создан: {pdfPath}");
             }
         }
 

@@ -45,7 +45,7 @@ namespace Briletec.MorBook.Api.Helpers
         public static WordprocessingDocument CloneDocumentToStream(this string filePath, Stream stream, bool withoutBody = false)
         {
             using var sourceDoc = WordprocessingDocument.Open(filePath, false);
-            using var newDoc = sourceDoc.Clone(stream, true) as WordprocessingDocument;
+            var newDoc = sourceDoc.Clone(stream, true) as WordprocessingDocument;
 
             if (withoutBody)
             {
@@ -60,7 +60,7 @@ namespace Briletec.MorBook.Api.Helpers
         public static WordprocessingDocument CloneDocumentWithoutBodyToPath(this Stream stream, string filePath)
         {
             using var sourceDoc = WordprocessingDocument.Open(stream, false);
-            using var newDoc = sourceDoc.Clone(filePath, true) as WordprocessingDocument;
+            var newDoc = sourceDoc.Clone(filePath, true) as WordprocessingDocument;
             ClearBody(newDoc);
 
             newDoc.Save();
@@ -94,7 +94,7 @@ namespace Briletec.MorBook.Api.Helpers
         public static WordprocessingDocument GetSectionPart(this string templatePath, Stream stream, string sectionName, bool isTablePart)
         {
             using var sourceDoc = WordprocessingDocument.Open(templatePath, false);
-            using var newDoc = sourceDoc.Clone(stream, true) as WordprocessingDocument;
+            var newDoc = sourceDoc.Clone(stream, true) as WordprocessingDocument;
 
             Body body = ClearBody(newDoc);
 
@@ -784,7 +784,8 @@ namespace Briletec.MorBook.Api.Helpers
                     new Text(fullName)
                 );
 
-                newRun.Append(new Break(), fullNameRun);
+                newRun.Append(new Break());
+                paragraph.Append(fullNameRun);
             }
         }
 
@@ -1028,6 +1029,9 @@ namespace Briletec.MorBook.Api.Helpers
                                 prop.VTInt32 = new VTInt32(fieldValueView.Value);
                                 break;
                             case PropertyType.Float:
+                                prop.VTDouble = new VTDouble(fieldValueView.Value);
+                                break;
+                            case PropertyType.Double:
                                 prop.VTFloat = new VTFloat(fieldValueView.Value);
                                 break;
                             case PropertyType.String:

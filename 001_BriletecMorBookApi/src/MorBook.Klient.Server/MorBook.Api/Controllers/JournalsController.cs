@@ -666,7 +666,7 @@ namespace Briletec.MorBook.Api.Controllers
 
                 using (var stream = new MemoryStream())
                 {
-                    WordHelper.GetSectionPart(templatePath, stream, section.Name, isTablePart);
+                    WordHelper.GetSectionPart(templatePath, stream, section.Name, isTablePart).Dispose();
                     if (isTablePart)
                     {
                         var tableCells =
@@ -744,7 +744,7 @@ namespace Briletec.MorBook.Api.Controllers
 
                 using (var stream = new MemoryStream())
                 {
-                    WordHelper.CloneDocumentToStream(templatePath, stream, false);
+                    WordHelper.CloneDocumentToStream(templatePath, stream, false).Dispose();
                     var fields = _fieldService.All().Where(t => t.PartType == PartType.Header).ToList();
                     WordHelper.FillFields(stream, Mapper.Map<List<CustomDocumentPropertyViewModel>>(fields), _settingService.GetSignatureImageWidth(),
                         _settingService.GetSignatureImageHeight());
@@ -804,7 +804,7 @@ namespace Briletec.MorBook.Api.Controllers
 
                         using (var stream = new MemoryStream())
                         {
-                            WordHelper.CloneDocumentToStream(sectionPath, stream, false);
+                            WordHelper.CloneDocumentToStream(sectionPath, stream, false).Dispose();
                             var sectionName = Path.GetFileName(sectionPath).Replace(".docm", "");
 
                             if (sectionName == _globalOptions.IsNumberedAndLaced.SectionName)
@@ -842,7 +842,7 @@ namespace Briletec.MorBook.Api.Controllers
                                 isTablePdf = true;
                                 using (var firstPartStream = new MemoryStream())
                                 {
-                                    WordHelper.GetSectionPart(sectionPath, firstPartStream, sectionName, false);
+                                    WordHelper.GetSectionPart(sectionPath, firstPartStream, sectionName, false).Dispose();
                                     var firstPartDocxPath = Path.GetTempFileName();
                                     var fileStream = System.IO.File.OpenWrite(firstPartDocxPath);
                                     fileStream.Write(firstPartStream.ToArray(), 0, firstPartStream.ToArray().Length);
