@@ -184,9 +184,9 @@ namespace MorBook.Tests
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 using var document = WordprocessingDocument.Open(new MemoryStream(await response.Content.ReadAsByteArrayAsync()), false);
                 var properties = document.CustomFilePropertiesPart.Properties.Elements<CustomDocumentProperty>().ToDictionary(p => p.Name.Value, p => p.InnerText.Trim());
-                var contents = document.MainDocumentPart.Document.Body.Descendants<FieldCode>().Select(c => Regex.Match(c.Text, $"DOCPROPERTY \"({Content}[^\"]*)\""))
-                    .Where(m => m.Success).Select(m => properties[m.Groups[1].Value]).ToArray();
                 var body = document.MainDocumentPart.Document.Body;
+                var contents = body.Descendants<FieldCode>().Select(c => Regex.Match(c.Text, $"DOCPROPERTY \"({Content}[^\"]*)\""))
+                    .Where(m => m.Success).Select(m => properties[m.Groups[1].Value]).ToArray();
                 Assert.DoesNotContain(body.Descendants(), e => e.LocalName == "r" && e.Ancestors().Any(a => a.LocalName == "r")); // no run inside a run
                 if (quantity != null)
                 {
