@@ -146,10 +146,10 @@ namespace Briletec.MorBook.Api.Controllers
             {
                 if (Guid.TryParse(model.TableName, out var id))
                 {
-                    var sections = Mapper.Map<List<TemplateFieldViewModel>>(_templateFieldService.All()
+                    var columns = Mapper.Map<List<TemplateFieldViewModel>>(_templateFieldService.All()
                             .Where(j => j.TemplateSectionId == id && j.PartType == PartType.TablePart).ToList()
                         );
-                    return new OkObjectResult(sections);
+                    return new OkObjectResult(columns);
                 }
                 throw new BusinessLogicException("Неверный идентификатор справочника.");
             }
@@ -218,13 +218,13 @@ namespace Briletec.MorBook.Api.Controllers
                                     fieldValueViewModel.ReferenceId = fieldReference.ReferenceId;
                                     if (fieldReference.Reference.Type == ReferenceType.Registry)
                                     {
-                                        if (!Guid.TryParse(fieldReference.Reference.SourceId, out var guid))
+                                        if (!Guid.TryParse(fieldReference.Reference.SourceId, out var journalId))
                                         {
                                             Logger.Info("В справочнике не корректная ссылка на журнал!");
                                             throw new BusinessLogicException("В справочнике не корректная ссылка на журнал.");
                                         }
 
-                                        var dbJournal = _journalService.Find(guid);
+                                        var dbJournal = _journalService.Find(journalId);
                                         using (var journalUnitOfWork = new JournalUnitOfWork(dbJournal.TemplateId,
                                             dbJournal.DbFileNameHash, _globalOptions.GetTemplatesFolderPath(),
                                             _settingService.GetUncPath()))
@@ -1078,18 +1078,18 @@ namespace Briletec.MorBook.Api.Controllers
             using (var transaction = new System.Transactions.CommittableTransaction(TimeSpan.FromSeconds(240)))
             {
                 _journalService.BeginTransaction();
-                var synchronize = _journalService.Synchronize(id, _globalOptions.GetTemplatesFolderPath());
+                var synchronization = _journalService.Synchronize(id, _globalOptions.GetTemplatesFolderPath());
 
-                if (synchronize.SynchronizationStatus == SynchronizationStatus.CloseJournal)
+                if (synchronization.SynchronizationStatus == SynchronizationStatus.CloseJournal)
                 {
-                    synchronize.CanClose = true;
-                    var closedJournal = _journalService.Find(synchronize.ClosedJournalGuid);
+                    synchronization.CanClose = true;
+                    var closedJournal = _journalService.Find(synchronization.ClosedJournalGuid);
                     var newEntity = Mapper.Map<Journal, Journal>(closedJournal);
                     if (!closedJournal.IsArchive)
                     {
 
                         Logger.Log(LogLevel.Info,
-                            $"Закрытие последнего центрального журнала с id: {synchronize.ClosedJournalGuid}. \'{closedJournal?.Template?.Name} {(string.IsNullOrEmpty(closedJournal?.Subtype) ? "" : "подтип " + closedJournal.Subtype)} №{closedJournal?.PartNumber}\' [UserID: {UserId}] [Version: {VersionHelper.BuildVersion}]");
+                            $"Закрытие последнего центрального журнала с id: {synchronization.ClosedJournalGuid}. \'{closedJournal?.Template?.Name} {(string.IsNullOrEmpty(closedJournal?.Subtype) ? "" : "подтип " + closedJournal.Subtype)} №{closedJournal?.PartNumber}\' [UserID: {UserId}] [Version: {VersionHelper.BuildVersion}]");
                         _journalService.Close(closedJournal);
                     }
 
@@ -1112,22 +1112,22 @@ namespace Briletec.MorBook.Api.Controllers
                         _journalService.CreateCopy(newEntity);
 
                         //Синхронизация двух пустых журналов
-                        using (var unitOfWorkBy = new JournalUnitOfWork(newEntity.TemplateId, newEntity.DbFileNameHash,
+                        using (var newJournalUnitOfWork = new JournalUnitOfWork(newEntity.TemplateId, newEntity.DbFileNameHash,
                             _globalOptions.GetTemplatesFolderPath(), _settingService.GetUncPathToCentralDb()))
                         {
                             //Синхронизация секций  для корректного
-                            var sectionService = new SectionService(unitOfWorkBy);
+                            var sectionService = new SectionService(newJournalUnitOfWork);
                             sectionService.Synchronization();
 
                             //Синхронизация записей для корректного
-                            var fieldService = new FieldService(unitOfWorkBy);
+                            var fieldService = new FieldService(newJournalUnitOfWork);
                             fieldService.Synchronization();
                         }
 
                         CopySections(closedJournal, newEntity);
                     }
 
-                    _journalService.Synchronize(synchronize.ClosedJournalGuid, _globalOptions.GetTemplatesFolderPath());
+                    _journalService.Synchronize(synchronization.ClosedJournalGuid, _globalOptions.GetTemplatesFolderPath());
                 }
 
                 _journalService.EndTransaction();
@@ -1143,7 +1143,7 @@ namespace Briletec.MorBook.Api.Controllers
 
                 stopwatch.Stop();
                 Logger.Log(LogLevel.Info, $"[Synchronize] ({stopwatch.Elapsed:s\\.fff} sec) Завершение синхронизации записей журнала. [UserID: {UserId}] [Version: {VersionHelper.BuildVersion}]");
-                return synchronize;
+                return synchronization;
             }
         }
 
@@ -1258,7 +1258,7 @@ namespace Briletec.MorBook.Api.Controllers
         [NonAction]
         private bool IsNumberedAndLaced(List<Section> sections, GlobalOptions globalOptions)
         {
-            var isNumberedSection = sections.FirstOrDefault(s => s.Name == globalOptions.IsNumberedAndLaced.SectionName);
+            var numberedAndLacedSection = sections.FirstOrDefault(s => s.Name == globalOptions.IsNumberedAndLaced.SectionName);
             var requiredFields = new List<string>
             {
                 globalOptions.IsNumberedAndLaced.CreationDateTimeFieldName,
@@ -1266,11 +1266,11 @@ namespace Briletec.MorBook.Api.Controllers
                 globalOptions.IsNumberedAndLaced.CreatorPositionFieldName
             };
 
-            if (isNumberedSection == null) return false;
+            if (numberedAndLacedSection == null) return false;
 
-            isNumberedSection.IsNumberedAndLaced = true;
+            numberedAndLacedSection.IsNumberedAndLaced = true;
 
-            var fields = isNumberedSection.Fields;
+            var fields = numberedAndLacedSection.Fields;
             if (fields.Count != 3)
             {
                 throw new BusinessLogicException($"Cекция '{globalOptions.IsNumberedAndLaced.SectionName}' \n\t\t\t\t\t\t\t\t\t\t\t\t\t\t   должна состоять из 3-x полей: {string.Join(", ", requiredFields)}");
