@@ -42,8 +42,8 @@ namespace Briletec.MorBook.Api.Controllers
         [HttpGet("All/{templateId}")]
         public IActionResult All(Guid templateId)
         {
-            var tmpReferences = _referenceService.All().Where(r => r.TemplateId == templateId).ToList();
-            var references = tmpReferences.Where(r => r.Type != ReferenceType.Dsn || _odbcService.DSNExists(r.SourceId))
+            var templateReferences = _referenceService.All().Where(r => r.TemplateId == templateId).ToList();
+            var references = templateReferences.Where(r => r.Type != ReferenceType.Dsn || _odbcService.DSNExists(r.SourceId))
                 .ToList();
             return new OkObjectResult(Mapper.Map<List<Reference>, List<ReferenceViewModel>>(references));
         }
@@ -179,12 +179,12 @@ namespace Briletec.MorBook.Api.Controllers
 
         private IActionResult CheckReferenceExpression(Reference reference)
         {
-            if (!Guid.TryParse(reference.SourceId, out var guid))
+            if (!Guid.TryParse(reference.SourceId, out var journalId))
             {
                 throw new BusinessLogicException("В справочнике не корректная ссылка на журнал.");
             }
 
-            var journal = _journalService.Find(guid);
+            var journal = _journalService.Find(journalId);
 
             using (var unitOfWork =
                 new JournalUnitOfWork(journal.TemplateId, journal.DbFileNameHash,
@@ -202,7 +202,7 @@ namespace Briletec.MorBook.Api.Controllers
                 var section = sectionService.Find(sectionId);
                 if (section == null)
                 {
-                    _journalService.Synchronize(guid, _globalOptions.GetTemplatesFolderPath());
+                    _journalService.Synchronize(journalId, _globalOptions.GetTemplatesFolderPath());
                     section = sectionService.Find(sectionId);
                 }
 
