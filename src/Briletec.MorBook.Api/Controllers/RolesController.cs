@@ -103,22 +103,22 @@ namespace Briletec.MorBook.Api.Controllers
         [HttpDelete("{id}")]
         public IActionResult Delete(Guid id)
         {
-            var res = _roleService.Find(id);
+            var role = _roleService.Find(id);
             _roleService.Delete(id);
-            Logger.Log(NLog.LogLevel.Info, "Роль " + res.Name + " удалена из системы.");
+            Logger.Log(NLog.LogLevel.Info, "Роль " + role.Name + " удалена из системы.");
             return this.SuccessDelete();
         }
 
         private IEnumerable<RoleViewModel> FillRoleModels(IEnumerable<Role> roles)
         {
-            int count = _functionService.All().Count();
-            var xres = Mapper.Map<IEnumerable<Role>, IEnumerable<RoleViewModel>>(roles).ToList();
-            foreach (var role in xres)
+            int functionCount = _functionService.All().Count();
+            var roleModels = Mapper.Map<IEnumerable<Role>, IEnumerable<RoleViewModel>>(roles).ToList();
+            foreach (var role in roleModels)
             {
-                role.IsAdmin = role.Functions.Count == count;
+                role.IsAdmin = role.Functions.Count == functionCount;
             }
 
-            return xres;
+            return roleModels;
         }
 
         [HttpGet("IsNameUnique")]
