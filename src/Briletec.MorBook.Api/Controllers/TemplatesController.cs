@@ -80,8 +80,8 @@ namespace Briletec.MorBook.Api.Controllers
 
                 if (dbState.IsReachable)
                 {
-                    var isSyncronized = _synchronizationService.Synchronize(Mapper.Map<LocalOptions>(_globalOptions));
-                    if (isSyncronized)
+                    var isSynchronized = _synchronizationService.Synchronize(Mapper.Map<LocalOptions>(_globalOptions));
+                    if (isSynchronized)
                     {
                         _lastSyncedDateTimeService.SetLastSyncedDateTime(DateTime.UtcNow);
                     }
@@ -158,7 +158,7 @@ namespace Briletec.MorBook.Api.Controllers
                     #region Упрощение разметки документа.
                     //Чистит не допустимую разметку в документе.
 
-                    var wsms = new SimplifyMarkupSettings
+                    var simplifyMarkupSettings = new SimplifyMarkupSettings
                     {
                         AcceptRevisions = false,
                         NormalizeXml = false,
@@ -179,7 +179,7 @@ namespace Briletec.MorBook.Api.Controllers
                         RemoveWebHidden = false,
                         ReplaceTabsWithSpaces = false
                     };
-                    MarkupSimplifier.SimplifyMarkup(document, wsms);
+                    MarkupSimplifier.SimplifyMarkup(document, simplifyMarkupSettings);
                     #endregion
 
                     //Проверяем содержимое документа.
