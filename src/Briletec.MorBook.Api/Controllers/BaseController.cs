@@ -51,7 +51,7 @@ namespace Briletec.MorBook.Api.Controllers
         /// <summary>
         /// Временная папка для загружаемых шаблонов.
         /// </summary>
-        protected string GetTemplateTempFilePath()
+        protected string GetTemplateTempDirectoryPath()
         {
             return Path.Combine(_options.GetTemplatesFolderPath(), "Temp").GetOrCreateDirectory();
         }

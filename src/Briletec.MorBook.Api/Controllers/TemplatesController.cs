@@ -419,7 +419,7 @@ namespace Briletec.MorBook.Api.Controllers
         [NonAction]
         private string GetTemplateTempPath()
         {
-            var templatesTemp = GetTemplateTempFilePath();
+            var templatesTemp = GetTemplateTempDirectoryPath();
             return Directory.GetFiles(templatesTemp).FirstOrDefault();
 
         }
@@ -428,7 +428,7 @@ namespace Briletec.MorBook.Api.Controllers
         private async Task SaveTempTemplate(IFormFile file)
         {
 
-            var templatesTemp = GetTemplateTempFilePath();
+            var templatesTemp = GetTemplateTempDirectoryPath();
 
             //Удаление всех существующих файлов в папке.
             foreach (var tempFile in Directory.GetFiles(templatesTemp))
