@@ -696,8 +696,7 @@ namespace Briletec.MorBook.Api.Controllers
         [Route("GetSectionPartDocxFile")]
         public IActionResult GetSectionPartDocxFile(Guid journalId, Guid sectionId, bool isTablePart)
         {
-            var result = GetSectionPart(journalId, sectionId, isTablePart, out var isNumberedAndLaced);
-            return result;
+            return GetSectionPart(journalId, sectionId, isTablePart, out _);
         }
         
         [HttpGet]
@@ -1153,7 +1152,6 @@ namespace Briletec.MorBook.Api.Controllers
         {
             WordHelper.CheckScanPagesSize(file);
             var journal = _journalService.Find(id);
-            var scanFilePath = Path.Combine(GetJournalDirectoryPath(journal), file.FileName);
             await SaveFormFileToDirectory(file, GetJournalDirectoryPath(journal));
             journal.ScanFileName = file.FileName;
             _journalService.Update(journal);

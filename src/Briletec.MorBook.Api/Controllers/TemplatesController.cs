@@ -133,9 +133,7 @@ namespace Briletec.MorBook.Api.Controllers
                     fieldsViewModel.IsExistReference = false;
                 }
 
-                var result = fieldReferencesViewModels;
-
-                return new OkObjectResult(result);
+                return new OkObjectResult(fieldReferencesViewModels);
             }
             catch (Exception)
             {
