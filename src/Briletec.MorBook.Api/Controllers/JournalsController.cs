@@ -296,7 +296,7 @@ namespace Briletec.MorBook.Api.Controllers
             var stopwatch = new Stopwatch();
             stopwatch.Start();
             Logger.Log(LogLevel.Info, $"[AddNewLine] Сохранение записи в журнал. [UserID: {UserId}] [Version: {VersionHelper.BuildVersion}]");
-            using (var transaction = new System.Transactions.CommittableTransaction(TimeSpan.FromSeconds(240)))
+            using (var transaction = new CommittableTransaction(TimeSpan.FromSeconds(240)))
             {
                 var responseMessage = "Запись сохранена.";
 
@@ -991,7 +991,7 @@ namespace Briletec.MorBook.Api.Controllers
             Logger.Log(LogLevel.Info, $"[GetLocks] Создание лока: [path] - '{uncPath}'.");
             var path = new DirectoryInfo(uncPath);
             IDistributedLock @lock = databaseConfiguration.Type == DatabaseType.SqlServer
-                ? (IDistributedLock) new SqlDistributedLock("MorbookJournalCloseLock", databaseConfiguration.ConnectionString)
+                ? new SqlDistributedLock("MorbookJournalCloseLock", databaseConfiguration.ConnectionString)
                 : new FileDistributedLock(path, "MorbookJournalCloseLock");
             Logger.Log(LogLevel.Info, $"[GetLocks] Лок создан: [lock] - '{@lock}'.");
             var tryCount = 0;
@@ -1074,7 +1074,7 @@ namespace Briletec.MorBook.Api.Controllers
             var stopwatch = new Stopwatch();
             stopwatch.Start();
             Logger.Log(LogLevel.Info, $"[Synchronize] Начало синхронизации записей журнала. [UserID: {UserId}] [Version: {VersionHelper.BuildVersion}]");
-            using (var transaction = new System.Transactions.CommittableTransaction(TimeSpan.FromSeconds(240)))
+            using (var transaction = new CommittableTransaction(TimeSpan.FromSeconds(240)))
             {
                 _journalService.BeginTransaction();
                 var synchronization = _journalService.Synchronize(id, _globalOptions.GetTemplatesFolderPath());

@@ -65,7 +65,7 @@ namespace Briletec.MorBook.Api.Controllers
                 throw new BusinessLogicException(isUnc ? uncError: anotherError);
             }
 
-            if (string.Compare(Path.GetFullPath(settingEditViewModel.Value).TrimEnd('\\'), Path.GetFullPath($"{@"C:\"}").TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) == 0)
+            if (string.Compare(Path.GetFullPath(settingEditViewModel.Value).TrimEnd('\\'), Path.GetFullPath(@"C:\").TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 throw new BusinessLogicException("Путь до корня устройства вида С:\\ запрещен.");
             }

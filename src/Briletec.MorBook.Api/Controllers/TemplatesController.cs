@@ -434,7 +434,7 @@ namespace Briletec.MorBook.Api.Controllers
                 System.IO.File.Delete(tempFile);
             }
 
-            await using (var fileStream = new FileStream(System.IO.Path.Combine(templatesTemp, "Temp.docm"), FileMode.CreateNew))
+            await using (var fileStream = new FileStream(Path.Combine(templatesTemp, "Temp.docm"), FileMode.CreateNew))
             {
                 await file.CopyToAsync(fileStream);
             }
@@ -443,7 +443,7 @@ namespace Briletec.MorBook.Api.Controllers
         [HttpPost("ImportTemplate")]
         public async Task<IActionResult> ImportTemplate(IFormFile file)
         {
-            if (!(file.Length > 0)) throw new System.Exception("Файл пустой.");
+            if (!(file.Length > 0)) throw new Exception("Файл пустой.");
             await SaveTempTemplate(file);
             return Ok();
         }
