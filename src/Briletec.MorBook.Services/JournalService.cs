@@ -232,11 +232,11 @@ namespace Briletec.MorBook.Services
                     Logger.Log(NLog.LogLevel.Warn, timeOutEx,
                         $"[Synchronize] [TransactionAbortedException] Синхронизация журнала: '{journal?.Template?.Name} {(string.IsNullOrEmpty(journal?.Subtype) ? "" : "подтип " + journal.Subtype)} №{journal?.PartNumber}'.");
                 }
-                catch (Exception timeOutEx)
+                catch (Exception ex)
                 {
-                    Logger.Log(NLog.LogLevel.Error, timeOutEx,
+                    Logger.Log(NLog.LogLevel.Error, ex,
                         $"[Synchronize] [Exception] Синхронизация журнала: '{journal?.Template?.Name} {(string.IsNullOrEmpty(journal?.Subtype) ? "" : "подтип " + journal.Subtype)} №{journal?.PartNumber}'.");
-                    throw timeOutEx;
+                    throw ex;
                 }
 
                 return result;
@@ -280,7 +280,7 @@ namespace Briletec.MorBook.Services
         {
             Logger.Log(NLog.LogLevel.Info,
                 $"[Synchronize] Синхронизация значений полей журнала: '{journal?.Template?.Name} {(string.IsNullOrEmpty(journal.Subtype) ? "" : "подтип " + journal.Subtype)} №{journal.PartNumber}'.");
-            DateTime dateTime = DateTime.UtcNow;
+            DateTime syncedAt = DateTime.UtcNow;
             var lastSubTypeJournal = All().Where(j => j.TemplateId == journal.TemplateId && !j.IsArchive && j.Subtype.Equals(journal.Subtype))
                     .OrderByDescending(j => j.PartNumber)
                     .FirstOrDefault();
@@ -309,7 +309,7 @@ namespace Briletec.MorBook.Services
                     var centralValues = uOw.FieldValueRepository.CentralDbcontext.FieldValues.ToList();
                     foreach (var fieldValue in centralValues)
                     {
-                        fieldValue.SyncedAt = dateTime;
+                        fieldValue.SyncedAt = syncedAt;
                         fieldValue.IsSynced = true;
                         uOw.FieldValueRepository.LocalDbContext.FieldValues.Add(fieldValue);
                     }
@@ -343,8 +343,8 @@ namespace Briletec.MorBook.Services
                         }
 
                         var fieldIds = unsyncedFieldValues.Select(fv => fv.FieldId);
-                        var fields = uOw.FieldRepository.All().Select(f => f.Id).ToList();
-                        if (fieldIds.Any(ifi => !fields.Contains(ifi)))
+                        var journalFieldIds = uOw.FieldRepository.All().Select(f => f.Id).ToList();
+                        if (fieldIds.Any(fieldId => !journalFieldIds.Contains(fieldId)))
                         {
                             Logger.Log(NLog.LogLevel.Info,
                                 $"[Synchronize] В ужрнале нет полей, значения которых вставляется: Inserted fieldIds- {string.Join(',', fieldIds)}; " +
@@ -394,13 +394,13 @@ namespace Briletec.MorBook.Services
                     var fieldValueRepository = uOw.FieldValueRepository;
                     var localDbContext = fieldValueRepository.LocalDbContext;
                     var centralDbContext = fieldValueRepository.CentralDbcontext;
-                    var centralFieldValues = localDbContext.FieldValues.Where(fv => fv.IsSynced).ToList();
-                    foreach (var fieldValue in centralFieldValues)
+                    var syncedFieldValues = localDbContext.FieldValues.Where(fv => fv.IsSynced).ToList();
+                    foreach (var fieldValue in syncedFieldValues)
                     {
                         localDbContext.FieldValues.Remove(fieldValue);
                     }
 
-                    var localfieldValues = centralDbContext.FieldValues
+                    var centralFieldValues = centralDbContext.FieldValues
                         .Select(fv => new FieldValue
                         {
                             ChangedAt = fv.ChangedAt,
@@ -419,9 +419,9 @@ namespace Briletec.MorBook.Services
                             Value = fv.Value
                         }).AsNoTracking().ToList();
 
-                    foreach (var item in localfieldValues)
+                    foreach (var item in centralFieldValues)
                     {
-                        item.SyncedAt = dateTime;
+                        item.SyncedAt = syncedAt;
                         item.IsSynced = true;
                         if (item.PartType == PartType.InTablePart)
                         {
@@ -480,7 +480,7 @@ namespace Briletec.MorBook.Services
                             {
                                 foreach (var entity in fieldValueGroup)
                                 {
-                                    entity.SyncedAt = dateTime;
+                                    entity.SyncedAt = syncedAt;
                                     entity.IsSynced = true;
                                     if (entity.PartType == PartType.InTablePart)
                                     {
