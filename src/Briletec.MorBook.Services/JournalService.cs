@@ -518,14 +518,13 @@ namespace Briletec.MorBook.Services
                             {
                                 Logger.Log(NLog.LogLevel.Info,
                                     $"[Synchronize] Выполнилась частичная синхронизация журнала: [RowNumber {nextNumber} <= (MaxInTablePart) {tablePartMaxRows}] '{lastSubTypeJournal.Template.Name} {lastSubTypeJournal.Subtype} №{lastSubTypeJournal.PartNumber}'.");
-                                var result1 = new JournalSynchronization
+                                return new JournalSynchronization
                                 {
                                     SynchronizationStatus = SynchronizationStatus.Warning,
                                     ClosedJournalGuid = lastSubTypeJournal.Id,
                                     LastSyncedDateTime = DateTime.UtcNow.Date.ToLocalTime(),
                                     IsCentralJournalDatabaseAccessable = uOw.CheckConnection()
                                 };
-                                return result1;
                             }
                         }
                     }

@@ -42,8 +42,7 @@ namespace Briletec.MorBook.Services
             try
             {
                 connection = _connectionManager.GetConnection(data.ConnectionString);
-                var result = queryFunc(data, connection);
-                return result;
+                return queryFunc(data, connection);
             }
             catch (Exception ex)
             {
@@ -81,9 +80,7 @@ namespace Briletec.MorBook.Services
                 Logger.Info("Получения списка колонок.");
                 var schema = connection.GetSchema("Columns", new[] { null, null, data.TableName }).AsEnumerable();
 
-                var namesOfColums = schema.Select(t => t.Field<string>("COLUMN_NAME")).ToList();
-
-                return namesOfColums;
+                return schema.Select(t => t.Field<string>("COLUMN_NAME")).ToList();
             }
             catch (Exception ex)
             {
@@ -155,8 +152,7 @@ namespace Briletec.MorBook.Services
             return DoOdbcQuery((data, connection) =>
             {
                 var schema = connection.GetSchema("Tables").AsEnumerable();
-                var result = schema.Select(t => t.Field<string>("TABLE_NAME")).ToList();
-                return result;
+                return schema.Select(t => t.Field<string>("TABLE_NAME")).ToList();
             }, odbcData);
         }
 
@@ -347,8 +343,7 @@ namespace Briletec.MorBook.Services
                 }
 
                 string[] dsnNames = dataSources.GetValueNames();
-                var dataSourceObj = dataSources.GetValue(dsnName);
-                bool result = dataSourceObj != null;
+                bool result = dataSources.GetValue(dsnName) != null;
 
                 string odbcFilePath = GetOdbcFilePath(Registry.CurrentUser, dsnName, out var odbc);
 

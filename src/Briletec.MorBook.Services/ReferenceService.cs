@@ -46,16 +46,13 @@ namespace Briletec.MorBook.Services
                     var excelSource = _excelSourceService.Find(Guid.Parse(reference.SourceId));
                     string excelPath = Path.Combine(_rootPath, _excelOdbcPath, excelSource.Id.ToString());
                     string excelDriver = "{Microsoft Excel Driver (*.xls, *.xlsx, *.xlsm, *.xlsb)}";
-                    string excelConnectionString = "Driver=" + excelDriver + ";DBQ=" + excelPath + ";";
-                    return excelConnectionString;
+                    return "Driver=" + excelDriver + ";DBQ=" + excelPath + ";";
 
                 case ReferenceType.ODBC:
-                    string odbcConnectionString = "DSN=" + reference.SourceId;
-                    return odbcConnectionString;
+                    return "DSN=" + reference.SourceId;
 
                 case ReferenceType.CDToFM:
-                    string cdrConnectionString = string.Empty;
-                    return cdrConnectionString;
+                    return string.Empty;
 
                 default:
                     return string.Empty;

@@ -89,13 +89,11 @@ namespace Briletec.MorBook.Services
                     : "(Информация по серверу недоступна)";
             }
 
-            var dto = new DbInformationDto
+            return new DbInformationDto
             {
                 IsCentralDb = _centralUnitOfWork.IsCentralDatabaseAccessible(),
                 FilePath = filePath
             };
-
-            return dto;
         }
 
         /// <summary>
