@@ -342,10 +342,9 @@ namespace Briletec.MorBook.Services
                     throw new Exception("ODBC Registry key for sources does not exist");
                 }
 
-                string[] dsnNames = dataSources.GetValueNames();
                 bool result = dataSources.GetValue(dsnName) != null;
 
-                string odbcFilePath = GetOdbcFilePath(Registry.CurrentUser, dsnName, out var odbc);
+                string odbcFilePath = GetOdbcFilePath(Registry.CurrentUser, dsnName, out _);
 
                 return result && File.Exists(odbcFilePath);
             }

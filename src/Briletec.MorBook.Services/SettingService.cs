@@ -80,7 +80,6 @@ namespace Briletec.MorBook.Services
             {
                 try
                 {
-                    var dbOptions = new DbContextOptionsBuilder<CentralCommonContext>();
                     DatabaseConfiguration dbConfiguration = DbConfigurationManager.GetCentralCommonDbConfiguration(updatedSetting.Value);
                     MigrationRunner.MigrateUp(dbConfiguration);
                 }
