@@ -36,7 +36,7 @@ namespace Briletec.MorBook.Services
         /// <summary>
         /// Выполняет запрос через ODBC-соединение, при ошибке ODBC переподключается и повторяет запрос
         /// </summary>
-        public T DoOdbcQuery<T>(Func<OdbcData, OdbcConnection, T> queryFunc, OdbcData data, int count = 0)
+        public T DoOdbcQuery<T>(Func<OdbcData, OdbcConnection, T> queryFunc, OdbcData data, int retryCount = 0)
         {
             OdbcConnection connection = null;
             try
@@ -47,11 +47,11 @@ namespace Briletec.MorBook.Services
             catch (Exception ex)
             {
                 var odbcException = ex as OdbcException ?? ex.InnerException as OdbcException;
-                if (odbcException != null && count < 5)
+                if (odbcException != null && retryCount < 5)
                 {
                     connection?.Dispose();
                     _connectionManager.CloseConnection(data.ConnectionString);
-                    return DoOdbcQuery(queryFunc, data, count + 1);
+                    return DoOdbcQuery(queryFunc, data, retryCount + 1);
                 }
 
                 throw;
@@ -95,7 +95,7 @@ namespace Briletec.MorBook.Services
                 return DoOdbcQuery(
                         (data, connection) =>
                         {
-                            var list = new List<ReferenceData>();
+                            var referenceData = new List<ReferenceData>();
 
                             Logger.Info("Получение списка колонок справочника.");
                             var columns = GetColumnsWithConnection(data, connection);
@@ -105,9 +105,9 @@ namespace Briletec.MorBook.Services
 
                             foreach (string column in columns)
                             {
-                                string leftOperator = connection.DataSource.ToUpper() == "ACCESS" ? "`" : "[";
-                                string rightOperator = connection.DataSource.ToUpper() == "ACCESS" ? "`" : "]";
-                                string lookForValue = leftOperator + column + rightOperator;
+                                string leftQuote = connection.DataSource.ToUpper() == "ACCESS" ? "`" : "[";
+                                string rightQuote = connection.DataSource.ToUpper() == "ACCESS" ? "`" : "]";
+                                string lookForValue = leftQuote + column + rightQuote;
                                 string replaceValue = GetPreparedColumn(fieldReference.Reference, column, connection.Driver);
                                 if (keyExpression.Contains(lookForValue))
                                 {
@@ -134,10 +134,10 @@ namespace Briletec.MorBook.Services
                                 {
                                     string key = dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0);
                                     string value = dataReader.IsDBNull(1) ? string.Empty : dataReader.GetString(1);
-                                    list.Add(new ReferenceData { Id = i, Key = key, Value = value });
+                                    referenceData.Add(new ReferenceData { Id = i, Key = key, Value = value });
                                     i++;
                                 }
-                                return list;
+                                return referenceData;
                             }
                         }, odbcData).ToList();
             }
