@@ -317,9 +317,9 @@ namespace Briletec.MorBook.Services
                     // переносятся только в более новый журнал; без него остаются в этом
                     foreach (var fieldValue in lastSubTypeJournal != null ? unsyncedFieldValues : new List<FieldValue>())
                     {
-                        var fieldValueTemp =
+                        var localFieldValue =
                             uOw.FieldValueRepository.LocalDbContext.FieldValues.Find(fieldValue.Id);
-                        uOw.FieldValueRepository.LocalDbContext.FieldValues.Remove(fieldValueTemp);
+                        uOw.FieldValueRepository.LocalDbContext.FieldValues.Remove(localFieldValue);
                     }
 
                     uOw.FieldValueRepository.LocalDbContext.SaveChanges();

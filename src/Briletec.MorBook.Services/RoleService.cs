@@ -28,16 +28,16 @@ namespace Briletec.MorBook.Services
             if (!IsCentralDatabaseAccessable())
                 throw new Exception("Отсутствует подключение к центральной БД.");
 
-            var defaultRole = BaseRepository.Find(role.Id);
+            var currentRole = BaseRepository.Find(role.Id);
 
-            if (!CheckRoleFunctions(defaultRole, role))
+            if (!CheckRoleFunctions(currentRole, role))
             {
                 throw new Exception("Невозможно изменить единственную роль с функциями управления ролями.");
             }
 
-            var bookUpdated = ((CommonUnitOfWork)UnitOfWork).RoleRepository.Update(role, defaultRole);
+            var updatedRole = ((CommonUnitOfWork)UnitOfWork).RoleRepository.Update(role, currentRole);
             UnitOfWork.Save();
-            return bookUpdated;
+            return updatedRole;
         }
 
         /// <summary>

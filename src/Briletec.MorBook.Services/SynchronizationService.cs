@@ -153,9 +153,9 @@ namespace Briletec.MorBook.Services
 
                 if (File.Exists(fileLocalPath) && template.FileContent == null)
                 {
-                    using var oFileStream = File.OpenRead(fileLocalPath);
-                    var buffer = new byte[oFileStream.Length];
-                    oFileStream.Read(buffer, 0, buffer.Length);
+                    using var fileStream = File.OpenRead(fileLocalPath);
+                    var buffer = new byte[fileStream.Length];
+                    fileStream.Read(buffer, 0, buffer.Length);
                     template.FileContent = buffer;
 
                     _centralUnitOfWork.TemplateRepository.Update(template);

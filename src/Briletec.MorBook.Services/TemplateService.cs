@@ -18,8 +18,8 @@ namespace Briletec.MorBook.Services
         public List<Template> All(Guid userId) => UnitOfWork
             .GetRepository<Domain.Entities.Journal>()
             .All()
-            .Where(t => t.UserJournals.Any(z => z.UserId == userId && !z.Journal.IsArchive))
-            .Select(t => t.Template)
+            .Where(j => j.UserJournals.Any(uj => uj.UserId == userId && !uj.Journal.IsArchive))
+            .Select(j => j.Template)
             .Distinct()
             .ToList();
 
