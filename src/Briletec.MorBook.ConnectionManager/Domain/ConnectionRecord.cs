@@ -27,7 +27,7 @@ namespace Briletec.MorBook.ConnectionManager.Domain
         public string Password { get; set; }
 
         [DataMember(IsRequired = true, Name = "Password", Order = 3)]
-        public string P { get; set; }
+        public string EncryptedPassword { get; set; }
 
         [DataMember(IsRequired = true, Name = "DbName", Order = 1)]
         public string Database { get; set; }

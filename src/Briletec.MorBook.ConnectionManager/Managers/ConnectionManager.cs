@@ -43,7 +43,7 @@ namespace Briletec.MorBook.ConnectionManager.Managers
                 .Append(record.Server)
                 .Append(record.Database)
                 .Append(record.Login)
-                .Append(record.P)
+                .Append(record.EncryptedPassword)
                 .Append(salt)
                 .ToString());
 
@@ -81,7 +81,7 @@ namespace Briletec.MorBook.ConnectionManager.Managers
                 }
             }
             
-            cr.Password = encryptionManager.DecryptValue(Convert.FromBase64String(cr.P), "*");
+            cr.Password = encryptionManager.DecryptValue(Convert.FromBase64String(cr.EncryptedPassword), "*");
             return cr;
         }
 
@@ -100,7 +100,7 @@ namespace Briletec.MorBook.ConnectionManager.Managers
                     Encoding = Encoding.UTF8
                 });
                 
-                record.P = Convert.ToBase64String(encryptionManager.EncryptValue(record.Password, "*"));
+                record.EncryptedPassword = Convert.ToBase64String(encryptionManager.EncryptValue(record.Password, "*"));
                 record.CheckSum = Convert.ToBase64String(HashAlg.ComputeHash(FlattenRecord(record, "-1")));
                 dcs.WriteObject(writer, record);
                 writer.Flush();
