@@ -34,7 +34,7 @@ namespace Briletec.MorBook.ConnectionManager.Managers
             return CheckConnection(record);
         }
 
-        private static readonly object obj = new Object();
+        private static readonly object FileLock = new Object();
 
         private static readonly HashAlgorithm HashAlg = SHA256.Create();
 
@@ -54,16 +54,16 @@ namespace Briletec.MorBook.ConnectionManager.Managers
                 throw new ArgumentNullException(nameof(file));
             }
 
-            var dcs = new DataContractSerializer(typeof(ConnectionRecord));
-            ConnectionRecord cr;
+            var serializer = new DataContractSerializer(typeof(ConnectionRecord));
+            ConnectionRecord record;
 
-            lock (obj)
+            lock (FileLock)
             {                     
                 using (var fs = new FileStream(file.FullName, FileMode.Open, FileAccess.Read))
                 {
                     try
                     {
-                        cr = (ConnectionRecord)dcs.ReadObject(fs);
+                        record = (ConnectionRecord)serializer.ReadObject(fs);
                     }
                     catch (Exception ex)
                     {                        
@@ -72,17 +72,17 @@ namespace Briletec.MorBook.ConnectionManager.Managers
                                 "(соединение с ЦБД невозможно).", ex);
                     }
                 }
-                var hash = Convert.ToBase64String(HashAlg.ComputeHash(FlattenRecord(cr, "-1")));
+                var hash = Convert.ToBase64String(HashAlg.ComputeHash(FlattenRecord(record, "-1")));
                 
-                if (!cr.CheckSum.Equals(hash))
+                if (!record.CheckSum.Equals(hash))
                 {
                     throw new ApplicationException("Ошибка цифровой подписи файла SQL соединения " +
                         "(соединение с ЦБД невозможно)");
                 }
             }
             
-            cr.Password = encryptionManager.DecryptValue(Convert.FromBase64String(cr.EncryptedPassword), "*");
-            return cr;
+            record.Password = encryptionManager.DecryptValue(Convert.FromBase64String(record.EncryptedPassword), "*");
+            return record;
         }
 
         public Task SaveConnectionFile(ConnectionRecord record, FileInfo file)
@@ -92,7 +92,7 @@ namespace Briletec.MorBook.ConnectionManager.Managers
             return CheckConnection(record).ContinueWith(task =>
             {
                 var status = task.Result;
-                var dcs = new DataContractSerializer(typeof(ConnectionRecord));                
+                var serializer = new DataContractSerializer(typeof(ConnectionRecord));                
                 var memoryStream = new MemoryStream();
                 var writer = XmlWriter.Create(memoryStream, new XmlWriterSettings
                 {
@@ -102,7 +102,7 @@ namespace Briletec.MorBook.ConnectionManager.Managers
                 
                 record.EncryptedPassword = Convert.ToBase64String(encryptionManager.EncryptValue(record.Password, "*"));
                 record.CheckSum = Convert.ToBase64String(HashAlg.ComputeHash(FlattenRecord(record, "-1")));
-                dcs.WriteObject(writer, record);
+                serializer.WriteObject(writer, record);
                 writer.Flush();
 
                 using (var fs = file.Open(FileMode.Create))
