@@ -57,9 +57,7 @@ namespace Briletec.MorBook.ConnectionManager.Managers
 
             builder.InitialCatalog = "master";
 
-            var cs = builder.ConnectionString;
-
-            using (var connection = new SqlConnection(cs))
+            using (var connection = new SqlConnection(builder.ConnectionString))
             {
                 connection.Open();
                 
@@ -81,9 +79,8 @@ namespace Briletec.MorBook.ConnectionManager.Managers
             return await Task.Run(async () =>
             {
                 var builder = CreateConnectionStringBuilder(status.Connection);
-                var cs = builder.ConnectionString;
 
-                using (var connection = new SqlConnection(cs))
+                using (var connection = new SqlConnection(builder.ConnectionString))
                 {
                     connection.Open();
 
