@@ -5,6 +5,6 @@ namespace Briletec.MorBook.Services.Contracts
     public interface IFieldReferenceService : IBaseService<FieldReference>
     {
         void Delete(FieldReference fieldReference);
-        void DeleteGroup(System.Collections.Generic.IEnumerable<FieldReference> fieldReference);
+        void DeleteGroup(System.Collections.Generic.IEnumerable<FieldReference> fieldReferences);
     }
 }

@@ -16,13 +16,13 @@ namespace Briletec.MorBook.Services.Contracts
 
         Domain.Entities.Journal FindAsNoTracking(Guid id);
 
-        Domain.Entities.Journal Close(Domain.Entities.Journal dto);
+        Domain.Entities.Journal Close(Domain.Entities.Journal journal);
 
-        Domain.Entities.Journal CreateCopy(Domain.Entities.Journal newDto);
+        Domain.Entities.Journal CreateCopy(Domain.Entities.Journal journal);
 
         Domain.Entities.Journal Create(Template template, string subtype = null);
 
-        Domain.Entities.Journal CreateSubtype(Domain.Entities.Journal newDto, string subtype = null);
+        Domain.Entities.Journal CreateSubtype(Domain.Entities.Journal journal, string subtype = null);
 
         /// <summary>
         /// Сихронизирует журнала

@@ -13,7 +13,7 @@ namespace Briletec.MorBook.Services.Contracts
         /// <summary>
         /// Добавить роль
         /// </summary>
-        Role Add(Role dto);
+        Role Add(Role role);
 
         /// <summary>
         /// Проверка уникальности имени.
