@@ -18,11 +18,11 @@ namespace Briletec.MorBook.Services.Contracts
 
         Domain.Entities.Journal Close(Domain.Entities.Journal journal);
 
-        Domain.Entities.Journal CreateCopy(Domain.Entities.Journal journal);
+        Domain.Entities.Journal CreateCopy(Domain.Entities.Journal newJournal);
 
         Domain.Entities.Journal Create(Template template, string subtype = null);
 
-        Domain.Entities.Journal CreateSubtype(Domain.Entities.Journal journal, string subtype = null);
+        Domain.Entities.Journal CreateSubtype(Domain.Entities.Journal newJournal, string subtype = null);
 
         /// <summary>
         /// Сихронизирует журнала

@@ -27,9 +27,9 @@ namespace Briletec.MorBook.Services
         /// <summary>
         /// Удаляет группу связей
         /// </summary>
-        public void DeleteGroup(IEnumerable<FieldReference> fieldReference)
+        public void DeleteGroup(IEnumerable<FieldReference> fieldReferences)
         {
-            foreach (var item in fieldReference)
+            foreach (var item in fieldReferences)
                 BaseRepository.Delete(item);
             UnitOfWork.Save();
         }

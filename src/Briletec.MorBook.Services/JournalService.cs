@@ -118,13 +118,13 @@ namespace Briletec.MorBook.Services
         /// <summary>
         /// Закрытие журнала
         /// </summary>
-        /// <param name="dto">Журнал</param>
+        /// <param name="journal">Журнал</param>
         /// <returns></returns>
-        public JournalEntity Close(JournalEntity dto)
+        public JournalEntity Close(JournalEntity journal)
         {
-            dto.IsArchive = true;
-            dto.EndDate = DateTime.Now;
-            return base.Update(dto);
+            journal.IsArchive = true;
+            journal.EndDate = DateTime.Now;
+            return base.Update(journal);
         }
 
         /// <summary>
@@ -151,33 +151,33 @@ namespace Briletec.MorBook.Services
         /// <summary>
         /// Создание копии журнала
         /// </summary>
-        /// <param name="newDto"></param>
+        /// <param name="newJournal"></param>
         /// <returns></returns>
-        public JournalEntity CreateCopy(JournalEntity newDto)
+        public JournalEntity CreateCopy(JournalEntity newJournal)
         {
-            newDto.Id = Guid.NewGuid();
-            newDto.PartNumber++;
-            newDto.DbFileNameHash = $"{Guid.NewGuid()}.db";
-            newDto.ScanFileName = null;
-            return Add(newDto);
+            newJournal.Id = Guid.NewGuid();
+            newJournal.PartNumber++;
+            newJournal.DbFileNameHash = $"{Guid.NewGuid()}.db";
+            newJournal.ScanFileName = null;
+            return Add(newJournal);
         }
 
         /// <summary>
         /// создает новый подтип журнала
         /// </summary>
-        /// <param name="newDto">Журнал</param>
+        /// <param name="newJournal">Журнал</param>
         /// <param name="subtype">Подтип журнала</param>
         /// <returns></returns>
-        public JournalEntity CreateSubtype(JournalEntity newDto, string subtype = null)
+        public JournalEntity CreateSubtype(JournalEntity newJournal, string subtype = null)
         {
-            newDto.Id = Guid.NewGuid();
-            newDto.PartNumber = 1;
-            newDto.IsArchive = false;
-            newDto.StartDate = DateTime.Now;
-            newDto.DbFileNameHash = $"{Guid.NewGuid()}.db";
-            newDto.Subtype = subtype;
-            newDto.ScanFileName = null;
-            var journal = Add(newDto);
+            newJournal.Id = Guid.NewGuid();
+            newJournal.PartNumber = 1;
+            newJournal.IsArchive = false;
+            newJournal.StartDate = DateTime.Now;
+            newJournal.DbFileNameHash = $"{Guid.NewGuid()}.db";
+            newJournal.Subtype = subtype;
+            newJournal.ScanFileName = null;
+            var journal = Add(newJournal);
             Logger.Log(NLog.LogLevel.Info,
                 $"Был создан журнал '{journal?.Template?.Name} {(string.IsNullOrEmpty(journal.Subtype) ? "" : "подтип " + journal.Subtype)} №{journal.PartNumber}'.");
             return journal;
