@@ -6,9 +6,9 @@ using System.Text;
 
 namespace Briletec.MorBook.Api.Helpers
 {
-    public static class SingingHelper
+    public static class SigningHelper
     {
-        public static bool VerifyString(string singingString, string encryptedString, string key)
+        public static bool VerifyString(string signedString, string encryptedString, string key)
         {
             string decryptedString;
             try
@@ -19,7 +19,7 @@ namespace Briletec.MorBook.Api.Helpers
             {
                 return false;
             }
-            return singingString.Equals(decryptedString);
+            return signedString.Equals(decryptedString);
         }
 
 
