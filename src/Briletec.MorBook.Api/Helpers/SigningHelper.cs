@@ -37,10 +37,10 @@ namespace Briletec.MorBook.Api.Helpers
                 using var csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write);
                 using (var swEncrypt = new StreamWriter(csEncrypt)) swEncrypt.Write(text);
                 var iv = aesAlg.IV;
-                var decryptedContent = msEncrypt.ToArray();
-                var result = new byte[iv.Length + decryptedContent.Length];
+                var encryptedContent = msEncrypt.ToArray();
+                var result = new byte[iv.Length + encryptedContent.Length];
                 Array.Copy(iv, 0, result, 0, iv.Length);
-                Array.Copy(decryptedContent, 0, result, iv.Length, decryptedContent.Length);
+                Array.Copy(encryptedContent, 0, result, iv.Length, encryptedContent.Length);
                 encrypted = Convert.ToBase64String(result);
             }
 
