@@ -253,7 +253,7 @@ namespace Briletec.MorBook.Api.Controllers
             if (currentTemplate != null)
             {
                 _templateService.Delete(currentTemplate.Id);
-                GetTemplateFilePath(currentTemplate).DeleFileDirectoryIfExist();
+                GetTemplateFilePath(currentTemplate).DeleteFileDirectoryIfExist();
                 Logger.Error($"Из системы удален шаблон: '{currentTemplate.Name}' из-за ошибки.");
             }
         }

@@ -19,7 +19,7 @@ namespace Briletec.MorBook.Api.Extensions
         /// <summary>
         /// Удаляет папку файла со всем содержимым, если она существует.
         /// </summary>
-        public static void DeleFileDirectoryIfExist(this string filePath)
+        public static void DeleteFileDirectoryIfExist(this string filePath)
         {
             var directory = Path.GetDirectoryName(filePath);
             if (Directory.Exists(directory))

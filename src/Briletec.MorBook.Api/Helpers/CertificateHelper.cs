@@ -33,19 +33,19 @@ namespace Briletec.MorBook.Api.Helpers
 
         public static string GetOrganizationFromCertificate(X509Certificate2 certificate)
         {
-            var dict = GetDictionaryFromCortificatField(certificate.Subject);
+            var dict = GetDictionaryFromCertificateField(certificate.Subject);
             return dict.TryGetValue("CN", out string surname) ? surname : string.Empty;
         }
 
         public static string GetFullNameFromCertificate(X509Certificate2 certificate)
         {
-            var dict = GetDictionaryFromCortificatField(certificate.Subject);
+            var dict = GetDictionaryFromCertificateField(certificate.Subject);
             string surname = dict.TryGetValue("SN", out string snValue) ? " " + snValue : string.Empty;
             string name = dict.TryGetValue("G", out string gValue) ? gValue : string.Empty;
             return !string.IsNullOrWhiteSpace(name) ? name + surname + "   " : string.Empty;
         }
 
-        public static Dictionary<string, string> GetDictionaryFromCortificatField(string field)
+        public static Dictionary<string, string> GetDictionaryFromCertificateField(string field)
         {
             Dictionary<string, string> dict = new Dictionary<string, string>();
             var splits = Regex.Split(field, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)"); // запятые внутри значения в кавычках не делят

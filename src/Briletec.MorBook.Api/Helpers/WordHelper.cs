@@ -552,10 +552,10 @@ namespace Briletec.MorBook.Api.Helpers
                 finalDocument.Save();
             }
 
-            return tempDocx.SplitDocumetnByPages();
+            return tempDocx.SplitDocumentByPages();
         }
 
-        public static List<string> SplitDocumetnByPages(this string filePath, bool isMove = true, string extension = ".docm")
+        public static List<string> SplitDocumentByPages(this string filePath, bool isMove = true, string extension = ".docm")
         {
             var pdfDocumentPath = DocumentProcessing.ConvertDocxToPdf(filePath, isMove, extension);
             return PdfHelper.SplitPdfByPages(pdfDocumentPath);
@@ -569,7 +569,7 @@ namespace Briletec.MorBook.Api.Helpers
                 formFile.CopyTo(stream);
                 stream.Flush();
 
-                int numberPages = path.SplitDocumetnByPages(false, ".docx").Count;
+                int numberPages = path.SplitDocumentByPages(false, ".docx").Count;
 
                 if (numberPages != 1)
                 {
@@ -1173,11 +1173,11 @@ namespace Briletec.MorBook.Api.Helpers
             }
         }
 
-        public static bool CheckSectionFieldExistence(this ICollection<Field> fields, string secionName, string name)
+        public static bool CheckSectionFieldExistence(this ICollection<Field> fields, string sectionName, string name)
         {
             if (fields.All(t => t.Name != name))
             {
-                throw new Exception("В секции '" + secionName + "' отсутствует поле '" + name + "'");
+                throw new Exception("В секции '" + sectionName + "' отсутствует поле '" + name + "'");
             }
 
             return true;
