@@ -34,7 +34,7 @@ namespace Briletec.MorBook.Api.Helpers
         public static string GetOrganizationFromCertificate(X509Certificate2 certificate)
         {
             var dict = GetDictionaryFromCertificateField(certificate.Subject);
-            return dict.TryGetValue("CN", out string surname) ? surname : string.Empty;
+            return dict.TryGetValue("CN", out string commonName) ? commonName : string.Empty;
         }
 
         public static string GetFullNameFromCertificate(X509Certificate2 certificate)

@@ -376,13 +376,13 @@ namespace Briletec.MorBook.Api.Helpers
             int pageCoefficient = tableCells.GetPageCoefficientAndAlignTableRowHeight(innerTable);
 
             // need for synchronisation followed tables.
-            TableRowHeight headertableHeight = ((TableRow)tableCells.FirstOrDefault()?.Parent).GetTableRowHeight();
-            if (headertableHeight == null)
+            TableRowHeight tablePartRowHeight = ((TableRow)tableCells.FirstOrDefault()?.Parent).GetTableRowHeight();
+            if (tablePartRowHeight == null)
             {
                 throw new BusinessLogicException(@"У строки табличной части таблицы-секции должна стоять высота строки в ""см"", режим ""точно"". В шаблоне выделите строку ""табличной части"", нажмите ""Свойства таблицы"" во вкладке строка в подразделе ""Размер"" установите флажок ""высота"", задайте высоту в ""см"" и установите режим ""точно"".");
             }
 
-            decimal headertableHeight1 = (uint)headertableHeight.Val;
+            decimal tablePartRowHeightValue = (uint)tablePartRowHeight.Val;
 
             TableCell headerCell = table.GetHeaderCell(sectionName);
             if (headerCell?.Parent is TableRow headerRow)
@@ -406,7 +406,7 @@ namespace Briletec.MorBook.Api.Helpers
                 }
             }
 
-            decimal pageContentHeight = (decimal)pageHeight - headertableHeight1;
+            decimal pageContentHeight = pageHeight - tablePartRowHeightValue;
             decimal lastRowHeight = (uint)innerTable.Elements<TableRow>().LastOrDefault().GetTableRowHeight().Val;
             pageSize = (int)Math.Ceiling(pageContentHeight / lastRowHeight);
 
@@ -641,7 +641,7 @@ namespace Briletec.MorBook.Api.Helpers
                     var field = fields.Value.GetTableField(fieldCode.Text);
                     if (field != null)
                     {
-                        var savedProperty = field.SetTableCustomProperty(document);
+                        var uniqueCode = field.SetTableCustomProperty(document);
 
                         if (field.Name.IsFieldNameSignature())
                         {
@@ -650,7 +650,7 @@ namespace Briletec.MorBook.Api.Helpers
                         }
 
                         //in this case we change value of each Custom Field by adding generated UniqueCode (because we need to replace existed file in final pages. We can not do it if they have same names).
-                        fieldCode.Text = fieldCode.Text.Replace(field.Name, field.Name + savedProperty);
+                        fieldCode.Text = fieldCode.Text.Replace(field.Name, field.Name + uniqueCode);
                         tableRow.SetStrikeToTableRow(field.IsMarkAsError);
                     }
                 }
@@ -660,14 +660,14 @@ namespace Briletec.MorBook.Api.Helpers
                     var field = fields.Value.GetTableField(simpleField.Instruction.Value);
                     if (field != null)
                     {
-                        var savedProperty = field.SetTableCustomProperty(document);
+                        var uniqueCode = field.SetTableCustomProperty(document);
 
                         if (field.Name.IsFieldNameSignature())
                         {
                             continue;
                         }
 
-                        simpleField.Instruction = new StringValue(simpleField.Instruction.Value.Replace(field.Name, field.Name + savedProperty));
+                        simpleField.Instruction = new StringValue(simpleField.Instruction.Value.Replace(field.Name, field.Name + uniqueCode));
                         tableRow.SetStrikeToTableRow(field.IsMarkAsError);
                     }
                 }
@@ -833,17 +833,17 @@ namespace Briletec.MorBook.Api.Helpers
         private static Drawing GetImageElement(string imagePartId, string fileName, string pictureName, double width, double height)
         {
             // from pixels to EMU
-            double cmIdx = 914400;
-            double pxIdx = 96.0;
+            double emuPerInch = 914400;
+            double pixelsPerInch = 96.0;
 
-            double widthInCm = width * cmIdx / pxIdx;
-            double heightInCm = height * cmIdx / pxIdx;
+            double widthInEmu = width * emuPerInch / pixelsPerInch;
+            double heightInEmu = height * emuPerInch / pixelsPerInch;
             
             // Define the reference of the image.
             var element =
                  new Drawing(
                      new DocumentFormat.OpenXml.Drawing.Wordprocessing.Inline(
-                         new DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent(){Cx = (long)widthInCm, Cy = (long)heightInCm},
+                         new DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent(){Cx = (long)widthInEmu, Cy = (long)heightInEmu},
                          new DocumentFormat.OpenXml.Drawing.Wordprocessing.EffectExtent
                          {
                              LeftEdge = 0L,
@@ -882,7 +882,7 @@ namespace Briletec.MorBook.Api.Helpers
                                          new DocumentFormat.OpenXml.Drawing.Pictures.ShapeProperties(
                                              new DocumentFormat.OpenXml.Drawing.Transform2D(
                                                  new A.Offset() { X = 0L, Y = 0L },
-                                                 new A.Extents() { Cx = (long)widthInCm, Cy = (long)heightInCm }),
+                                                 new A.Extents() { Cx = (long)widthInEmu, Cy = (long)heightInEmu }),
                                              new A.PresetGeometry(
                                                  new A.AdjustValueList()
                                              )
@@ -1001,11 +1001,11 @@ namespace Briletec.MorBook.Api.Helpers
                                                                            == fieldValueView.Name);
                 if (customProp != null)
                 {
-                    var docName = Guid.NewGuid();                    
+                    var uniqueCode = Guid.NewGuid();                    
                     CustomDocumentProperty prop = new CustomDocumentProperty
                     {
                         FormatId = "{D5CDD505-2E9C-101B-9397-08002B2CF9AE}",
-                        Name = customProp.Name + docName.ToString(),
+                        Name = customProp.Name + uniqueCode.ToString(),
                     };
 
                     if (fieldValueView.Type != PropertyType.String && string.IsNullOrEmpty(fieldValueView.Value))
@@ -1059,7 +1059,7 @@ namespace Briletec.MorBook.Api.Helpers
                         newProp.PropertyId = propId++;
                     }
 
-                    return docName;
+                    return uniqueCode;
                 }
             }
 
@@ -1236,9 +1236,9 @@ namespace Briletec.MorBook.Api.Helpers
             return fieldName.ToLower().Contains(SIGNATURE_NAME);
         }
 
-        public static void ValidateWordDocument(this string stream) 
+        public static void ValidateWordDocument(this string filePath) 
         {
-            using (var wordDoc = WordprocessingDocument.Open(stream, true))
+            using (var wordDoc = WordprocessingDocument.Open(filePath, true))
             {
                 try
                 {
