@@ -21,8 +21,8 @@ namespace Briletec.MorBook.Api.Mapper {
                     }
                 })
                 .AfterMap((model, domain) => {
-                    foreach (var domainUserRole in domain.UserJournals) {
-                        domainUserRole.UserId = domain.Id;
+                    foreach (var domainUserJournal in domain.UserJournals) {
+                        domainUserJournal.UserId = domain.Id;
                     }
                 });
             CreateMap<FunctionViewModel, Function>()
