@@ -13,22 +13,22 @@ namespace Briletec.MorBook.Api.Helpers
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
 
-            var list = new X509Certificate2Collection();
+            var certificates = new X509Certificate2Collection();
             foreach (X509Certificate2 cert in store.Certificates)
             {
                 if (cert.Subject.Contains("SN="))
                 {
-                    list.Add(cert);
+                    certificates.Add(cert);
                 }
                     
             }
-            var validateList = list.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
-            var scollection = X509Certificate2UI.SelectFromCollection(validateList, 
+            var validCertificates = certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            var selectedCertificates = X509Certificate2UI.SelectFromCollection(validCertificates, 
                 "Выбор секретного ключа по сертификату", 
                 "Выберите сертификат соответствующий Вашему секретному ключу.", 
                 X509SelectionFlag.SingleSelection);
-            if (scollection.Count == 0) return null;
-            return scollection[0];
+            if (selectedCertificates.Count == 0) return null;
+            return selectedCertificates[0];
         }
 
         public static string GetOrganizationFromCertificate(X509Certificate2 certificate)

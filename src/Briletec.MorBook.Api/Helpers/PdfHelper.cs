@@ -28,27 +28,27 @@ namespace Briletec.MorBook.Api.Helpers
 
         public static void AppendPdf(this string inputPdf, string filePath, bool isInputCreate, bool isSpreadSection)
         {
-            PdfDocument mainPpoDocument = isInputCreate ? new PdfDocument() : PdfReader.Open(inputPdf, PdfDocumentOpenMode.Import);
-            PdfDocument inputPpoDocument = PdfReader.Open(filePath, PdfDocumentOpenMode.Import);
-            var orientation = mainPpoDocument.Pages.GetPageOrientation() ?? inputPpoDocument.Pages.GetPageOrientation() ?? PdfSharpCore.PageOrientation.Portrait;
+            PdfDocument mainDocument = isInputCreate ? new PdfDocument() : PdfReader.Open(inputPdf, PdfDocumentOpenMode.Import);
+            PdfDocument appendedDocument = PdfReader.Open(filePath, PdfDocumentOpenMode.Import);
+            var orientation = mainDocument.Pages.GetPageOrientation() ?? appendedDocument.Pages.GetPageOrientation() ?? PdfSharpCore.PageOrientation.Portrait;
             if (isSpreadSection)
             {
-                if (mainPpoDocument.PageCount % 2 == 0)
+                if (mainDocument.PageCount % 2 == 0)
                 {
                     using (PdfDocument newDocument = new PdfDocument())
                     {
-                        mainPpoDocument.CopyPagesTo(newDocument);
+                        mainDocument.CopyPagesTo(newDocument);
                         PdfPage page = new PdfPage() { Orientation = orientation };
                         newDocument.AddPage(page);
                         newDocument.Save(inputPdf);
-                        mainPpoDocument = PdfReader.Open(inputPdf, PdfDocumentOpenMode.Import);
+                        mainDocument = PdfReader.Open(inputPdf, PdfDocumentOpenMode.Import);
                     }
                 }
             }
             using (PdfDocument newDocument = new PdfDocument())
             {
-                mainPpoDocument.CopyPagesTo(newDocument);
-                inputPpoDocument.CopyPagesTo(newDocument);
+                mainDocument.CopyPagesTo(newDocument);
+                appendedDocument.CopyPagesTo(newDocument);
                 newDocument.Save(inputPdf);
             }
         }

@@ -10,16 +10,16 @@ namespace Briletec.MorBook.Api.Helpers
             {
                 var plainLength = length - (value?.Length ?? 0);
                 var tabCount = plainLength / 5;
-                string textl = "";
-                var ostalos = plainLength % 5;
-                ostalos = ostalos > 0 ? ostalos - 1 : ostalos;
+                string tabs = "";
+                var spaceCount = plainLength % 5;
+                spaceCount = spaceCount > 0 ? spaceCount - 1 : spaceCount;
 
                 for (var i = 0; i < tabCount; i++)
                 {
-                    textl += new string('\t', 1) + new string(' ', 1);
+                    tabs += new string('\t', 1) + new string(' ', 1);
                 }
 
-                return value + textl + new string(' ', ostalos);
+                return value + tabs + new string(' ', spaceCount);
             }
 
             return value;

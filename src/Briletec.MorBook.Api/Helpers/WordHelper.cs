@@ -444,7 +444,7 @@ namespace Briletec.MorBook.Api.Helpers
                 throw new BusinessLogicException("Ошибка. У документа отсутствуeт размер страницы.");
             }
 
-            UInt32Value pageHight = page.Height;
+            UInt32Value pageHeight = page.Height;
 
             var pageMargin = sectionProperties.Elements<PageMargin>().FirstOrDefault();
             if (pageMargin == null)
@@ -452,7 +452,7 @@ namespace Briletec.MorBook.Api.Helpers
                 throw new BusinessLogicException("Ошибка. У документа отсутствуют поля.");
             }
 
-            return (int)((uint)pageHight - (Convert.ToUInt32(pageMargin.Top.Value) + Convert.ToUInt32(pageMargin.Bottom.Value)));
+            return (int)((uint)pageHeight - (Convert.ToUInt32(pageMargin.Top.Value) + Convert.ToUInt32(pageMargin.Bottom.Value)));
         }
 
         private static decimal GetTableHeaderHeight(this Table table, string sectionName = "")
@@ -605,10 +605,10 @@ namespace Briletec.MorBook.Api.Helpers
             {
                 if (tableRow.Elements<TableRowProperties>().FirstOrDefault() == null)
                 {
-                    var newPropriety = new TableRowProperties();
-                    newPropriety.Append(height.CloneNode(true));
+                    var newProperties = new TableRowProperties();
+                    newProperties.Append(height.CloneNode(true));
 
-                    tableRow.Append(newPropriety);
+                    tableRow.Append(newProperties);
                 }
                 else
                 {
@@ -1216,16 +1216,16 @@ namespace Briletec.MorBook.Api.Helpers
             }
         }
 
-        public static string CopyImage(this WordprocessingDocument newDoc, string relId, WordprocessingDocument org)
+        public static string CopyImage(this WordprocessingDocument newDoc, string relId, WordprocessingDocument sourceDoc)
         {
             // Fetch the original part
-            ImagePart imagePart1 = org.MainDocumentPart.GetPartById(relId) as ImagePart;
+            ImagePart sourceImagePart = sourceDoc.MainDocumentPart.GetPartById(relId) as ImagePart;
 
             // Add a new part and copy the data
-            ImagePart imagePart2 = newDoc.MainDocumentPart.AddPart(imagePart1) as ImagePart;
-            imagePart2.FeedData(imagePart1.GetStream());
+            ImagePart newImagePart = newDoc.MainDocumentPart.AddPart(sourceImagePart) as ImagePart;
+            newImagePart.FeedData(sourceImagePart.GetStream());
 
-            string imageRelId = newDoc.MainDocumentPart.GetIdOfPart(imagePart2);
+            string imageRelId = newDoc.MainDocumentPart.GetIdOfPart(newImagePart);
 
             // Use the relationship ID...
             return imageRelId;
