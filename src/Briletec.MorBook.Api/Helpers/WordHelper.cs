@@ -715,8 +715,7 @@ namespace Briletec.MorBook.Api.Helpers
             {
                 if (field.Name.IsFieldNameSignature())
                 {
-                    var st = currentDocument.MainDocumentPart.Document.Body.Descendants<FieldCode>();
-                    var fieldCode = st
+                    var fieldCode = currentDocument.MainDocumentPart.Document.Body.Descendants<FieldCode>()
                         .Where(t => t.InnerText.Contains(field.Name)).OrderByDescending(x => x.InnerText.Length)
                         .FirstOrDefault();
                     if (fieldCode != null)
@@ -1201,14 +1200,12 @@ namespace Briletec.MorBook.Api.Helpers
 
                     newElement.Descendants<A.Blip>().ToList().ForEach(blip =>
                     {
-                        string relationshipId = document.CopyImage(blip.Embed, scanDocument);
-                        blip.Embed = relationshipId;
+                        blip.Embed = document.CopyImage(blip.Embed, scanDocument);
                     });
 
                     newElement.Descendants<DocumentFormat.OpenXml.Vml.ImageData>().ToList().ForEach(imageData =>
                     {
-                        string relationshipId = document.CopyImage(imageData.RelationshipId, scanDocument);
-                        imageData.RelationshipId = relationshipId;
+                        imageData.RelationshipId = document.CopyImage(imageData.RelationshipId, scanDocument);
                     });
 
                     headerCell.AppendChild(newElement);
@@ -1225,10 +1222,7 @@ namespace Briletec.MorBook.Api.Helpers
             ImagePart newImagePart = newDoc.MainDocumentPart.AddPart(sourceImagePart) as ImagePart;
             newImagePart.FeedData(sourceImagePart.GetStream());
 
-            string imageRelId = newDoc.MainDocumentPart.GetIdOfPart(newImagePart);
-
-            // Use the relationship ID...
-            return imageRelId;
+            return newDoc.MainDocumentPart.GetIdOfPart(newImagePart);
         }
 
         public static bool IsFieldNameSignature(this string fieldName)
