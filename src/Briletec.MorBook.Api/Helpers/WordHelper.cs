@@ -1241,20 +1241,20 @@ namespace Briletec.MorBook.Api.Helpers
                     foreach (var error in validator.Validate(wordDoc))
                     {
                         count++;
-                        System.Console.WriteLine("Error " + count.ToString());
-                        System.Console.WriteLine("Description: " + error.Description);
-                        System.Console.WriteLine("ErrorType: " + error.ErrorType.ToString());
-                        System.Console.WriteLine("Node: " + error.Node?.ToString());
-                        System.Console.WriteLine("Path: " + error.Path.XPath);
-                        System.Console.WriteLine("Part: " + error.Part.Uri?.ToString());
-                        System.Console.WriteLine("-------------------------------------------");
+                        Console.WriteLine("Error " + count.ToString());
+                        Console.WriteLine("Description: " + error.Description);
+                        Console.WriteLine("ErrorType: " + error.ErrorType.ToString());
+                        Console.WriteLine("Node: " + error.Node?.ToString());
+                        Console.WriteLine("Path: " + error.Path.XPath);
+                        Console.WriteLine("Part: " + error.Part.Uri?.ToString());
+                        Console.WriteLine("-------------------------------------------");
                     }
 
-                    System.Console.WriteLine("count={0}", count);
+                    Console.WriteLine("count={0}", count);
                 }
                 catch (Exception e)
                 {
-                    System.Console.WriteLine(e.Message);
+                    Console.WriteLine(e.Message);
                 }
 
                 wordDoc.Close();
