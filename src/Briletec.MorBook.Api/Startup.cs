@@ -10,6 +10,7 @@ using Briletec.MorBook.Services.Contracts;
 using Briletec.MorBook.Services.Exceptions;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.Configuration;
@@ -71,12 +72,12 @@ namespace Briletec.MorBook.Api
                 {
                     options.Events.OnRedirectToLogin = context =>
                     {
-                        context.Response.StatusCode = 401;
+                        context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                         return Task.CompletedTask;
                     };
                     options.Events.OnRedirectToAccessDenied = context =>
                     {
-                        context.Response.StatusCode = 403;
+                        context.Response.StatusCode = StatusCodes.Status403Forbidden;
                         return Task.CompletedTask;
                     };
                 });
@@ -100,7 +101,7 @@ namespace Briletec.MorBook.Api
                 NLog.LogManager.GetCurrentClassLogger().Error(context.Exception);
                 context.Result = new ObjectResult(context.Exception.Message)
                 {
-                    StatusCode = context.Exception is BusinessLogicException ? 400 : 500
+                    StatusCode = context.Exception is BusinessLogicException ? StatusCodes.Status400BadRequest : StatusCodes.Status500InternalServerError
                 };
                 context.ExceptionHandled = true;
             }
