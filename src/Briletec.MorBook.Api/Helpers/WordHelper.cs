@@ -758,7 +758,7 @@ namespace Briletec.MorBook.Api.Helpers
                 newRun.AppendChild(element);
             }
 
-            //for sc2an
+            //for scan
             if (!string.IsNullOrEmpty(signatureImage))
             {
                 ImagePart signatureImagePart = mainPart.AddImagePart(ImagePartType.Png);
