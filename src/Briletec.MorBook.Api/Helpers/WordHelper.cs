@@ -1017,7 +1017,7 @@ namespace Briletec.MorBook.Api.Helpers
                         {
                             case PropertyType.DateTime:
 
-                                bool isDateTimeCorrect = DateTime.TryParse(fieldValueView.Value?.ToString(), out var dateTimeValue);
+                                bool isDateTimeCorrect = DateTime.TryParse(fieldValueView.Value, out var dateTimeValue);
                                 if (isDateTimeCorrect)
                                 {
                                     prop.VTFileTime = new VTFileTime($"{dateTimeValue:s}Z");
