@@ -38,7 +38,7 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
             string uncPath = localDbConnection.ExecuteScalar("SELECT Value FROM Settings WHERE Code = 'UNC_PATH'").ToString();
             using (DbConnection dbConnection = DbConfigurationManager.GetDbConnection(uncPath))
             {
-                using TransactionScope tc = new TransactionScope();
+                using TransactionScope scope = new TransactionScope();
                 localDbConnection.EnlistTransaction(Transaction.Current); // открыто до TransactionScope: без этого удаления ниже не откатываются
                 dbConnection.Open();
                 localDbConnection.Execute(@"DELETE FROM Roles;
@@ -56,20 +56,20 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
                                       DELETE FROM ExcelSources;
                                       DELETE FROM ""References"";
                                       DELETE FROM FieldReference;");
-                var roles1 = dbConnection.Query<Role>("SELECT * FROM Roles;");
-                localDbConnection.BulkInsert(@"INSERT INTO Roles (Id, Name, Description) VALUES (@Id, @Name, @Description) ...", roles1.Select(r => new
+                var roles = dbConnection.Query<Role>("SELECT * FROM Roles;");
+                localDbConnection.BulkInsert(@"INSERT INTO Roles (Id, Name, Description) VALUES (@Id, @Name, @Description) ...", roles.Select(r => new
                 {
                     Id = r.Id.ToString().ToUpper(),
                     r.Name,
                     r.Description
                 }));
-                var roleFunctions1 = dbConnection.Query<RoleFunction>("SELECT * FROM RoleFunctions;");
-                localDbConnection.BulkInsert(@"INSERT INTO RoleFunctions (RoleId, FunctionId) VALUES (@RoleId, @FunctionId) ...", roleFunctions1.Select(rf => new
+                var roleFunctions = dbConnection.Query<RoleFunction>("SELECT * FROM RoleFunctions;");
+                localDbConnection.BulkInsert(@"INSERT INTO RoleFunctions (RoleId, FunctionId) VALUES (@RoleId, @FunctionId) ...", roleFunctions.Select(rf => new
                 {
                     RoleId = rf.RoleId.ToString().ToUpper(),
                     FunctionId = rf.FunctionId.ToString().ToUpper()
                 }));
-                var users1 = dbConnection.Query<User>("SELECT * FROM Users;");
+                var users = dbConnection.Query<User>("SELECT * FROM Users;");
                 localDbConnection.BulkInsert(@"INSERT INTO Users (Id,
                                                             Login,
                                                             IsActive,
@@ -91,7 +91,7 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
                                                  @Description,
                                                  @Organization,
                                                  @Position,
-                                                 @Signature) ...", users1.Select(u => new
+                                                 @Signature) ...", users.Select(u => new
                                                  {
                                                      Id = u.Id.ToString().ToUpper(),
                                                      u.Login,
@@ -105,16 +105,16 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
                                                      u.Position,
                                                      u.Signature
                                                  }));
-                var userRoles1 = dbConnection.Query<UserRole>("SELECT * FROM UserRole;");
-                localDbConnection.BulkInsert(@"INSERT INTO UserRole (UserId, RoleId) VALUES (@UserId, @RoleId) ...", userRoles1.Select(ur => new
+                var userRoles = dbConnection.Query<UserRole>("SELECT * FROM UserRole;");
+                localDbConnection.BulkInsert(@"INSERT INTO UserRole (UserId, RoleId) VALUES (@UserId, @RoleId) ...", userRoles.Select(ur => new
                 {
                     UserId = ur.UserId.ToString().ToUpper(),
                     RoleId = ur.RoleId.ToString().ToUpper()
                 }));
-                var templates1 = dbConnection.Query<Template>("SELECT * FROM Templates;");
+                var templates = dbConnection.Query<Template>("SELECT * FROM Templates;");
                 localDbConnection.BulkInsert(@"INSERT INTO Templates (Id, Name, IsSpread, IsNumberedAndLaced, CreationDate, LastModificationDate, IsLandscapeOrientation, FileContent) 
                                          VALUES (@Id, @Name, @IsSpread, @IsNumberedAndLaced, @CreationDate, @LastModificationDate, @IsLandscapeOrientation, @FileContent) ...",
-                templates1.Select(t => new
+                templates.Select(t => new
                 {
                     Id = t.Id.ToString().ToUpper(),
                     t.Name,
@@ -125,17 +125,17 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
                     t.IsLandscapeOrientation,
                     t.FileContent
                 }));
-                var licTem = dbConnection.Query<LicenseTemplate>("SELECT * FROM LicenseTemplate;");
+                var licenseTemplates = dbConnection.Query<LicenseTemplate>("SELECT * FROM LicenseTemplate;");
                 localDbConnection.BulkInsert(@"INSERT INTO LicenseTemplate (LicenseId, TemplateId) 
-                                                 VALUES (@LicenseId, @TemplateId) ...", licTem.Select(t => new
+                                                 VALUES (@LicenseId, @TemplateId) ...", licenseTemplates.Select(t => new
                                                  {
                                                      LicenseId = t.LicenseId.ToString().ToUpper(),
                                                      TemplateId = t.TemplateId.ToString().ToUpper()
                                                  }));
-                var journals1 = dbConnection.Query<Domain.Entities.Journal>("SELECT * FROM Journals;");
+                var journals = dbConnection.Query<Domain.Entities.Journal>("SELECT * FROM Journals;");
                 localDbConnection.BulkInsert(@"INSERT INTO Journals (Id, LastModifiedDate, PartNumber, StartDate, EndDate, IsArchive, DbFileNameHash, ScanFileName, Subtype, TemplateId)
                                         VALUES (@Id, @LastModifiedDate, @PartNumber, @StartDate, @EndDate, @IsArchive, @DbFileNameHash, @ScanFileName, @Subtype, @TemplateId) ...",
-                journals1.Select(j => new
+                journals.Select(j => new
                 {
                     Id = j.Id.ToString().ToUpper(),
                     j.LastModifiedDate,
@@ -174,10 +174,10 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
                                              l.Expiration,
                                              l.PublicKey
                                          }));
-                var ts = dbConnection.Query<TemplateSection>("SELECT * FROM TemplateSection;");
+                var templateSections = dbConnection.Query<TemplateSection>("SELECT * FROM TemplateSection;");
                 localDbConnection.BulkInsert(@"INSERT INTO TemplateSection (Id, Name, NumberOfPages, TablePartMaxRows, ""Number"", TemplateId) 
                                          VALUES (@Id, @Name, @NumberOfPages, @TablePartMaxRows, @Number, @TemplateId) ...",
-                ts.Select(tes => new
+                templateSections.Select(tes => new
                 {
                     Id = tes.Id.ToString().ToUpper(),
                     tes.Name,
@@ -186,10 +186,10 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
                     tes.Number,
                     TemplateId = tes.TemplateId.ToString().ToUpper()
                 }));
-                var tfs = dbConnection.Query<TemplateField>("SELECT * FROM TemplateField;");
+                var templateFields = dbConnection.Query<TemplateField>("SELECT * FROM TemplateField;");
                 localDbConnection.BulkInsert(@"INSERT INTO TemplateField (Id, Name, ""Type"", ""Length"", PartType, ""Number"", TemplateSectionId) 
                                          VALUES (@Id, @Name, @Type, @Length, @PartType, @Number, @TemplateSectionId) ...",
-                tfs.Select(tf => new
+                templateFields.Select(tf => new
                 {
                     Id = tf.Id.ToString().ToUpper(),
                     tf.Name,
@@ -232,7 +232,7 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
                                              fr.Expression
                                          }));
 
-                tc.Complete();
+                scope.Complete();
             }
         }
     }
