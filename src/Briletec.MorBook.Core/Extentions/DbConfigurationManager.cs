@@ -159,14 +159,14 @@ namespace Briletec.MorBook.Core.Extentions
 		/// <returns>SQL server connection string.</returns>
 		private static string GetConnectionStringFromConfigFile(string filePath, string database = null)
 		{
-			var DbManager = new ConnectionManager.Managers.DatabaseManager();
-			var connectionManager = new ConnectionManager.Managers.ConnectionManager(new ConnectionManager.Managers.EncryptionManager(), DbManager);
+			var dbManager = new ConnectionManager.Managers.DatabaseManager();
+			var connectionManager = new ConnectionManager.Managers.ConnectionManager(new ConnectionManager.Managers.EncryptionManager(), dbManager);
 			var connectionRecord = connectionManager.LoadConnectionFile(new System.IO.FileInfo(filePath));
 			if (!string.IsNullOrEmpty(database))
 			{
 				connectionRecord.Database = database;
 			}
-			var connectionStringBuilder = DbManager.CreateConnectionStringBuilder(connectionRecord);
+			var connectionStringBuilder = dbManager.CreateConnectionStringBuilder(connectionRecord);
 			connectionStringBuilder.ConnectTimeout = 2;
 			var connectionString = connectionStringBuilder.ConnectionString;
 			return connectionString;
