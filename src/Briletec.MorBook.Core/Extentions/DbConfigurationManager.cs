@@ -161,7 +161,7 @@ namespace Briletec.MorBook.Core.Extentions
 		{
 			var dbManager = new ConnectionManager.Managers.DatabaseManager();
 			var connectionManager = new ConnectionManager.Managers.ConnectionManager(new ConnectionManager.Managers.EncryptionManager(), dbManager);
-			var connectionRecord = connectionManager.LoadConnectionFile(new System.IO.FileInfo(filePath));
+			var connectionRecord = connectionManager.LoadConnectionFile(new FileInfo(filePath));
 			if (!string.IsNullOrEmpty(database))
 			{
 				connectionRecord.Database = database;
