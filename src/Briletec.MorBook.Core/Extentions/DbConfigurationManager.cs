@@ -98,12 +98,12 @@ namespace Briletec.MorBook.Core.Extentions
 			if (configuration.Type == DatabaseType.SqlServer)
 			{
 				builder.UseSqlServer(configuration.ConnectionString,
-					builder => builder.CommandTimeout(timeout));
+					sqlServerOptions => sqlServerOptions.CommandTimeout(timeout));
 			}
 			else
 			{
 				builder.UseSqlite(configuration.ConnectionString,
-					builder => builder.CommandTimeout(timeout));
+					sqliteOptions => sqliteOptions.CommandTimeout(timeout));
 			}
 			return builder.Options;
 		}
