@@ -26,9 +26,7 @@ namespace Briletec.MorBook.Core.Extentions
 			// https://stackoverflow.com/questions/9442167/how-do-i-remove-hidden-attribute-from-a-file-in-mac-os-x
 			Directory.CreateDirectory(targetDirectory);
 			var pathToCommonDb = Path.Combine(targetDirectory, CommonDbName);
-			var configuration = GetDatabaseConfiguration(DatabaseContext.Common, DatabaseType.Sqlite, $"Data Source={pathToCommonDb}.db");
-
-			return configuration;
+			return GetDatabaseConfiguration(DatabaseContext.Common, DatabaseType.Sqlite, $"Data Source={pathToCommonDb}.db");
 		}
 
 		/// <summary>
@@ -42,8 +40,7 @@ namespace Briletec.MorBook.Core.Extentions
 		{
 			var fullPath = Path.Combine(path, templateId.ToString());
 			Directory.CreateDirectory(fullPath);
-			var configuration = GetDatabaseConfiguration(DatabaseContext.Journal, DatabaseType.Sqlite, $"Data Source={Path.Combine(fullPath, dbName)}");
-			return configuration;
+			return GetDatabaseConfiguration(DatabaseContext.Journal, DatabaseType.Sqlite, $"Data Source={Path.Combine(fullPath, dbName)}");
 		}
 
 		/// <summary>
@@ -61,9 +58,7 @@ namespace Briletec.MorBook.Core.Extentions
 			}
 			// SQL Server
 			var sqlConnectionString = GetConnectionStringFromConfigFile(pathToConfigFileOrFolder);
-			var configuration = GetDatabaseConfiguration(DatabaseContext.Common, DatabaseType.SqlServer, sqlConnectionString);
-
-			return configuration;
+			return GetDatabaseConfiguration(DatabaseContext.Common, DatabaseType.SqlServer, sqlConnectionString);
 		}
 
 		/// <summary>
@@ -81,9 +76,7 @@ namespace Briletec.MorBook.Core.Extentions
 				return GetDatabaseConfiguration(DatabaseContext.Journal, DatabaseType.Sqlite, connectionString);
 			}
 			var sqlConnectionString = GetConnectionStringFromConfigFile(pathToConfigFileOrFolder, dbName);
-			var configuration = GetDatabaseConfiguration(DatabaseContext.Journal, DatabaseType.SqlServer, sqlConnectionString);
-
-			return configuration;
+			return GetDatabaseConfiguration(DatabaseContext.Journal, DatabaseType.SqlServer, sqlConnectionString);
 		}
 
 		/// <summary>
@@ -168,8 +161,7 @@ namespace Briletec.MorBook.Core.Extentions
 			}
 			var connectionStringBuilder = dbManager.CreateConnectionStringBuilder(connectionRecord);
 			connectionStringBuilder.ConnectTimeout = 2;
-			var connectionString = connectionStringBuilder.ConnectionString;
-			return connectionString;
+			return connectionStringBuilder.ConnectionString;
 		}
 
 		/// <summary>

@@ -72,8 +72,7 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
             using (IDbConnection dbConnection = DbConfigurationManager.GetDbConnectionByConnectionString(ConnectionString))
             {
                 dbConnection.Open();
-                var journal = dbConnection.QueryFirstOrDefault<Briletec.MorBook.Domain.Entities.Journal>("SELECT * FROM Journals WHERE Id = @Id", new { Id = id.ToString().ToUpper() });
-                return journal;
+                return dbConnection.QueryFirstOrDefault<Briletec.MorBook.Domain.Entities.Journal>("SELECT * FROM Journals WHERE Id = @Id", new { Id = id.ToString().ToUpper() });
             }
         }
     }

@@ -36,8 +36,7 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
         {
             using var dbConnection = DbConfigurationManager.GetDbConnectionByConnectionString(ConnectionString);
             dbConnection.Open();
-            var users = dbConnection.Query<UserDto>("SELECT * FROM Users").ToList();
-            return users;
+            return dbConnection.Query<UserDto>("SELECT * FROM Users").ToList();
         }
     }
 }
