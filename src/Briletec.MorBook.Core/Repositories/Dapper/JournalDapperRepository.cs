@@ -67,12 +67,12 @@ namespace Briletec.MorBook.Core.Repositories.Dapper
         
         }
 
-        public Briletec.MorBook.Domain.Entities.Journal Find(Guid id)
+        public Domain.Entities.Journal Find(Guid id)
         {
             using (IDbConnection dbConnection = DbConfigurationManager.GetDbConnectionByConnectionString(ConnectionString))
             {
                 dbConnection.Open();
-                return dbConnection.QueryFirstOrDefault<Briletec.MorBook.Domain.Entities.Journal>("SELECT * FROM Journals WHERE Id = @Id", new { Id = id.ToString().ToUpper() });
+                return dbConnection.QueryFirstOrDefault<Domain.Entities.Journal>("SELECT * FROM Journals WHERE Id = @Id", new { Id = id.ToString().ToUpper() });
             }
         }
     }
