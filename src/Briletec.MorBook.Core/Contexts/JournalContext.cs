@@ -61,7 +61,7 @@ namespace Briletec.MorBook.Core.Contexts
 
             foreach (var changed in changedEntries.Where(x => x.Entity is SyncableEntity))
             {
-                if ((changed.Entity is FieldValue uf) && (uf.Row != 0))
+                if ((changed.Entity is FieldValue fieldValue) && (fieldValue.Row != 0))
                     continue;
 
                 ((SyncableEntity)changed.Entity).ChangedAt = nowUtc;

@@ -17,11 +17,11 @@ namespace Briletec.MorBook.Core.Repositories
         public static void TryUpdateManyToMany<T, TKey>(this DbContext context, IEnumerable<T> currentItems, IEnumerable<T> newItems, Func<T, TKey> getKey) where T : class
         {
             var current = currentItems.ToList();
-            var added = newItems.ToList();
-            var newKeys = added.Select(getKey).ToHashSet();
+            var incoming = newItems.ToList();
+            var newKeys = incoming.Select(getKey).ToHashSet();
             var currentKeys = current.Select(getKey).ToHashSet();
             context.Set<T>().RemoveRange(current.Where(x => !newKeys.Contains(getKey(x))));
-            context.Set<T>().AddRange(added.Where(x => !currentKeys.Contains(getKey(x))));
+            context.Set<T>().AddRange(incoming.Where(x => !currentKeys.Contains(getKey(x))));
         }
     }
 }
