@@ -29,7 +29,7 @@ namespace Briletec.MorBook.Core.Contexts
 
         public override int SaveChanges()
         {
-            LogTimeStamps();
+            SetTimeStamps();
 
             try
             {
@@ -41,7 +41,7 @@ namespace Briletec.MorBook.Core.Contexts
             }
         }
 
-        private void LogTimeStamps()
+        private void SetTimeStamps()
         {
             if (KeepTimeStamps)
                 return;
