@@ -24,14 +24,14 @@ namespace Briletec.MorBook.Core.Extentions
                 new Setting { Id = new Guid("320FA2F0-8C84-44F4-94CE-D5D03C646C5D"), Code = "SIGNATURE_IMG_WIDTH", Description = "Ширина изображения подписи (пикс.)", Value = "100", SettingType = SettingType.Int },
                 new Setting { Id = new Guid("1540CBBB-9C10-4F13-AFC0-7BD361560AA3"), Code = "SIGNATURE_IMG_HEIGHT", Description = "Высота изображения подписи (пикс.)", Value = "50", SettingType = SettingType.Int });
 
-            var journals = new Guid("DF8C590A-F913-4476-974D-464A555BBB24");
-            var archive = new Guid("467A50B0-25C9-4F04-899E-E3CA42E87D02");
+            var journalsFunctionId = new Guid("DF8C590A-F913-4476-974D-464A555BBB24");
+            var archiveFunctionId = new Guid("467A50B0-25C9-4F04-899E-E3CA42E87D02");
             var functions = new[]
             {
-                new Function { Id = journals, Code = "JOURNALS", Description = "Просмотр списка журналов", Group = "JOURNALS" },
-                new Function { Id = new Guid("3F76E415-688C-463A-9B86-1D658C2B50F3"), Code = "PRINT_JOURNAL", Description = "Печать журнала", FunctionId = journals, Group = "JOURNALS" },
-                new Function { Id = archive, Code = "ARCHIVE", Description = "Просмотр архива журналов", Group = "ARCHIVE" },
-                new Function { Id = new Guid("94AC108B-7C26-4633-B86E-965227383C68"), Code = "PRINT_ARCHIVE", Description = "Печать архива", FunctionId = archive, Group = "ARCHIVE" },
+                new Function { Id = journalsFunctionId, Code = "JOURNALS", Description = "Просмотр списка журналов", Group = "JOURNALS" },
+                new Function { Id = new Guid("3F76E415-688C-463A-9B86-1D658C2B50F3"), Code = "PRINT_JOURNAL", Description = "Печать журнала", FunctionId = journalsFunctionId, Group = "JOURNALS" },
+                new Function { Id = archiveFunctionId, Code = "ARCHIVE", Description = "Просмотр архива журналов", Group = "ARCHIVE" },
+                new Function { Id = new Guid("94AC108B-7C26-4633-B86E-965227383C68"), Code = "PRINT_ARCHIVE", Description = "Печать архива", FunctionId = archiveFunctionId, Group = "ARCHIVE" },
                 new Function { Id = new Guid("21998200-920E-495E-A72B-4F44866F8235"), Code = "ROLES", Description = "Управление ролями", Group = "ROLES" },
                 new Function { Id = new Guid("93978F79-DA89-463A-A20C-0D0301F443C2"), Code = "USERS", Description = "Управление пользователями", Group = "ROLES" },
             };
