@@ -169,6 +169,7 @@ namespace MorBook.Tests
             var client = await _api.CentralAsync();
             var templateId = await _api.ImportTemplateAsync(client);
             var journal = (await OpenJournalsAsync(client, templateId))[0]["id"];
+            var tempFiles = Directory.GetFiles(Path.GetTempPath(), "tmp*");
             Assert.Equal("Скан журнала служебной страницы прикреплен!", (string)(await ApiFixture.ReadAsync(await ImportScanAsync(client, journal, 1)))["message"]);
             Assert.Equal("scan.docx", (string)(await JournalAsync(client, journal))["scanFileName"]);
             Assert.True(File.Exists(Path.Combine(_api.Home, "MORBOOK", "Templates", templateId.ToString(), journal.ToString(), "scan.docx")));
@@ -181,6 +182,7 @@ namespace MorBook.Tests
                 new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1 }), "file", "scan.docx" } }); // no PDF comes of it
             Assert.Equal(HttpStatusCode.BadRequest, unconverted.StatusCode);
             Assert.Equal("Ошибка при конвертации из Docx в PDF.", await unconverted.Content.ReadAsStringAsync());
+            Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), "tmp*").Except(tempFiles), file => File.ReadAllBytes(file).Take(2).SequenceEqual("PK"u8.ToArray())); // no copy of a scan is left
 
             await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/Close/{journal}/x"));
             var next = await JournalAsync(client, (await OpenJournalsAsync(client, templateId)).Single()["id"]);

@@ -713,11 +713,13 @@ namespace Briletec.MorBook.Api.Controllers
 
                 var docxContent = result.FileContents;
                 var tempFileName = Path.GetTempFileName();
-                var fileStream = System.IO.File.OpenWrite(tempFileName);
-                fileStream.Write(docxContent, 0, docxContent.Length);
-                fileStream.Close();
+                using (var fileStream = System.IO.File.OpenWrite(tempFileName))
+                {
+                    fileStream.Write(docxContent, 0, docxContent.Length);
+                    fileStream.Close();
+                }
                 var pdfPath = DocumentProcessing.ConvertDocxToPdf(tempFileName, true, isNumberedAndLaced ? ".docx" : ".docm");
-                return new PhysicalFileResult(pdfPath, "application/pdf");
+                return new FileStreamResult(new FileStream(pdfPath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose), "application/pdf");
             }
 
             throw new Exception("Не установлен Word!");

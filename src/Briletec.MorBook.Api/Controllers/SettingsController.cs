@@ -82,7 +82,7 @@ namespace Briletec.MorBook.Api.Controllers
                 }
             }
 
-            var commonDb = new CommonContext(databaseConfiguration);
+            using var commonDb = new CommonContext(databaseConfiguration);
 
             if (commonDb.IsDatabaseAccessible())
             {

@@ -90,7 +90,7 @@ namespace Briletec.MorBook.Api.Controllers
                 #endregion
                 Logger.Info("Начало загрузки шаблона!");
 
-                var template = _templateService.All().First(j => j.Id == id);
+                var template = _templateService.All().FirstOrDefault(j => j.Id == id);
                 if (template == null)
                     throw new BusinessLogicException("Шаблон отсутствует!");
                 var templateViewModel = Mapper.Map<TemplateViewModel>(template);
@@ -112,7 +112,7 @@ namespace Briletec.MorBook.Api.Controllers
             {
                 #region Validates
 
-                var template = _templateService.All().First(j => j.Id == id);
+                var template = _templateService.All().FirstOrDefault(j => j.Id == id);
                 if (template == null)
                     throw new BusinessLogicException("Шаблон отсутствует!");
 
@@ -135,9 +135,9 @@ namespace Briletec.MorBook.Api.Controllers
 
                 return new OkObjectResult(fieldReferencesViewModels);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                throw new BusinessLogicException("Ошибка при загрузке полей шаблона.");
+                throw new BusinessLogicException("Ошибка при загрузке полей шаблона.", e);
             }
 
 

@@ -10,7 +10,7 @@ namespace Briletec.MorBook.Api.Helpers
     {
         public static X509Certificate2 Choose()
         {
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
 
             var certificates = new X509Certificate2Collection();

@@ -48,6 +48,10 @@ namespace Briletec.MorBook.Api.Helpers
                 Logger.Log(LogLevel.Fatal, ex);
                 throw new BusinessLogicException("Ошибка при конвертации из Docx в PDF.");
             }
+            finally
+            {
+                File.Delete(copyFilePath);
+            }
         }
         
         private static void PrintReportAsAProcess(string documentPath, string pdfPath)
@@ -62,7 +66,7 @@ namespace Briletec.MorBook.Api.Helpers
                 FileName = processExePath
             };
            
-            Process.Start(info)?.WaitForExit(); // Конвертация PDF
+            using (var process = Process.Start(info)) process?.WaitForExit(); // Конвертация PDF
             bool isConverted = false; int waitCount = 0;
             while (!isConverted)
             {

@@ -564,18 +564,25 @@ namespace Briletec.MorBook.Api.Helpers
         public static void CheckScanPagesSize(this IFormFile formFile)
         {
             string path = Path.GetTempFileName();
-            using (FileStream stream = new FileStream(path, FileMode.Create))
+            try
             {
-                formFile.CopyTo(stream);
-                stream.Flush();
-
-                int numberPages = path.SplitDocumentByPages(false, ".docx").Count;
-
-                if (numberPages != 1)
+                using (FileStream stream = new FileStream(path, FileMode.Create))
                 {
-                    throw new BusinessLogicException(
-                        $@"Скан журнала служебной страницы должен состоять из одной страницы! Количество страниц в скане: {numberPages}.");
+                    formFile.CopyTo(stream);
+                    stream.Flush();
+
+                    int numberPages = path.SplitDocumentByPages(false, ".docx").Count;
+
+                    if (numberPages != 1)
+                    {
+                        throw new BusinessLogicException(
+                            $@"Скан журнала служебной страницы должен состоять из одной страницы! Количество страниц в скане: {numberPages}.");
+                    }
                 }
+            }
+            finally
+            {
+                File.Delete(path);
             }
         }
 
@@ -645,7 +652,7 @@ namespace Briletec.MorBook.Api.Helpers
 
                         if (field.Name.IsFieldNameSignature())
                         {
-                            document.InsertSignature(fieldCode, field.Value, field.DigitalSignature, field.FullNameShorten);
+                            document.InsertSignature(fieldCode, field.Value, field.DigitalSignature, field.FullNameShorten, SignatureWidth, SignatureHeight);
                             continue;
                         }
 
@@ -720,7 +727,7 @@ namespace Briletec.MorBook.Api.Helpers
                         .FirstOrDefault();
                     if (fieldCode != null)
                     {
-                        currentDocument.InsertSignature(fieldCode, (string)field.Value, field.DigitalSignature, field.FullNameShorten);
+                        currentDocument.InsertSignature(fieldCode, (string)field.Value, field.DigitalSignature, field.FullNameShorten, signatureWidth, signatureHeight);
                     }
                 }
                 else
@@ -731,7 +738,7 @@ namespace Briletec.MorBook.Api.Helpers
            
         }
 
-        private static void InsertSignature(this WordprocessingDocument document, FieldCode fieldCode, string signatureImage, string digitalSignature, string fullName)
+        private static void InsertSignature(this WordprocessingDocument document, FieldCode fieldCode, string signatureImage, string digitalSignature, string fullName, int signatureWidth, int signatureHeight)
         {
             var paragraph = (Paragraph) fieldCode.Parent.Parent;
             ((Run) fieldCode.Parent).RemoveAllChildren();
@@ -767,7 +774,7 @@ namespace Briletec.MorBook.Api.Helpers
                 {
                     signatureImagePart.FeedData(mStream);
                 }
-                var image = ResizeImage(new MagickImage(signatureImageBytes), SignatureWidth, SignatureHeight);
+                using var image = ResizeImage(new MagickImage(signatureImageBytes), signatureWidth, signatureHeight);
 
                 const double indexPixelInCm = 3.779527559;
                 var element = GetImageElement(document.MainDocumentPart.GetIdOfPart(signatureImagePart), "Подпись.png", "Подпись",
