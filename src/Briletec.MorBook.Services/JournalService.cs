@@ -378,7 +378,7 @@ namespace Briletec.MorBook.Services
                     result = new JournalSynchronization
                     {
                         SynchronizationStatus = SynchronizationStatus.Success,
-                        LastSyncedDateTime = DateTime.UtcNow.Date.ToLocalTime(),
+                        LastSyncedDateTime = DateTime.UtcNow.ToLocalTime(),
                         IsCentralJournalDatabaseAccessable = uOw.CheckConnection()
                     };
                 }
@@ -522,7 +522,7 @@ namespace Briletec.MorBook.Services
                                 {
                                     SynchronizationStatus = SynchronizationStatus.Warning,
                                     ClosedJournalGuid = lastSubTypeJournal.Id,
-                                    LastSyncedDateTime = DateTime.UtcNow.Date.ToLocalTime(),
+                                    LastSyncedDateTime = DateTime.UtcNow.ToLocalTime(),
                                     IsCentralJournalDatabaseAccessable = uOw.CheckConnection()
                                 };
                             }
@@ -534,7 +534,7 @@ namespace Briletec.MorBook.Services
                     result = new JournalSynchronization
                     {
                         SynchronizationStatus = SynchronizationStatus.Success,
-                        LastSyncedDateTime = DateTime.UtcNow.Date.ToLocalTime(),
+                        LastSyncedDateTime = DateTime.UtcNow.ToLocalTime(),
                         IsCentralJournalDatabaseAccessable = uOw.CheckConnection()
                     };
                 }

@@ -125,7 +125,7 @@ namespace Briletec.MorBook.Services
                             data.ValueExpression = valueExpression;
 
                             Logger.Info("Получение данных для справочника.");
-                            var odbcCommand = new OdbcCommand(PrepareSql(data, connection), connection);
+                            using var odbcCommand = new OdbcCommand(PrepareSql(data, connection), connection);
 
                             using (var dataReader = odbcCommand.ExecuteReader())
                             {
@@ -208,7 +208,7 @@ namespace Briletec.MorBook.Services
         {
             try
             {
-                var odbcCommand = new OdbcCommand(sql, connection);
+                using var odbcCommand = new OdbcCommand(sql, connection);
                 using (var dataReader = odbcCommand.ExecuteReader())
                 {
                     while (dataReader.Read())
@@ -289,15 +289,18 @@ namespace Briletec.MorBook.Services
         /// </summary>
         private IEnumerable<RegistryDsnModel> EnumDsn(RegistryKey rootKey)
         {
-            RegistryKey dsnKey = rootKey.OpenSubKey(OdbcRootKey);
+            using RegistryKey dsnKey = rootKey.OpenSubKey(OdbcRootKey);
             if (dsnKey != null)
             {
                 foreach (string name in dsnKey.GetValueNames())
                 {
                     string odbcFilePath = GetOdbcFilePath(rootKey, name, out var odbcKey);
-                    if (!File.Exists(odbcFilePath))
+                    using (odbcKey)
                     {
-                        Logger.Log(LogLevel.Error, "Для ODBC: " + name + string.Format(" по пути регистра: {0}", odbcKey) + " в свойстве: DBQ отсутствует файл по пути: " + odbcFilePath + " или он отсутствует на диске."); continue;
+                        if (!File.Exists(odbcFilePath))
+                        {
+                            Logger.Log(LogLevel.Error, "Для ODBC: " + name + string.Format(" по пути регистра: {0}", odbcKey) + " в свойстве: DBQ отсутствует файл по пути: " + odbcFilePath + " или он отсутствует на диске."); continue;
+                        }
                     }
                     yield return new RegistryDsnModel { Name = name, DriverName = dsnKey.GetValue(name, "").ToString() };
                 }
@@ -309,7 +312,7 @@ namespace Briletec.MorBook.Services
         /// </summary>
         private string GetOdbcFilePath(RegistryKey rootKey, string odbcName, out RegistryKey odbc)
         {
-            var odbcRegistryPathKey = rootKey.OpenSubKey(OdbcIniKey);
+            using var odbcRegistryPathKey = rootKey.OpenSubKey(OdbcIniKey);
             odbc = odbcRegistryPathKey?.OpenSubKey(odbcName);
             return (string)odbc?.GetValue(RegOdbcFilePathPropertyName) ?? "";
         }
@@ -327,7 +330,7 @@ namespace Briletec.MorBook.Services
         /// </summary>
         private bool IsExcelOdbcConnection(RegistryKey rootKey, string name)
         {
-            var dsnKey = rootKey.OpenSubKey(OdbcRootKey);
+            using var dsnKey = rootKey.OpenSubKey(OdbcRootKey);
             return dsnKey?.GetValue(name, "").ToString().Equals(MicrosoftExcelDriverName, StringComparison.OrdinalIgnoreCase) ?? false;
         }
 
@@ -335,7 +338,7 @@ namespace Briletec.MorBook.Services
         {
             try
             {
-                RegistryKey dataSources = Registry.CurrentUser.OpenSubKey(OdbcRootKey);
+                using RegistryKey dataSources = Registry.CurrentUser.OpenSubKey(OdbcRootKey);
 
                 if (dataSources == null)
                 {
@@ -344,7 +347,8 @@ namespace Briletec.MorBook.Services
 
                 bool result = dataSources.GetValue(dsnName) != null;
 
-                string odbcFilePath = GetOdbcFilePath(Registry.CurrentUser, dsnName, out _);
+                string odbcFilePath = GetOdbcFilePath(Registry.CurrentUser, dsnName, out var odbcKey);
+                odbcKey?.Dispose();
 
                 return result && File.Exists(odbcFilePath);
             }

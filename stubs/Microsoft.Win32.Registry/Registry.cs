@@ -56,7 +56,7 @@ namespace Microsoft.Win32
     /// <summary>
     /// Ключ реестра
     /// </summary>
-    internal class RegistryKey
+    internal class RegistryKey : IDisposable
     {
         private const string OdbcIniKey = @"Software\ODBC\ODBC.INI";
 
@@ -91,6 +91,13 @@ namespace Microsoft.Win32
         /// </summary>
         public object GetValue(string name, object defaultValue = null) =>
             Section(_path) is { } section && section.TryGetValue(name, out var value) ? value : defaultValue;
+
+        /// <summary>
+        /// Закрывает ключ (здесь ничего не держится открытым: odbc.ini прочитан целиком)
+        /// </summary>
+        public void Dispose()
+        {
+        }
 
         private Dictionary<string, string> Section(string path)
         {

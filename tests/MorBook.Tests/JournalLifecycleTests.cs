@@ -127,6 +127,7 @@ namespace MorBook.Tests
             await AddRecordAsync(client, journal, "Запись 1");
             var synced = await ApiFixture.ReadAsync(await client.GetAsync($"api/Journals/Synchronize/{journal["id"]}"));
             Assert.Equal(1, (int)synced["synchronizationStatus"]);
+            Assert.InRange((DateTime)synced["lastSyncedDateTime"], DateTime.Now.AddMinutes(-1), DateTime.Now);
             var centralDb = Path.Combine(_api.Central, templateId.ToString(), (string)journal["dbFileNameHash"]);
             Assert.Equal(1L, ApiFixture.Sql(centralDb, "SELECT COUNT(*) FROM FieldValues WHERE Value = @v AND IsSynced = 1", "Запись 1"));
 

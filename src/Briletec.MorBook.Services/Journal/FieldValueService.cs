@@ -39,7 +39,7 @@ namespace Briletec.MorBook.Services.Journal
 
             using var connection = new System.Data.SQLite.SQLiteConnection(_unitOfWork.ConnectionString + ";Read Only=True"); // выражения пользователя: только чтение
 
-            var cmd = new System.Data.SQLite.SQLiteCommand(query, connection);
+            using var cmd = new System.Data.SQLite.SQLiteCommand(query, connection);
             connection.Open();
 
             using var reader = cmd.ExecuteReader();
@@ -79,7 +79,7 @@ namespace Briletec.MorBook.Services.Journal
 
                 using var connection = new System.Data.SQLite.SQLiteConnection(_unitOfWork.ConnectionString + ";Read Only=True"); // выражения пользователя: только чтение
 
-                var cmd = new System.Data.SQLite.SQLiteCommand(query, connection);
+                using var cmd = new System.Data.SQLite.SQLiteCommand(query, connection);
                 connection.Open();
 
                 using var reader = cmd.ExecuteReader();
